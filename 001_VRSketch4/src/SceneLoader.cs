@@ -1,0 +1,130 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using VRSketch4;
+
+
+/// <summary>
+/// The start object. Its Awake builds in code what the start scene holds, then it serves the
+/// scene's singletons (Get), runs the actions queued from any thread at the next frame on the main
+/// thread (OneShotEvent), and runs coroutines that don't belong to one tool (StartCustomCoroutine).
+/// </summary>
+public class SceneLoader : MonoBehaviour
+{
+    static SceneLoader instance;
+    static readonly Dictionary<Type, Component> singletons = new Dictionary<Type, Component>();
+    static readonly List<Action> one_shot_events = new List<Action>();
+
+    public static T Get<T>() where T : Component
+    {
+        if (typeof(T) == typeof(SceneLoader))
+            return instance as T;
+        if (singletons.TryGetValue(typeof(T), out var found) && found != null)
+            return (T)found;
+        var result = FindObjectOfType<T>(true);
+        if (result != null)
+            singletons[typeof(T)] = result;
+        return result;
+    }
+
+    public static void OneShotEvent(Action action)
+    {
+        lock (one_shot_events)
+            one_shot_events.Add(action);
+    }
+
+    public static GameObject FindObjectByName(string path)
+    {
+        return GameObject.Find(path);
+    }
+
+    public static Coroutine StartCustomCoroutine(IEnumerator routine)
+    {
+        return instance.StartCoroutine(routine);
+    }
+
+    public static void StopCustomCoroutine(Coroutine coroutine)
+    {
+        instance.StopCoroutine(coroutine);
+    }
+
+    void Awake()
+    {
+        instance = this;
+        singletons.Clear();
+        lock (one_shot_events)
+            one_shot_events.Clear();
+        BuildStartScene();
+    }
+
+    void Update()
+    {
+        // Actions queued while these run wait for the next frame.
+        Action[] actions;
+        lock (one_shot_events)
+        {
+            actions = one_shot_events.ToArray();
+            one_shot_events.Clear();
+        }
+        foreach (var action in actions)
+        {
+            try { action(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+    }
+
+    /* The start scene.  Each object is created inactive, gets its components and the fields that
+     * the scene would have serialized, then is activated, so that Awake sees those fields. */
+    void BuildStartScene()
+    {
+        Add<Light>("Static Lighting/Directional Light", light =>
+        {
+            light.type = LightType.Directional;
+            light.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
+        });
+
+        Add<CameraDefaultKeys>("Main Camera", keys =>
+        {
+            keys.gameObject.tag = "MainCamera";
+            keys.gameObject.AddComponent<Camera>();
+            keys.transform.position = new Vector3(0f, 1.6f, -2f);
+        });
+
+        Add<VRSketchVersion>("Canvas/Version", version =>
+        {
+            version.transform.parent.gameObject.AddComponent<Canvas>();
+            version.gameObject.AddComponent<Text>();
+        });
+
+        Add<FloorGrid>("Floor Grid", grid =>
+        {
+            grid.gridPoint = new GameObject("Grid Point");
+            grid.gridPoint.transform.SetParent(grid.transform, false);
+            grid.numPoints = new Vector2Int(11, 11);
+            grid.pointSpacing = 1f;
+        });
+    }
+
+    static T Add<T>(string path, Action<T> setup) where T : Component
+    {
+        Transform parent = null;
+        GameObject go = null;
+        var names = path.Split('/');
+        for (int i = 0; i < names.Length; i++)
+        {
+            var existing = parent == null ? GameObject.Find(names[i]) : parent.Find(names[i])?.gameObject;
+            go = existing != null ? existing : new GameObject(names[i]);
+            if (existing == null && parent != null)
+                go.transform.SetParent(parent, false);
+            parent = go.transform;
+        }
+        go.SetActive(false);
+        var component = go.AddComponent<T>();
+        setup?.Invoke(component);
+        go.SetActive(true);
+        singletons[typeof(T)] = component;
+        return component;
+    }
+}
