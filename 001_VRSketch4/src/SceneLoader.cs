@@ -11,7 +11,7 @@ using VRSketch4;
 /// scene's singletons (Get), runs the actions queued from any thread at the next frame on the main
 /// thread (OneShotEvent), and runs coroutines that don't belong to one tool (StartCustomCoroutine).
 /// </summary>
-public class SceneLoader : MonoBehaviour
+public partial class SceneLoader : MonoBehaviour
 {
     static SceneLoader instance;
     static readonly Dictionary<Type, Component> singletons = new Dictionary<Type, Component>();
@@ -57,7 +57,12 @@ public class SceneLoader : MonoBehaviour
         lock (one_shot_events)
             one_shot_events.Clear();
         BuildStartScene();
+        BuildProgramScene();
     }
+
+    // The rest of the start scene, the program's own objects (Model, NetworkConn, the tools, the
+    // dialogs...): StartScene.cs.
+    partial void BuildProgramScene();
 
     void Update()
     {
@@ -85,12 +90,18 @@ public class SceneLoader : MonoBehaviour
             light.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
         });
 
-        Add<CameraDefaultKeys>("Main Camera", keys =>
+        /* The VR camera rig: the tracking space, with the head (the main camera) and the two hands,
+         * whose BaroqueUI.Controller follows the SteamVR actions each frame. */
+        Add<CameraDefaultKeys>("Camera Rig/Main Camera", keys =>
         {
             keys.gameObject.tag = "MainCamera";
             keys.gameObject.AddComponent<Camera>();
-            keys.transform.position = new Vector3(0f, 1.6f, -2f);
+            keys.transform.parent.position = new Vector3(0f, 0f, -2f);
+            keys.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         });
+
+        Add<BaroqueUI.Controller>("Camera Rig/Controller (left)", ctrl => ctrl.index = 0);
+        Add<BaroqueUI.Controller>("Camera Rig/Controller (right)", ctrl => ctrl.index = 1);
 
         Add<VRSketchVersion>("Canvas/Version", version =>
         {
@@ -107,7 +118,7 @@ public class SceneLoader : MonoBehaviour
         });
     }
 
-    static T Add<T>(string path, Action<T> setup) where T : Component
+    internal static T Add<T>(string path, Action<T> setup) where T : Component
     {
         Transform parent = null;
         GameObject go = null;

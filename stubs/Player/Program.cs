@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 namespace Player
 {
-    public static class Program
+    public static partial class Program
     {
         public static int Main(string[] args)
         {
@@ -45,6 +45,7 @@ namespace Player
         public static int Run(string scriptText, string baseDir, bool realTime, bool quitAtEnd = true)
         {
             EngineLoop.Reset();
+            Valve.VR.ScriptDevice.Reset();
             EngineLoop.realTime = realTime;
             last_mouse = Vector2.zero;
             last_button = 0;
@@ -149,6 +150,9 @@ namespace Player
                     if (w.Length < 2)
                         return "usage: click PATH";
                     return Click(trimmed.Substring(6).Trim());
+                case "left":
+                case "right":
+                    return ControllerLine(w);
                 case "mic":
                     if (w.Length < 2)
                         return "usage: mic FILE.wav";

@@ -70,7 +70,6 @@ namespace UnityEngine
 
         public static int outputSampleRate => 48000;
         public static double dspTime => clock.Elapsed.TotalSeconds;
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = 1024; numBuffers = 4; }
         internal static void RaiseConfigurationChanged(bool deviceWasChanged) => OnAudioConfigurationChanged?.Invoke(deviceWasChanged);
     }
 
@@ -109,8 +108,6 @@ namespace UnityEngine
         public void Play() { playing = true; paused = false; }
         public void Stop() { playing = paused = false; pos = 0; }
         public void Pause() => paused = true;
-        public void UnPause() => paused = false;
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
 
         void Update()
         {

@@ -223,7 +223,6 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
-        public float sleepThreshold { get; set; } = 0.005f;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -246,9 +245,6 @@ namespace UnityEngine
         public void WakeUp() { sleeping = false; slow_steps = 0; }
         public void Sleep() { sleeping = true; velocity = angularVelocity = Vector3.zero; }
         public bool IsSleeping() => sleeping;
-        public void AddForce(Vector3 force) { velocity += force / mass * Time.fixedDeltaTime; WakeUp(); }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion q) => transform.rotation = q;
 
         void FixedUpdate()
         {
@@ -293,7 +289,7 @@ namespace UnityEngine
             }
             velocity *= Math.Max(0f, 1f - drag * dt);
             angularVelocity *= Math.Max(0f, 1f - angularDrag * dt);
-            slow_steps = velocity.sqrMagnitude < sleepThreshold && angularVelocity.sqrMagnitude < sleepThreshold ? slow_steps + 1 : 0;
+            slow_steps = velocity.sqrMagnitude < 0.005f && angularVelocity.sqrMagnitude < 0.005f ? slow_steps + 1 : 0;
             if (slow_steps >= 5)
                 Sleep();
         }
@@ -477,7 +473,5 @@ namespace UnityEngine
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             CapsuleCast(ray.origin, ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static void SyncTransforms() { }
     }
 }

@@ -147,10 +147,6 @@ namespace UnityEngine.Rendering
             MeshTopology topology, int indexCount, int instanceCount = 1, MaterialPropertyBlock properties = null) => Rec();
         public void DrawProceduralIndirect(GraphicsBuffer indexBuffer, Matrix4x4 matrix, Material material, int shaderPass,
             MeshTopology topology, GraphicsBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) => Rec();
-        public void DrawProceduralIndirect(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology,
-            GraphicsBuffer bufferWithArgs, int argsOffset = 0, MaterialPropertyBlock properties = null) => Rec();
-        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1) => Rec();
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) => Rec();
 
         public void SetGlobalBuffer(int nameID, ComputeBuffer value) => Rec();
         public void SetGlobalBuffer(int nameID, GraphicsBuffer value) => Rec();
@@ -158,23 +154,14 @@ namespace UnityEngine.Rendering
         public void SetGlobalConstantBuffer(GraphicsBuffer buffer, int nameID, int offset, int size) => Rec();
         public void SetGlobalFloat(int nameID, float value) => Rec();
         public void SetGlobalFloat(string name, float value) => Rec();
-        public void SetGlobalInt(int nameID, int value) => Rec();
         public void SetGlobalVector(int nameID, Vector4 value) => Rec();
         public void SetGlobalVector(string name, Vector4 value) => Rec();
-        public void SetGlobalMatrix(int nameID, Matrix4x4 value) => Rec();
-        public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Rec();
         public void SetKeyword(in GlobalKeyword keyword, bool value) => Rec();
-        public void EnableShaderKeyword(string keyword) => Rec();
-        public void DisableShaderKeyword(string keyword) => Rec();
         public void SetRandomWriteTarget(int index, ComputeBuffer buffer, bool preserveCounterValue = false) => Rec();
         public void SetRandomWriteTarget(int index, GraphicsBuffer buffer, bool preserveCounterValue = false) => Rec();
         public void ClearRandomWriteTargets() => Rec();
         public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) => Rec();
-        public void GetTemporaryRT(int nameID, RenderTextureDescriptor desc, FilterMode filter = FilterMode.Point) => Rec();
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer = 0, FilterMode filter = FilterMode.Point) => Rec();
-        public void ReleaseTemporaryRT(int nameID) => Rec();
-        public void SetRenderTarget(RenderTargetIdentifier rt) => Rec();
+        public void GetTemporaryRT(int nameID, RenderTextureDescriptor desc) => Rec();
         public void SetRenderTarget(RenderTargetBinding binding) => Rec();
-        public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Rec();
     }
 }

@@ -65,61 +65,41 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public bool stereoEnabled => false;
         public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
         public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
         public float aspect { get => aspect_set > 0f ? aspect_set : (float)pixelWidth / pixelHeight; set => aspect_set = value; }
-        public void ResetAspect() => aspect_set = -1f;
 
         // Camera space looks down -z, as in the engine.
         public Matrix4x4 worldToCameraMatrix =>
             Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
             get
             {
                 float n = nearClipPlane, f = farClipPlane;
-                var m = new Matrix4x4();
-                if (orthographic)
-                {
-                    m.m00 = 1f / (orthographicSize * aspect); m.m11 = 1f / orthographicSize;
-                    m.m22 = -2f / (f - n); m.m23 = -(f + n) / (f - n); m.m33 = 1f;
-                }
-                else
-                {
-                    float t = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-                    m.m00 = t / aspect; m.m11 = t;
-                    m.m22 = -(f + n) / (f - n); m.m23 = -2f * f * n / (f - n); m.m32 = -1f;
-                }
-                return m;
+                float t = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+                return new Matrix4x4 { m00 = t / aspect, m11 = t, m22 = -(f + n) / (f - n), m23 = -2f * f * n / (f - n), m32 = -1f };
             }
         }
 
         // Viewport (0..1, z = distance along the view direction) to the camera's local space.
         Vector3 ViewportToLocal(Vector3 v)
         {
-            float hy = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * v.z;
-            float hx = hy * aspect;
+            float hy = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * v.z, hx = hy * aspect;
             return new Vector3((2f * v.x - 1f) * hx, (2f * v.y - 1f) * hy, v.z);
         }
 
         public Vector3 ViewportToWorldPoint(Vector3 position) => transform.position + transform.rotation * ViewportToLocal(position);
-        public Vector3 ScreenToWorldPoint(Vector3 position) =>
-            ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float hy = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * l.z;
-            float hx = hy * aspect;
+            float hy = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * l.z, hx = hy * aspect;
             return new Vector3(l.x / hx * 0.5f + 0.5f, l.y / hy * 0.5f + 0.5f, l.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -132,8 +112,7 @@ namespace UnityEngine
         public Ray ViewportPointToRay(Vector3 position)
         {
             Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            Vector3 dir = orthographic ? transform.forward : near - transform.position;
-            return new Ray(near, dir);
+            return new Ray(near, near - transform.position);
         }
         public Ray ScreenPointToRay(Vector3 position) =>
             ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
@@ -151,11 +130,8 @@ namespace UnityEngine
             if (cmdbufs.TryGetValue(evt, out var list))
                 list.Remove(buffer);
         }
-        public void RemoveCommandBuffers(CameraEvent evt) => cmdbufs.Remove(evt);
-        public void RemoveAllCommandBuffers() => cmdbufs.Clear();
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt) =>
             cmdbufs.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
-        public int commandBufferCount => cmdbufs.Values.Sum(l => l.Count);
 
         // The engine's render step for one frame, run by the frame loop (EngineLoop.render): each
         // camera, by depth, gets the culling and rendering callbacks and messages; nothing is drawn.
@@ -183,10 +159,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public int cullingMask { get; set; } = -1;
     }
 
     public static class RenderSettings
@@ -198,7 +170,6 @@ namespace UnityEngine
         public static float fogEndDistance { get; set; } = 300f;
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static Material skybox { get; set; }
     }
 
     public static class Graphics
@@ -206,9 +177,6 @@ namespace UnityEngine
         public static void CopyTexture(Texture src, Texture dst) { }
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
             Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
-        public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) { }
-        public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null,
             int submeshIndex = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On,
             bool receiveShadows = true) { }
@@ -227,8 +195,6 @@ namespace UnityEngine
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadOrtho() { }
-        public static void LoadIdentity() { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Color(Color c) { }

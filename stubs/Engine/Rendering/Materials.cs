@@ -36,33 +36,17 @@ namespace UnityEngine
             }
         }
 
-        public bool isSupported => true;
         public int renderQueue => 2000;
-        public int passCount => passes.Count;
 
         static void SetGlobal(int id, object v) { lock (globals) globals[id] = v; }
         static T GetGlobal<T>(int id) { lock (globals) return globals.TryGetValue(id, out var v) && v is T t ? t : default; }
 
         public static void SetGlobalInt(int nameID, int value) => SetGlobal(nameID, (float)value);
         public static void SetGlobalInt(string name, int value) => SetGlobalInt(PropertyToID(name), value);
-        public static void SetGlobalFloat(int nameID, float value) => SetGlobal(nameID, value);
-        public static void SetGlobalFloat(string name, float value) => SetGlobal(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => SetGlobal(nameID, value);
         public static void SetGlobalVector(string name, Vector4 value) => SetGlobal(PropertyToID(name), value);
-        public static void SetGlobalColor(int nameID, Color value) => SetGlobal(nameID, value);
-        public static void SetGlobalColor(string name, Color value) => SetGlobal(PropertyToID(name), value);
-        public static void SetGlobalTexture(int nameID, Texture value) => SetGlobal(nameID, value);
-        public static void SetGlobalTexture(string name, Texture value) => SetGlobal(PropertyToID(name), value);
-        public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => SetGlobal(nameID, value);
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => SetGlobal(PropertyToID(name), value);
         public static int GetGlobalInt(int nameID) => (int)GetGlobal<float>(nameID);
-        public static int GetGlobalInt(string name) => GetGlobalInt(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => GetGlobal<float>(nameID);
-        public static float GetGlobalFloat(string name) => GetGlobal<float>(PropertyToID(name));
         public static Vector4 GetGlobalVector(int nameID) => GetGlobal<Vector4>(nameID);
-        public static Vector4 GetGlobalVector(string name) => GetGlobal<Vector4>(PropertyToID(name));
-        public static Color GetGlobalColor(string name) => GetGlobal<Color>(PropertyToID(name));
-        public static Texture GetGlobalTexture(string name) => GetGlobal<Texture>(PropertyToID(name));
     }
 
     public class Material : Object
@@ -83,12 +67,6 @@ namespace UnityEngine
         }
         public Color color { get => GetColor(id_color); set => SetColor(id_color, value); }
         public Texture mainTexture { get => GetTexture(id_main_tex); set => SetTexture(id_main_tex, value); }
-        public string[] shaderKeywords
-        {
-            get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; }
-            set => keywords = new HashSet<string>(value ?? new string[0]);
-        }
-        public int passCount => shader != null ? shader.passCount : 0;
 
         void CopyFrom(Material m, bool with_shader)
         {
@@ -116,12 +94,8 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetVector(int nameID, Vector4 value) => props[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => Get(nameID, new Vector4());
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public void SetMatrix(string name, Matrix4x4 value) => props[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => props[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
@@ -156,29 +130,20 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> props = new Dictionary<int, object>();
 
-        public bool isEmpty => props.Count == 0;
         public void Clear() => props.Clear();
-
-        T Get<T>(int id) => props.TryGetValue(id, out var v) && v is T t ? t : default;
 
         public void SetColor(int nameID, Color value) => props[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => Get<Color>(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetFloat(int nameID, float value) => props[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Get<float>(nameID);
         public void SetInt(int nameID, int value) => props[nameID] = (float)value;
         public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => props[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => Get<Vector4>(nameID);
         public void SetVectorArray(int nameID, Vector4[] values) => props[nameID] = (Vector4[])values.Clone();
         public void SetVectorArray(int nameID, List<Vector4> values) => props[nameID] = values.ToArray();
-        public void SetMatrix(int nameID, Matrix4x4 value) => props[nameID] = value;
         public void SetTexture(int nameID, Texture value) => props[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => Get<Texture>(nameID);
         public void SetBuffer(int nameID, ComputeBuffer value) => props[nameID] = value;
         public void SetBuffer(int nameID, GraphicsBuffer value) => props[nameID] = value;
         public void SetConstantBuffer(int nameID, ComputeBuffer value, int offset, int size) => props[nameID] = value;
@@ -210,7 +175,6 @@ namespace UnityEngine
             }
             return i;
         }
-        public bool HasKernel(string name) => true;
         public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z) { x = 64; y = 1; z = 1; }
         public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) => values[nameID] = buffer;
         public void SetBuffer(int kernelIndex, int nameID, GraphicsBuffer buffer) => values[nameID] = buffer;
@@ -218,10 +182,6 @@ namespace UnityEngine
         public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => values[Shader.PropertyToID(name)] = buffer;
         public void SetInt(int nameID, int val) => values[nameID] = val;
         public void SetInt(string name, int val) => values[Shader.PropertyToID(name)] = val;
-        public void SetFloat(int nameID, float val) => values[nameID] = val;
-        public void SetFloat(string name, float val) => values[Shader.PropertyToID(name)] = val;
-        public void SetVector(int nameID, Vector4 val) => values[nameID] = val;
-        public void SetVector(string name, Vector4 val) => values[Shader.PropertyToID(name)] = val;
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
     }
 }

@@ -61,14 +61,12 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetColors(List<Color> inColors) => _colors = inColors.ToArray();
         public void SetUVs(int channel, Vector2[] uvs) => _uvs[channel] = Array.ConvertAll(uvs ?? new Vector2[0], v => new Vector4(v.x, v.y, 0f, 0f));
         public void SetUVs(int channel, Vector3[] uvs) => _uvs[channel] = Array.ConvertAll(uvs ?? new Vector3[0], v => new Vector4(v.x, v.y, v.z, 0f));
         public void SetUVs(int channel, Vector4[] uvs) => _uvs[channel] = Copy(uvs);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs.ToArray());
         public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs.ToArray());
         public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs.ToArray());
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); uvs.AddRange(_uvs[channel] ?? new Vector4[0]); }
 
         public int subMeshCount
         {
@@ -84,7 +82,6 @@ namespace UnityEngine
 
         public SubMeshDescriptor GetSubMesh(int index) => _subs[index];
         public MeshTopology GetTopology(int submesh) => _subs[submesh].topology;
-        public uint GetIndexCount(int submesh) => (uint)_subs[submesh].indexCount;
 
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {

@@ -11,11 +11,9 @@ namespace UnityEngine
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -68,19 +66,17 @@ namespace UnityEngine
             else properties.CopyTo(block);
         }
         public void GetPropertyBlock(MaterialPropertyBlock dest) => block.CopyTo(dest);
-        public bool HasPropertyBlock() => !block.isEmpty;
 
-        public virtual Bounds localBounds
+        // The mesh bounds carried to world space, as an axis-aligned box around the 8 corners.
+        public Bounds bounds
         {
             get
             {
                 var mf = GetComponent<MeshFilter>();
-                return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds();
+                var local = mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds();
+                return Physics.WorldAABB(transform.localToWorldMatrix, local);
             }
         }
-
-        // The local bounds carried to world space, as an axis-aligned box around the 8 corners.
-        public Bounds bounds => Physics.WorldAABB(transform.localToWorldMatrix, localBounds);
     }
 
     public class MeshRenderer : Renderer

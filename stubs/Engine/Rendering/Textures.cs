@@ -6,19 +6,11 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14, RFloat = 18, RGBAFloat = 20 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14, Default_HDR = 9 }
-
     public class Texture : Object
     {
         protected int w, h;
         public virtual int width { get => w; set => w = value; }
         public virtual int height { get => h; set => h = value; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     public sealed class Texture2D : Texture
@@ -27,13 +19,7 @@ namespace UnityEngine
         Color32 fill;       // what unset pixels hold
         static Texture2D white, gray, black;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            w = width; h = height; format = textureFormat;
-        }
-
-        public TextureFormat format { get; private set; }
+        public Texture2D(int width, int height) { w = width; h = height; }
 
         static Texture2D Solid(Color c)
         {
@@ -66,8 +52,6 @@ namespace UnityEngine
         public Color32[] GetPixels32() => (Color32[])Pix.Clone();
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int width, int height) { w = width; h = height; pixels = null; return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         // Nothing is ever rendered, so the pixels read back are blank.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -257,28 +241,18 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            w = width; h = height; this.depth = depth; this.format = format;
-        }
+        public RenderTexture(int width, int height, int depth) { w = width; h = height; this.depth = depth; }
         public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits) { }
 
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(w, h, format, depth);
         bool created;
 
         public bool Create() { created = true; return true; }
         public bool IsCreated() => created;
         public void Release() { created = false; }
-        public void DiscardContents() { }
 
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
-            RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) => new RenderTexture(desc);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
     }
 
@@ -291,18 +265,12 @@ namespace UnityEngine
         public int depthBufferBits { get; set; }
         public int volumeDepth { get; set; }
         public GraphicsFormat graphicsFormat { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
 
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
-            : this(width, height, GraphicsFormat.R8G8B8A8_UNorm, depthBufferBits)
-        {
-            this.colorFormat = colorFormat;
-        }
+        public RenderTextureDescriptor(int width, int height) : this(width, height, GraphicsFormat.R8G8B8A8_UNorm, 0) { }
         public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits)
         {
             this.width = width; this.height = height; graphicsFormat = colorFormat; this.depthBufferBits = depthBufferBits;
-            msaaSamples = 1; bindMS = false; volumeDepth = 1; this.colorFormat = RenderTextureFormat.Default;
+            msaaSamples = 1; bindMS = false; volumeDepth = 1;
         }
     }
 
@@ -320,5 +288,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, R16G16B16A16_SFloat = 48, R32_SFloat = 49, D32_SFloat = 93 }
+    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 4, R8G8B8A8_SRGB = 8, R32_SFloat = 49 }
 }
