@@ -1,6 +1,9 @@
 using UnityEngine;
 using Xunit;
 
+// The engine stand-in is one static world: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 [Collection("Engine")]
 public class StartTests
 {
