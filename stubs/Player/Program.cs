@@ -67,7 +67,11 @@ namespace Player
                 }
             }
             if (quitAtEnd || code != 0)
+            {
                 EngineLoop.Quit();
+                AudioSource.WriteOutputWav();
+                AudioSource.outputWavFile = Microphone.inputWavFile = null;
+            }
             EngineLoop.realTime = false;
             return code;
         }
@@ -158,6 +162,12 @@ namespace Player
                         return "usage: mic FILE.wav";
                     var wav = trimmed.Substring(4).Trim();
                     Microphone.inputWavFile = baseDir != null ? Path.Combine(baseDir, wav) : Path.GetFullPath(wav);
+                    return null;
+                case "speaker":
+                    if (w.Length < 2)
+                        return "usage: speaker FILE.wav";
+                    var outwav = trimmed.Substring(8).Trim();
+                    AudioSource.outputWavFile = baseDir != null ? Path.Combine(baseDir, outwav) : Path.GetFullPath(outwav);
                     return null;
                 default:
                     return "unknown command '" + w[0] + "'";

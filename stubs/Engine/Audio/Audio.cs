@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text;
 
 namespace UnityEngine
 {
@@ -105,7 +106,13 @@ namespace UnityEngine
             set => pos = clip != null && clip.frequency > 0 ? (double)value / clip.frequency : 0;
         }
 
-        public void Play() { playing = true; paused = false; }
+        // What the sources played, mixed (stereo, output rate), when the input script names a WAV
+        // file for the speakers; written at the end of the run.
+        public static string outputWavFile;
+        static readonly List<float> output_mix = new List<float>();
+        long out_frame;
+
+        public void Play() { playing = true; paused = false; out_frame = (long)(Time.time * AudioSettings.outputSampleRate); }
         public void Stop() { playing = paused = false; pos = 0; }
         public void Pause() => paused = true;
 
@@ -150,6 +157,37 @@ namespace UnityEngine
                             null, new[] { typeof(float[]), typeof(int) }, null);
                 if (m != null && mb.enabled)
                     m.Invoke(mb, new object[] { buf, 2 });
+            }
+            if (outputWavFile != null)
+                lock (output_mix)
+                {
+                    while (output_mix.Count < (out_frame + BLOCK) * 2)
+                        output_mix.Add(0f);
+                    for (int i = 0; i < buf.Length; i++)
+                        output_mix[(int)(out_frame * 2) + i] += buf[i];
+                }
+            out_frame += BLOCK;
+        }
+
+        public static void WriteOutputWav()
+        {
+            if (outputWavFile == null)
+                return;
+            float[] data;
+            lock (output_mix)
+            {
+                data = output_mix.ToArray();
+                output_mix.Clear();
+            }
+            int rate = AudioSettings.outputSampleRate;
+            using (var w = new BinaryWriter(File.Create(outputWavFile)))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + data.Length * 2);
+                w.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16); w.Write((short)1); w.Write((short)2);
+                w.Write(rate); w.Write(rate * 4); w.Write((short)4); w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data.Length * 2);
+                foreach (var x in data)
+                    w.Write((short)(Mathf.Clamp(x, -1f, 1f) * 32767));
             }
         }
     }
