@@ -1,5 +1,6 @@
 using System.Collections;
 using UnityEngine;
+using BaroqueUI;
 
 namespace VRSketch4 {
     

@@ -2,6 +2,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
+using BaroqueUI;
 
 
 namespace VRSketch4.Dialog {

@@ -26,6 +26,8 @@ namespace UnityEngine
 
         public void SetData(Array data) => SetData(data, 0, 0, data.Length);
         public void SetData<T>(List<T> data) where T : struct => SetData(data.ToArray());
+        public void SetData<T>(List<T> data, int managedBufferStartIndex, int bufferStartIndex, int count) where T : struct
+            => SetData(data.ToArray(), managedBufferStartIndex, bufferStartIndex, count);
         public void SetData(Array src, int managedBufferStartIndex, int bufferStartIndex, int count)
         {
             int es = RawData.ElementSize(src);

@@ -63,6 +63,7 @@ namespace UnityEngine
         public static Camera current { get; private set; }
 
         public float fieldOfView { get; set; } = 60f;
+        public bool useOcclusionCulling { get; set; } = true;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
