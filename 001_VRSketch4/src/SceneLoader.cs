@@ -14,10 +14,10 @@ using VRSketch4;
 public partial class SceneLoader : MonoBehaviour
 {
     static SceneLoader instance;
-    static readonly Dictionary<Type, Component> singletons = new Dictionary<Type, Component>();
+    static readonly Dictionary<Type, UnityEngine.Object> singletons = new Dictionary<Type, UnityEngine.Object>();
     static readonly List<Action> one_shot_events = new List<Action>();
 
-    public static T Get<T>() where T : Component
+    public static T Get<T>() where T : UnityEngine.Object
     {
         if (typeof(T) == typeof(SceneLoader))
             return instance as T;
@@ -56,8 +56,11 @@ public partial class SceneLoader : MonoBehaviour
         singletons.Clear();
         lock (one_shot_events)
             one_shot_events.Clear();
+        scene_roots.Clear();
         BuildStartScene();
         BuildProgramScene();
+        foreach (var root in scene_roots)
+            root.SetActive(true);
     }
 
     // The rest of the start scene, the program's own objects (Model, NetworkConn, the tools, the
@@ -80,8 +83,10 @@ public partial class SceneLoader : MonoBehaviour
         }
     }
 
-    /* The start scene.  Each object is created inactive, gets its components and the fields that
-     * the scene would have serialized, then is activated, so that Awake sees those fields. */
+    /* The start scene.  Its objects are built under inactive roots, with their components and the
+     * fields that the scene would have serialized; then the roots are activated, so that every Awake
+     * sees the whole scene. */
+    static readonly List<GameObject> scene_roots = new List<GameObject>();
     void BuildStartScene()
     {
         Add<Light>("Static Lighting/Directional Light", light =>
@@ -122,19 +127,21 @@ public partial class SceneLoader : MonoBehaviour
     {
         Transform parent = null;
         GameObject go = null;
-        var names = path.Split('/');
-        for (int i = 0; i < names.Length; i++)
+        foreach (var name in path.Split('/'))
         {
-            var existing = parent == null ? GameObject.Find(names[i]) : parent.Find(names[i])?.gameObject;
-            go = existing != null ? existing : new GameObject(names[i]);
-            if (existing == null && parent != null)
+            var found = parent == null ? scene_roots.Find(root => root.name == name) : parent.Find(name)?.gameObject;
+            go = found != null ? found : new GameObject(name);
+            if (found == null && parent == null)
+            {
+                go.SetActive(false);
+                scene_roots.Add(go);
+            }
+            else if (found == null)
                 go.transform.SetParent(parent, false);
             parent = go.transform;
         }
-        go.SetActive(false);
         var component = go.AddComponent<T>();
         setup?.Invoke(component);
-        go.SetActive(true);
         singletons[typeof(T)] = component;
         return component;
     }

@@ -63,12 +63,12 @@ namespace UnityEngine
         public static Camera current { get; private set; }
 
         public float fieldOfView { get; set; } = 60f;
-        public bool useOcclusionCulling { get; set; } = true;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public bool useOcclusionCulling { get; set; } = true;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
@@ -171,6 +171,7 @@ namespace UnityEngine
         public static float fogEndDistance { get; set; } = 300f;
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
+        public static Material skybox { get; set; }
     }
 
     public static class Graphics

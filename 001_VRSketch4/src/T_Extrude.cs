@@ -1,0 +1,21 @@
+using System;
+
+namespace VRSketch4
+{
+    /// <summary>
+    /// The extrude tool's edit commands; the first commit builds faces with KAddFace (the tube of
+    /// T_CopyAlongSpline).
+    /// </summary>
+    public static class T_Extrude
+    {
+        /// <summary>
+        /// Adds one face through the points of v_list (native coordinates, three doubles each).
+        /// </summary>
+        [Serializable]
+        public class KAddFace : KBase
+        {
+            public string cmd = "edit_add_face";
+            public double[] v_list;
+        }
+    }
+}
