@@ -44,6 +44,7 @@ public static class CheckFinite
     public static void Check(Vector3 v) { if (!IsFinite(v)) Fail(v); }
     public static void Check(Vector3d v) { if (!IsFinite(v)) Fail(v); }
     public static void Check(Quaternion q) { if (!IsFinite(q)) Fail(q); }
+    public static void Check(VRSketch4.Quaterniond q) { if (!(IsFinite(q.x) && IsFinite(q.y) && IsFinite(q.z) && IsFinite(q.w))) Fail(q); }
 
     public static void Check(IEnumerable<Vector2> values) { foreach (var v in values) Check(v); }
     public static void Check(IEnumerable<Vector3> values) { foreach (var v in values) Check(v); }

@@ -92,7 +92,7 @@ namespace VRSketch4 {
                 id = eo.id,
             });
 
-            if (SceneLoader.Get<NetworkConn>().ExecuteOperations(descriptions, wait_animation: true))
+            if (SceneLoader.Get<NetworkConn>().ExecuteOperations(descriptions))
                 SceneLoader.Get<WaitAnimation>().StartWaitAnimation(true);
 
             ovs_blinks.Start();
@@ -217,7 +217,7 @@ namespace VRSketch4 {
             }
         }
 
-        public static NativeTransform GetNativeGroupTransform(ReadAccess read_access) {
+        public static NativeTransform GetNativeGroupTransform(Geometry.ReadAccess read_access) {
             var owner_gg = read_access.CurrentGroup();
             var cdef = owner_gg.gdef.cdef;
             var nat = cdef.native_transform;

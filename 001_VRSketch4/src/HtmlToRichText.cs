@@ -86,16 +86,19 @@ namespace VRSketch4.DynComp
                     break;
                 case "p":
                 case "div":
+                    NewLine(sb);
                     Convert(e, sb, level, size);
                     sb.Append('\n');
                     break;
                 case "li":
+                    NewLine(sb);
                     sb.Append("• ");
                     Convert(e, sb, level, size);
                     sb.Append('\n');
                     break;
                 case "h1": case "h2": case "h3": case "h4": case "h5": case "h6":
                     int h_level = 7 - (e.Name[1] - '0');    // h1 is level 6, h6 level 1
+                    NewLine(sb);
                     sb.Append("<b><size=").Append(LevelSize(h_level, size)).Append('>');
                     Convert(e, sb, h_level, size);
                     sb.Append("</size></b>\n");
@@ -110,6 +113,13 @@ namespace VRSketch4.DynComp
                     Convert(e, sb, level, size);
                     break;
             }
+        }
+
+        /// <summary>Blocks start on a line of their own.</summary>
+        static void NewLine(StringBuilder sb)
+        {
+            if (sb.Length > 0 && sb[sb.Length - 1] != '\n')
+                sb.Append('\n');
         }
 
         static void Wrap(HtmlNode e, StringBuilder sb, int level, float size, string open, string close)

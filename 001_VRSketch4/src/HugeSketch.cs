@@ -358,7 +358,7 @@ public class HugeSketch : MonoBehaviour
         texts.Add("----------");
         texts.Add(string.Format("total {0} triangles, {1} material pairs, {2} high-quality edges",
                                 total_count, _mat_pairs.Count, hq_count));
-        return string.Join('\n', texts);
+        return string.Join("\n", texts);
     }
 
     public Mesh[] DebugAllMeshes => m_bigmeshes.Select(meshinfo => meshinfo.mesh).ToArray();
@@ -2601,13 +2601,13 @@ public class HugeSketch : MonoBehaviour
     {
         public int u, v;
 
-        public Vector2 AsUV => new Vector2(BitConverter.Int32BitsToSingle(u),
-                                           BitConverter.Int32BitsToSingle(v));
+        public Vector2 AsUV => new Vector2(BitConverter.ToSingle(BitConverter.GetBytes(u), 0),
+                                           BitConverter.ToSingle(BitConverter.GetBytes(v), 0));
 
         public UV(float u, float v)
         {
-            this.u = BitConverter.SingleToInt32Bits(u);
-            this.v = BitConverter.SingleToInt32Bits(v);
+            this.u = BitConverter.ToInt32(BitConverter.GetBytes(u), 0);
+            this.v = BitConverter.ToInt32(BitConverter.GetBytes(v), 0);
         }
 
         public UV(int payload)

@@ -145,7 +145,7 @@ namespace VRSketch4
                     return;
                 case "length_format":
                     length_format = (LengthFormat)values[0];
-                    ToolBase.ChangedTopLevelScalePositionRotation(changedXYZPlane: false, changedScale: false);
+                    ToolBase.ChangedTopLevelScalePositionRotation();
                     return;
             }
 
@@ -834,7 +834,7 @@ namespace VRSketch4
                 float s = transform.localScale[1];
                 // Stored as x, y, z, yaw and uniform scale, taking the y component of localScale.
                 float[] x = new float[] { p.x, p.y, p.z, q.y, s };
-                string n = string.Join('!', x);
+                string n = string.Join("!", x);
 
                 // Removing first keeps at most one entry per guid.
                 spim.Remove(this);
@@ -1170,7 +1170,7 @@ namespace VRSketch4
                     ? TableauChanger.Tableau.Outside
                     : NewTableau(model));
                 model.SetShadowInfo();
-                ToolBase.ChangedTopLevelScalePositionRotation(changedXYZPlane: false, changedScale: true);
+                ToolBase.ChangedTopLevelScalePositionRotation();
                 SceneLoader.Get<VSM_VRSketch>().RecomputeIncremental();
                 SceneLoader.Get<CustomizeController>().ResetTouchpadHighlights();
                 if (auto_rally_at_the_end)
@@ -1424,7 +1424,7 @@ namespace VRSketch4
             }
             if (nochange)
             {
-                ToolBase.ChangedTopLevelScalePositionRotation(changedXYZPlane: false, changedScale: false);
+                ToolBase.ChangedTopLevelScalePositionRotation();
                 return false;
             }
             new TeleportingWarehouseAppearsOrDisappears()

@@ -246,7 +246,7 @@ public void HideRestOfModelSettingChanged()
     DoWhenNotUpdating(2, () => {
         if (local_conn != null && model.geometry != null) {
             int[] empty = new int[0];
-            model.StartUpdate(empty, null);  // compute which group instances need to be hidden etc.
+            model.StartUpdate(empty, null, null);  // compute which group instances need to be hidden etc.
             model.geometry.bkgnd_thread.RFlush();  // start applying this (possibly in background)
         }
     });
@@ -258,8 +258,8 @@ public void ChangeVisibleLayers()
         if (model.cloud_layers) {
             model.geometry.bkgnd_thread.RSetLayersForCloud(model.all_layers);
             int[] empty = new int[0];
-            model.StartUpdate(empty, null);  // compute which group instances need to be hidden etc.
-            model.geometry.bkgnd_thread.RFlush(do_hide_importing_badge: true);  // start applying this (possibly in background)
+            model.StartUpdate(empty, null, null);  // compute which group instances need to be hidden etc.
+            model.geometry.bkgnd_thread.RFlush();  // start applying this (possibly in background)
         }
     });
 }
@@ -567,7 +567,7 @@ void ProcessIncomingLocalCommand(LocalThreadConnection local_conn, QCommand comm
             model.geometry.bkgnd_thread.RAddEntities(command.id, command._rawdata, QCommand.Vec3dList(command.transform), command.name, command.dyncomp);
             break;
         case "auto_transform_cdefs_done":
-            model.geometry.bkgnd_thread.RStartUpdate(new int[]{}, command.v);
+            model.geometry.bkgnd_thread.RStartUpdate(new int[]{}, command.v, null, null);
             model.geometry.bkgnd_thread.RFlush();
             break;
         case "remove_cdefs":
@@ -942,7 +942,7 @@ public void SendWarning(string html_text)
 public bool IsConnectedForEdits()
 {
     return (local_conn != null && !local_conn.IsDisconnected() && cloud_conn == null &&
-            !model.allowed_actions[(int)Model.AllowedActions.DISABLE_ALL_MODEL_EDITS]);
+            !model.allowed_actions[Model.AA_READONLY]);
 }
 
 /// True if connected to a remote (cloud) server.  The behavior is the same

@@ -90,8 +90,9 @@ namespace VRSketch4
         void Update()
         {
             var model = SceneLoader.Get<Model>();
-            bool may_grab = model.allowed_actions != null && model.geometry != null && model.MoveRotateAllowed
-                            && !ToolBase.ControllersUpdateWasSuspended();
+            if (model.geometry == null)
+                return;     // no model yet (nor tools)
+            bool may_grab = model.MoveRotateAllowed && !ToolBase.ControllersUpdateWasSuspended();
             Controller first = null, second = null;
             foreach (var ctrl in Baroque.GetControllers())
             {

@@ -441,7 +441,7 @@ namespace VRSketch4
                     var mat = GetMaterial(Color.black);
                     foreach (AbstractGeometry fegeom in fegeoms)
                         fegeom.GetFaceEdgeDefinition().ForEachEdge(edge =>
-                                ToolBase.OverlayEdge(edge.v1, edge.v2, mat), just_if_hidden: true);
+                                ToolBase.OverlayEdge(edge.v1, edge.v2, mat, 0), true);
                 }
             }
 
@@ -594,7 +594,7 @@ namespace VRSketch4
                 if (!SettingsRendering.GetOptionShowEdges())
                     ToolBase.OverlayHiddenEdge(p1, p2);
                 else
-                    ToolBase.OverlayEdge(p1, p2, GetMaterial(Color.black));
+                    ToolBase.OverlayEdge(p1, p2, GetMaterial(Color.black), 0);
             }
 
             /// <summary>
@@ -852,7 +852,7 @@ namespace VRSketch4
                     var model = SceneLoader.Get<Model>();
                     if (model.frameAroundGroups)
                         if (StaticGroupFrames.TryGetNABounds(topggeom, out nabounds,
-                                                             exterior: (float)expand))
+                                                             expand_extra: (float)expand))
                             return true;
                     using (var read_access = model.geometry.TryReadAccess())
                     {
@@ -920,7 +920,7 @@ namespace VRSketch4
                 }
                 if (IsLocked())
                     color = LOCKED_GROUP_COLOR;
-                ToolBase.OverlayBoxEdges(nabounds, GetMaterial(color));
+                ToolBase.OverlayBoxEdges(nabounds, GetMaterial(color), 0);
                 ToolBase.OverlayBox(nabounds, GetMaterial(color.CustomizeAlpha(0.3f)),
                                     null, false, false);
                 ToolBase.OverlayBox(nabounds, GetGroupFlashMaterial(color.CustomizeAlpha(0.2f)),
@@ -941,7 +941,7 @@ namespace VRSketch4
                         Material material = MaterialCaches.tint.Get(color);
                         Material silhouette = MaterialCaches.outline.Get(color);
                         ToolBase.OverlayFace(((SelectOnFace)sel).face, material, silhouette,
-                                             matrix: ggeom.matrix);
+                                             transform: ggeom.matrix);
                     }
                     else if (sel is SelectAlongEdge)
                     {

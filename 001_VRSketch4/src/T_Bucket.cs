@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using BaroqueUI;
 using UnityEngine;
+using VRSketch4.Dialog;
 
 namespace VRSketch4
 {
     /// <summary>
     /// The paint bucket: its laser paints the face side or the subgroup it points at (or the whole
     /// selection, when pointing at a selected item) with the material taken from the materials
-    /// page. In "texture position" mode, a click on a textured face side starts T_EditUV there.
+    /// dialog, which its menu opens. In "texture position" mode, a click on a textured face side starts T_EditUV there.
     /// Also holds the prebuilt 'apply' steps of the material edits.
     /// </summary>
     public class T_Bucket : ToolBase
@@ -122,6 +123,8 @@ namespace VRSketch4
         public override IEnumerable<PopupMenuItem> ToolMenuCommands(Controller ctrl)
         {
             return new List<PopupMenuItem> {
+                new PopupMenuItem("materials...", () => PopupDialogsContainer.OpenDialog<MaterialsDialog>(ctrl),
+                    "Choose the material to paint with"),
                 new PopupMenuItem("texture position", PopupMenuItem.CheckedIf(texture_position_mode),
                     () => texture_position_mode = !texture_position_mode,
                     "Click on a textured face to move,\nturn or scale its texture"),

@@ -56,7 +56,7 @@ namespace VRSketch4
             Selection.Select closest = ToolBase.FindClosest(ctrl, 80);
             ToolBase.AutoAdjust(ref closest, new ToolBase.AdjustOpt() { hovering = true, follow_ctrl = ctrl });
             ToolBase.CustomHintAndInputPoint(ctrl, closest, hintName + closest.GetText(" from "), null);
-            closest.FlashSnatchIcon(mirror: true);
+            closest.FlashSnatchIcon(true);
             OverlayPointer(closest.GetPoint(), GetRotConstrained(ctrl, closest.GetSubspace()), O_Pointer.EMirror.None);
             if (PressDown(ctrl))
             {
@@ -126,7 +126,7 @@ namespace VRSketch4
                 if (!object.ReferenceEquals(newplane, circle_plane))
                 {
                     circle_plane = newplane;
-                    ToolBase.SendHapticPulse(follow_ctrl);
+                    ToolBase.SendHapticPulse(follow_ctrl, false);
                 }
             }
             else
@@ -175,7 +175,7 @@ namespace VRSketch4
             ToolBase.CustomHintAndInputPoint(follow_ctrl, closest, "draw " + hintName, start_input_point);
             ToolBase.OverlayPointer(finalpoint, Quaternion.identity,
                                 selection.verySmallSpherePrefab, newEdgeMat, mirror: O_Pointer.EMirror.None);
-            closest.FlashSnatchIcon(mirror: true);
+            closest.FlashSnatchIcon(true);
 
             // Draw line from the pointed position to its projection on the plane
             var material = Selection.GetMaterial(Color.gray);
@@ -258,7 +258,7 @@ namespace VRSketch4
             // catches nsides being changed by the wheel or the menu after the last drag.
             if (planar_curve == null || planar_curve.Length < nsides + 1)
                 return;
-            ToolBase.OverlayConvexPolygon(planar_curve.Take(nsides).ToArray(), normal);
+            ToolBase.OverlayConvexPolygon(planar_curve.Take(nsides).ToArray(), normal, newEdgeMat);
 
             var center = start_input_point.GetPosition();
             var vx = circle_radius_vector;

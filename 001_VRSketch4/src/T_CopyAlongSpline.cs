@@ -148,7 +148,7 @@ namespace VRSketch4
             }
             var find = FindClosest(ctrl, include);
 
-            AlignmentHapticFeedback(find, ctrl, constrain_body_axes: true, label_idx: 0, op_for_radius: null);
+            AlignmentHapticFeedback(find, ctrl, true, 0, null);
 
             // Picking edges edits the hand-built path; this is disabled while the path mirrors the
             // global selection.
@@ -243,15 +243,15 @@ namespace VRSketch4
                     var e_v2 = nearest_edge.Value.v2;
                     Vector3d closest = point.MoveBetweenPoints(e_v1, e_v2);
                     Vector3d middle = point + Vector3d.Project(closest - point, e_v2 - e_v1);
-                    OverlayEdge(point, middle, greenMat, HALFTHICK_LINE, anchor1: false, anchor2: false);
-                    OverlayEdge(middle, closest, greenMat, HALFTHICK_LINE, anchor1: false, anchor2: false);
+                    OverlayEdge(point, middle, greenMat, HALFTHICK_LINE);
+                    OverlayEdge(middle, closest, greenMat, HALFTHICK_LINE);
                     var rot = Quaternion.LookRotation((Vector3)(e_v2 - e_v1));
                     OverlayPointer(point, rot, circlePointer);
 
                     string hint = "click for a tube; or pick a component to copy";
                     if (!locally_selected_from_selection)
                         hint = "click for a tube; or pick a component; or pick more edges";
-                    CustomHint(ctrl, hint, other_hand: false, option_button: false);
+                    CustomHint(ctrl, hint);
                     return PressDown(ctrl) && StartTube(point, nearest_edge.Value);
                 }
             }
@@ -260,7 +260,7 @@ namespace VRSketch4
                 ShowLocalSelection(except_on: null);
 
                 OverlayPointer(find.GetPoint(), GetRot(ctrl));
-                CustomHint(ctrl, "click on edges to define the path", other_hand: false, option_button: false);
+                CustomHint(ctrl, "click on edges to define the path");
                 return false;
             }
         }
@@ -520,7 +520,7 @@ namespace VRSketch4
                         Selection.GetMaterial(Color.gray));
             OverlayPointer(GetPos(follow_ctrl), Quaternion.identity, selection.verySmallSpherePrefab,
                         Selection.GetMaterial(Color.gray));
-            OverlayEdge(spline_pts[0], GetPos(follow_ctrl), futureRadiusMat);
+            OverlayEdge(spline_pts[0], GetPos(follow_ctrl), futureRadiusMat, 0);
 
             Quaterniond rot = Quaterniond.identity;
             Quaterniond cur_rot = Quaterniond.identity;
@@ -950,7 +950,7 @@ namespace VRSketch4
                 tube_n_sides = n;
             });
             result.Add(DistanceMenuItem("tube radius...", ctrl, current_distance,
-              OnNumbersRecognized, working_units: true));
+              OnNumbersRecognized));
 
             result.Add(PopupMenuItem.separator);
             result.Add(new PopupMenuItem("copy component rotation", PopupMenuItem.ECheckbox.Centered));

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using VRSketch4.AffineSpace;
-using static CircularRuler;
+using static VRSketch4.CircularRuler;
 
 namespace VRSketch4 {
     public class T_EditAnimation : ToolBase {
@@ -206,7 +206,7 @@ namespace VRSketch4 {
                 int mask2 = (1 << i) ^ (on ? 0 : 7);
                 Color maincolor = Selection.COLOR_FOR_ALIGNMENT[mask2];
                 OverlayRuler(animate_center, ruler_orientations[i], 0.12f,
-                    on ? 0 : 1, color: maincolor);
+                    on ? 0 : 1, forced_color: maincolor);
             }
 
             if (rot_space == null) {
@@ -216,7 +216,7 @@ namespace VRSketch4 {
                     v = animate_rot * v;
                     var arrow = (Vector3d)v;
                     var material = Selection.GetMaterial(Selection.COLOR_FOR_ALIGNMENT[1 << i]);
-                    OverlayEdge(sel.GetPoint() - arrow, sel.GetPoint() + arrow, material);
+                    OverlayEdge(sel.GetPoint() - arrow, sel.GetPoint() + arrow, material, 0);
                 }
             }
         }
@@ -284,8 +284,8 @@ namespace VRSketch4 {
 
                 Vector3d arrow_end = sel_point0 + translate_partial;
                 current_distance = OverlayDistanceKeypad(other_ctrl, sel_point0, arrow_end,
-                    enable: fixed_distance != 0,
-                    callback: OnNumbersRecognized);
+                    highlighted: fixed_distance != 0,
+                    on_set_number: OnNumbersRecognized);
                 // The sign is kept apart and reapplied on accept.
                 neg_distance = translate_partial[d] < 0;
                 translate = translate_partial;
@@ -302,7 +302,7 @@ namespace VRSketch4 {
                     OverlayPointer(arrow_end, Quaternion.identity,
                         selection.verySmallSpherePrefab, dim1);
                     OverlayEdge(sel_point0, arrow_end, dim1, THICK_LINE);
-                    OverlayEdge(sel_point1, arrow_end, dim2);
+                    OverlayEdge(sel_point1, arrow_end, dim2, 0);
                 }
             }
             else {
@@ -376,7 +376,7 @@ namespace VRSketch4 {
                     if (sqrdist < min_distance * min_distance) {
                         rotation_angle = Math.Round(rotation_angle / 15) * 15;
                         if (rotation_angle != old_rot_angle)
-                            SendHapticPulse(follow_ctrl);
+                            SendHapticPulse(follow_ctrl, false);
                     }
 
                     OverlayRuler(animate_center, ruler_orientations[current_direction], 0.12f, 0,
@@ -406,8 +406,8 @@ namespace VRSketch4 {
                     a = (Vector3)sel.GetPoint() - animate_center;
                     var b = Vector3.ProjectOnPlane(a, dir);
                     material = Selection.GetMaterial(Color.gray);
-                    OverlayEdge(animate_center + a, animate_center + b, material);
-                    OverlayEdge(animate_center + b, animate_center, material);
+                    OverlayEdge(animate_center + a, animate_center + b, material, 0);
+                    OverlayEdge(animate_center + b, animate_center, material, 0);
 
                     rotate = q;
                     // Makes the preview turn about animate_center: p maps to c + q(p - c).
@@ -486,7 +486,7 @@ namespace VRSketch4 {
             return new[] {
                 DistanceMenuItem("set distance...", ctrl, current_distance,
                     new RecognizeNumbers.NumberRecognized(OnNumbersRecognized),
-                    enabled: mode == Mode.DragAxis && mask_rotations == 0),
+                    active: mode == Mode.DragAxis && mask_rotations == 0),
             };
         }
 

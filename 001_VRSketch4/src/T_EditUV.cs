@@ -314,9 +314,9 @@ namespace VRSketch4 {
             }
 
             DrawOverlayHandles();
-            CustomHint(follow_ctrl);
+            CustomHint(follow_ctrl, null);
             if (other_ctrl != null)
-                CustomHint(other_ctrl);
+                CustomHint(other_ctrl, null);
             // True for Initial and NotActive, when no handle is held.
             if (adjust_handle > Handle.Distort)
                 OverlayPointer(GetPos(follow_ctrl), GetRot(follow_ctrl), nullPtrPrefab);
@@ -351,9 +351,9 @@ namespace VRSketch4 {
             Vector4 p_w = worldtolocal.MultiplyVector(-(Vector3)adjust_p0);
             p_w.w = 1;
             worldtolocal.SetColumn(3, p_w);
-            OverlayFace(adjust_fdef, adjust_opaque_mat, uv_transform: worldtolocal);
+            OverlayFace(adjust_fdef, adjust_opaque_mat, tex_uv: worldtolocal);
 
-            OverlayGeneralPolygon(adjust_fdef, blackMaterial, thickWidth : THICK_LINE);
+            OverlayGeneralPolygon(adjust_fdef, blackMaterial, thickness : THICK_LINE);
 
             // Faint 19x19 tile area around the edited tile, drawn with the transparent texture
             // material.

@@ -265,7 +265,7 @@ public class T_Eraser : ToolBase {
         // alignment feedback against the hit.
         bool new_sel = EnsureSelection(closest);
         if (new_sel)
-            SendHapticPulse(follow_ctrl);
+            SendHapticPulse(follow_ctrl, false);
         else
             AlignmentHapticFeedback(closest, follow_ctrl, true);
 

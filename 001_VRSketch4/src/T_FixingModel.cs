@@ -246,7 +246,7 @@ namespace VRSketch4 {
                 var local_delta = model.transform.TransformVector(delta);
                 local_delta.y = 0;   // ignore vertical motion
                 model.transform.position += local_delta;
-                ChangedTopLevelScalePositionRotation(position: true);
+                ChangedTopLevelScalePositionRotation(more_changes_coming: true);
             }
             OverlayVerticalLine(anchor_position);
         }
@@ -306,7 +306,7 @@ namespace VRSketch4 {
             var delta = modeltr_anchor_position - model.transform.TransformPoint(anchor_position);
             delta.y = 0;   // ignore vertical motion
             model.transform.position += delta;
-            ChangedTopLevelScalePositionRotation(position: true);
+            ChangedTopLevelScalePositionRotation(more_changes_coming: true);
 
             var on_ground = OverlayVerticalLine(anchor_position);
             OverlayEdge(anchor_position, rotation_anchor_position, lineMat, 0);

@@ -65,7 +65,7 @@ namespace VRSketch4 {
             string hint = "draw freehand" + closest.GetText(" from ");
             
             FlashFlat(ctrl, closest, Selection.SELECTED_COLOR);
-            closest.FlashSnatchIcon();
+            closest.FlashSnatchIcon(true);
             OverlayPointer(closest.GetPoint(), GetRot(ctrl));
 
             /* Determine the forced drawing plane, if any
@@ -137,7 +137,7 @@ namespace VRSketch4 {
                 var prev_pos = pos;
                 pos = forced_plane.ProjectPointInside(pos);
                 // The gray edge shows how far the hand is from the plane.
-                OverlayEdge(prev_pos, pos, Selection.GetMaterial(Color.gray));
+                OverlayEdge(prev_pos, pos, Selection.GetMaterial(Color.gray), 0);
             }
             snapped_position = pos;
             // A point is kept only once both the time and the distance thresholds are met, by
@@ -149,7 +149,7 @@ namespace VRSketch4 {
             }
 
             for (int i = 1; i < recorded_points.Count; i++)
-                OverlayEdge(recorded_points[i - 1], recorded_points[i], newCurveMat);
+                OverlayEdge(recorded_points[i - 1], recorded_points[i], newCurveMat, 0);
         }
 
         [System.Serializable]
@@ -171,7 +171,7 @@ namespace VRSketch4 {
                 recorded_points.Add(snapped_position);
             
             for (int i = 1; i < recorded_points.Count; i++)
-                OverlayEdge(recorded_points[i - 1], recorded_points[i]);
+                OverlayEdge(recorded_points[i - 1], recorded_points[i], null, 0);
 
             var g = ExecuteOp.GetNativeGroupTransform();
             // Adding the curve and applying the freehand geometry run as one batch.

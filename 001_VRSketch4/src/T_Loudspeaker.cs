@@ -39,7 +39,7 @@ namespace VRSketch4
 			}
 			// Sound starts only on press. dpy is passed on even when no display was set for this
 			// controller.
-			return PressDown(controller) && T_Text.StartSound(controller, dpy, startingUpdate: true);
+			return PressDown(controller) && T_Text.StartSound(controller, dpy, auto_close: true);
 		}
 	}
 }

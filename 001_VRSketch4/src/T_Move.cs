@@ -623,7 +623,7 @@ namespace VRSketch4
 			// Only corners that start touching in this frame trigger a pulse. A corner that stays
 			// in contact does not pulse again.
 			if ((corner_bitmask & ~prev_corner_bitmask) != 0)
-				SendHapticPulse(follow_ctrl);
+				SendHapticPulse(follow_ctrl, false);
 			prev_corner_bitmask = corner_bitmask;
 
 			string to;

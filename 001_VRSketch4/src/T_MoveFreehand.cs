@@ -9,7 +9,7 @@ using VRSketch4.Annot;
 using VRSketch4.Asys;
 using VRSketch4.AffineSpace;
 using VRSketch4.Geom;
-using VRSketch4.Model;
+using static VRSketch4.Model;
 using Plane = VRSketch4.AffineSpace.Plane;
 
 namespace VRSketch4
@@ -306,13 +306,13 @@ namespace VRSketch4
                 if (CouldFreeFall())
                     groups_shadow = TransferTemporarilyAllContent(
                         move_subgroups, groups_prefab,
-                        max_count: 25000,
-                        hide, ignore_inactive_gdefs: hide,
-                        nonhideable_head: move_subgroups[0]);
+                        25000,
+                        hide, hide,
+                        move_subgroups[0]);
                 else
                     groups_shadow = TransferTemporarilyAllContent(
                         move_subgroups, groups_prefab,
-                        max_count: 100000, hide, ignore_inactive_gdefs: false);
+                        100000, hide, false);
             }
         }
 
@@ -718,7 +718,7 @@ namespace VRSketch4
                 }
 
                 if (is_already_continuing)
-                    CustomHint(follow_ctrl, text: "done");
+                    CustomHint(follow_ctrl, hint: "done");
             }
         }
 
@@ -894,7 +894,7 @@ namespace VRSketch4
             T_Rotate.BlinkingWhileWaitingOverlaysNew(edges_mesh, (Matrix4x4d)freehand_matrix, copy, freehand_start_position, move_faces_or_edges);
 
             if (groups_shadow != null)
-                T_Move.BlinkingWhileWaitingOverlayGroups(move_subgroups, new List<GameObject> { groups_shadow }, count: 1, freehand_matrix);
+                T_Move.BlinkingWhileWaitingOverlayGroups(move_subgroups, new List<GameObject> { groups_shadow }, n: 1, freehand_matrix);
         }
 
         KApplyGeometry apply_move_freehand;
@@ -1025,7 +1025,7 @@ namespace VRSketch4
             if (selection.currently_selected.Count != 1)
                 return false;
             var sob = selection.currently_selected[0];
-            return sob.IsSubgroup(recursively: false) && !sob.IsLocked();
+            return sob.IsSubgroup(false) && !sob.IsLocked();
         }
 
         void AskForFreefallNow(Controller ctrl, bool dynamic = false)
@@ -1064,7 +1064,7 @@ namespace VRSketch4
                 PopupMenuItem.separator,
                 new PopupMenuItem("keep vertical axis", PopupMenuItem.CheckedIf(lock_z),
                                                     () => lock_z = !lock_z,
-                                                    help_popup: "only rotate in a horizontal\nplane (no tilt)"),
+                                                    tooltip: "only rotate in a horizontal\nplane (no tilt)"),
                 PopupMenuItem.separator,
                 new PopupMenuItem("make group fall", "▼", PopupMenuItem.ActionIf(act_freef, () => AskForFreefallNow(ctrl)),
                                                     help_popup: "when moving or copying a group,\nuse this menu item or scroll down\nto make it fall (gives it gravity,\nbounces off the rest of the model)"),

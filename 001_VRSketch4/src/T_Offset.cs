@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using VRSketch4.AffineSpace;
+using Plane = VRSketch4.AffineSpace.Plane;
 
 namespace VRSketch4
 {
@@ -61,8 +62,8 @@ namespace VRSketch4
                 // the face was found by hovering.
                 OverlayPointer(s_ctrl_position, GetRotConstrained(ctrl, s_vertices_plane));
                 Vector3d proj = s_vertices_plane.ProjectPointInside(s_ctrl_position);
-                OverlayEdge(s_ctrl_position, proj, lineToLineMat);
-                OverlayEdge(proj, start_point, lineToEdgeMat);
+                OverlayEdge(s_ctrl_position, proj, lineToLineMat, 0);
+                OverlayEdge(proj, start_point, lineToEdgeMat, 0);
                 OverlayPointer(start_point, Quaternion.identity, selection.verySmallSpherePrefab, lineToEdgeMat);
                 if (PressDown(ctrl))
                 {
@@ -176,7 +177,7 @@ namespace VRSketch4
             }
 
             Selection.Select closest = FindClosest(ctrl, 35);
-            AlignmentHapticFeedback(closest, ctrl);
+            AlignmentHapticFeedback(closest, ctrl, true);
             if (closest is Selection.SelectOnFace)
                 FoundSelectionFace(ctrl, (Selection.SelectOnFace)closest, true);
             else if (closest is Selection.SelectGroup)
@@ -326,7 +327,7 @@ namespace VRSketch4
                 }
             }
             AutoAdjustDone(closest, token);
-            CustomHintAndInputPoint(follow_ctrl, closest);
+            CustomHintAndInputPoint(follow_ctrl, closest, null);
 
             double offset_distance;
             if (fixed_distance == 0)
@@ -338,9 +339,9 @@ namespace VRSketch4
 
                 // pos --> proj --> start_point:  the 90-90-n path used for implicit snapping
                 pos = s_vertices_plane.ProjectPointInside(pos);
-                OverlayEdge(closest.GetPoint(), pos, lineToLineMat);
+                OverlayEdge(closest.GetPoint(), pos, lineToLineMat, 0);
                 Vector3d proj = move_line.ProjectPointInside(pos);
-                OverlayEdge(pos, proj, lineToLineMat);
+                OverlayEdge(pos, proj, lineToLineMat, 0);
 
                 offset_distance = Vector3d.Dot(move_line.axis, proj - start_point);
             }
@@ -356,7 +357,7 @@ namespace VRSketch4
              */
             Vector3d vert1 = start_point;
             Vector3d vert2 = start_point + offset_distance * move_line.axis;
-            OverlayEdge(vert1, vert2, lineToEdgeMat);
+            OverlayEdge(vert1, vert2, lineToEdgeMat, 0);
 
             current_distance = OverlayDistanceKeypad(other_ctrl, vert1, vert2, fixed_distance != 0,
                                                      OnNumbersRecognized);
@@ -426,7 +427,7 @@ namespace VRSketch4
                         v1 = group.Point3a(prev_v),
                         v2 = group.Point3a(v),
                     });
-                    OverlayEdge(prev_v, v);
+                    OverlayEdge(prev_v, v, null, 0);
                 }
                 else
                     at_start = false;

@@ -117,7 +117,7 @@ namespace VRSketch4
 
             Vector3d wpoint1 = initial_selection.GetPoint();
             Vector3d wpoint2 = target_selection.GetPoint();
-            OverlayEdge(wpoint1, wpoint2);
+            OverlayEdge(wpoint1, wpoint2, null, 0);
 
             NativeTransform group = ExecuteOp.GetNativeGroupTransform();
             var p1 = group.Point3a(wpoint1);

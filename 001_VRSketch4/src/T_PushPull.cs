@@ -68,7 +68,7 @@ namespace VRSketch4 {
             else {
                 OverlayPointer(GetPos(ctrl), GetRot(ctrl), O_Pointer.EMirror.None);
             }
-            AlignmentHapticFeedback(closest, ctrl, enabled: true, 0);
+            AlignmentHapticFeedback(closest, ctrl, true, 0);
             return false;
         }
 
@@ -162,7 +162,7 @@ namespace VRSketch4 {
             else {
                 AutoAdjustDone(closest, adj);
             }
-            CustomHintAndInputPoint(follow_ctrl, closest);
+            CustomHintAndInputPoint(follow_ctrl, closest, null);
 
             var destination_point = closest.GetPoint();
             // Signed distance from the source plane along its normal, with the plane stored as n·x
@@ -205,11 +205,11 @@ namespace VRSketch4 {
             var p2 = p1 + move_vec;
             current_distance = OverlayDistanceKeypad(other_ctrl, p1, p2, fixed_distance != 0,
                                                      OnNumbersRecognized);
-            OverlayEdge(p1, p2, Selection.GetMaterial(Color.gray));
+            OverlayEdge(p1, p2, Selection.GetMaterial(Color.gray), 0);
 
             CustomHintSticky(follow_ctrl, closest, "push/pull" + closest.GetText(" aligned to "));
             if (!(closest is Selection.SelectVoid))
-                OverlayEdge(destination_point, p2, Selection.GetMaterial(Color.gray));
+                OverlayEdge(destination_point, p2, Selection.GetMaterial(Color.gray), 0);
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace VRSketch4 {
                     points3[2] = points3[1] + move_vec;
                     points3[3] = points3[0] + move_vec;
                     var normal = Vector3.Cross(loop[j] - loop[i], move_vec);
-                    OverlayConvexPolygon(points3, normal, newBorderMat, null, merged_on_the_fly: true);
+                    OverlayConvexPolygon(points3, normal, newBorderMat, null);
                 }
                 // Stops after the outer loop when there are no holes, or after the last hole.
                 if (source_face.holes == null || source_face.holes.Length == loop_index)

@@ -478,7 +478,7 @@ namespace VRSketch4
             if (FarEnough(closest))
             {
                 ToolBase.CustomHintSticky(follow_ctrl, closest, "initial direction");
-                ToolBase.OverlayEdgeForAlignment(closest.GetPoint(), source_position, THICK_LINE, aligned: false, fade: false);
+                ToolBase.OverlayEdgeForAlignment(closest.GetPoint(), source_position, THICK_LINE);
                 rotation_initial_vector = closest.GetPoint() - source_position;
                 var rot = Quaternion.LookRotation(-(Vector3)rotation_initial_vector);
                 ToolBase.OverlayPointer(closest.GetPoint(), rot,
@@ -627,14 +627,13 @@ namespace VRSketch4
 
             /* Overlay the ruler */
             this.ruler_orientation.SetOrientation(newplane.normal, rotation_initial_vector);
-            var rsize_f = CircularRuler.OverlayRuler(a.p1, this.ruler_orientation, 0.2f, flags: 0);
+            var rsize_f = CircularRuler.OverlayRuler(a.p1, this.ruler_orientation, 0.2f);
             var v_initial = rotation_initial_vector;
             // Only the drawn line is lengthened to the ruler radius; rotation_initial_vector keeps
             // its length.
             if (v_initial.sqrMagnitude < (double)rsize_f * rsize_f)
                 v_initial *= rsize_f / v_initial.magnitude;
-            ToolBase.OverlayEdgeForAlignment(source_position + v_initial, source_position, THICK_LINE,
-                                             aligned: false, fade: false);
+            ToolBase.OverlayEdgeForAlignment(source_position + v_initial, source_position, THICK_LINE);
 
             double closest_distance = Vector3d.Distance(a.p1, cp);
             CheckFinite.Check(closest_distance);
@@ -663,8 +662,8 @@ namespace VRSketch4
                 // centre still shows it.
                 p = Math.Max(p, rsize_f);
                 dest *= p;
-                ToolBase.OverlayEdge(a.p1, a.p1 + dest, newEdgeMat, THICK_LINE, fade: false);
-                ToolBase.OverlayEdge(a.p1 + dest, cp, newEdgeMat, 0.0f, fade: false);
+                ToolBase.OverlayEdge(a.p1, a.p1 + dest, newEdgeMat, THICK_LINE);
+                ToolBase.OverlayEdge(a.p1 + dest, cp, newEdgeMat, 0.0f);
             }
             else if (closest_distance < EPSILON)
             {
@@ -750,7 +749,7 @@ namespace VRSketch4
                 if (Vector3d.Distance2(cp, closest_point) > EPSILON2)
                 {
                     Material lineMat = Selection.GetMaterial(Color.gray);
-                    ToolBase.OverlayEdge(closest_point, cp, lineMat, 0.0f, fade: false);
+                    ToolBase.OverlayEdge(closest_point, cp, lineMat, 0.0f);
                     ToolBase.OverlayPointer(cp, Quaternion.identity,
                         ToolBase.selection.verySmallSpherePrefab,
                         ncopies == 0 ? moveMat : copyMat, O_Pointer.EMirror.None);
@@ -769,7 +768,7 @@ namespace VRSketch4
                 // after this point.
                 if (snapped)
                     cp = (cp - a.p1).normalized * rsize_f + a.p1;
-                ToolBase.OverlayEdgeForAlignment(cp, source_position, THICK_LINE, aligned: false, fade: false);
+                ToolBase.OverlayEdgeForAlignment(cp, source_position, THICK_LINE);
             }
 
             current_angle = Math.Abs(angle);
@@ -1115,15 +1114,15 @@ namespace VRSketch4
                 if (moveme.fedef is FaceDefinition)
                 {
                     var fdef = (FaceDefinition)moveme.fedef;
-                    ToolBase.OverlayGeneralPolygonBorder(fdef, moveMat, 0.0f, blink: true);
+                    ToolBase.OverlayGeneralPolygonBorder(fdef, moveMat, 0.0f, for_removal: true);
                 }
                 else
                 {
                     IEnumerable<Vector3d> loop = moveme.fedef.EnumVertices();
-                    ToolBase.OverlayLoop(loop, moveMat, aligned: false, 0.0f, blink: true);
+                    ToolBase.OverlayLoop(loop, moveMat, closed: false, 0.0f, for_removal: true);
                 }
             }
-            T_Move.BlinkingWhileWaitingOverlaySimpleGroups(move_subgroups, blink: true);
+            T_Move.BlinkingWhileWaitingOverlaySimpleGroups(move_subgroups, for_removal: true);
         }
 
         internal static void BlinkingWhileWaitingOverlaysNew(O_InstancedEdges oi,

@@ -80,7 +80,7 @@ namespace VRSketch4
             {
                 text = selection.HasSelection() ? "deselect all" : "";
                 if (!selection.geometry.CurrentGroupIsTopLevel())
-                    text += " (double-click to close group)";
+                    text = (text + " (double-click to close group)").TrimStart();
             }
             else
             {
@@ -226,7 +226,8 @@ namespace VRSketch4
 
         /// <summary>
         /// The selection cleared by a click in empty space, which the "reselect" menu item brings
-        /// back. It refers to the model's geometry, so every model update forgets it.
+        /// back. It refers to the model's geometry: Reset runs at the end of every model update
+        /// (Selection.UpdateComplete), which also puts the animated groups back.
         /// </summary>
         public static class RedoSelection
         {
@@ -242,7 +243,11 @@ namespace VRSketch4
                 saved = null;
             }
 
-            public static void Reset() { saved = null; }
+            public static void Reset()
+            {
+                saved = null;
+                T_Animation.ModelWasUpdated();
+            }
         }
 
         // ------------------------------------------------------------------
@@ -304,7 +309,7 @@ namespace VRSketch4
 
         /// <summary>
         /// Adds to the selection the faces sharing an edge with the given faces; like a triple
-        /// click, everything connected to them through edges (faces and loose edges), in the
+        /// click, everything connected to them (faces and loose edges meeting at vertices), in the
         /// current group.
         /// </summary>
         public static void SelectAdjacents(List<Selection.Select> start, bool like_triple_click)
@@ -320,12 +325,13 @@ namespace VRSketch4
                 while (frontier.Count > 0)
                 {
                     var next = new List<FaceEdgeDefinition>();
-                    var vertices = frontier.SelectMany(fedef => fedef.EnumVertices()).ToList();
-                    foreach (var near in bvh.AllCurrentFacesAndEdgesNear(vertices))
+                    var vertices = new HashSet<Vector3d>(frontier.SelectMany(fedef => fedef.EnumVertices()));
+                    foreach (var near in bvh.AllCurrentFacesAndEdgesNear(vertices.ToList()))
                     {
-                        if (done.Contains(near) || !(like_triple_click || near is FaceDefinition))
+                        if (done.Contains(near))
                             continue;
-                        if (frontier.Any(fedef => fedef.EnumEdges().Any(near.ContainsEdge)))
+                        if (like_triple_click ? near.EnumVertices().Any(vertices.Contains)
+                                : near is FaceDefinition && frontier.Any(fedef => fedef.EnumEdges().Any(near.ContainsEdge)))
                         {
                             done.Add(near);
                             next.Add(near);
@@ -397,7 +403,7 @@ namespace VRSketch4
             return edges;
         }
 
-        void SelectLineExtensionsOfSelection()
+        static void SelectLineExtensionsOfSelection()
         {
             var chains = new HashSet<SymEdge>();
             var edges = selection.currently_selected.OfType<Selection.SelectAlongEdge>()
@@ -429,7 +435,7 @@ namespace VRSketch4
             if (selection.currently_selected.Any(sel => sel is Selection.SelectAlongEdge))
             {
                 items.Add(new PopupMenuItem("extend to whole lines",
-                    () => FindTool<T_Select>().SelectLineExtensionsOfSelection(),
+                    SelectLineExtensionsOfSelection,
                     "Select the edges that continue\nthe selected ones, up to the\nnext branch"));
                 if (separator_after)
                     items.Add(PopupMenuItem.separator);

@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using BaroqueUI;
 using static BaroqueUI.Timed;
+using Time = BaroqueUI.Timed.Time;
 using System.Collections.Generic;
 using System.Collections;
 using ICSharpCode.SharpZipLib.Zip;
@@ -88,7 +89,7 @@ namespace VRSketch4 {
             var tc = Instantiate(configurationPrefab, transform.parent);
             tc.executeCmd = ShowSettingsDialog;
             tc.transform.localPosition = new Vector3(-.25f, -.13f, 0);
-            add_tool(tc);
+            add_tool(tc, GetComponent<GrayTool>());
         }
 
         void ShowSettingsDialog(Controller ctrl)
@@ -101,7 +102,7 @@ namespace VRSketch4 {
 
         protected override void InitializeTool()
         {
-            this.apply_add_scene = KApplyGeometry.Prebuild("Add scene");
+            this.apply_add_scene = KApplyGeometry.Prebuild("Add scene", null);
         }
 
         protected override bool HandleHover(Controller ctrl)
@@ -691,7 +692,7 @@ namespace VRSketch4 {
 
         public static Vector3 GetPositionDelay()
         {
-            Time time = ToolBase.time;
+            Time time = Timed.time;
             if (time < position_delay_end_time)
             {
                 // Returns the part of the current step not yet "travelled". For example, a 1 m

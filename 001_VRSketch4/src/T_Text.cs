@@ -177,7 +177,7 @@ namespace VRSketch4
                     return false;
                 }
                 else if (near_loudspeaker) {
-                    dpy.HighlightLoudspeaker();
+                    dpy.HighlightLoudspeaker(false);
                     CustomHint(ctrl, dpy.has_sound ? "listen" : "record your voice");
                     return PressDown(ctrl) && StartSound(ctrl, dpy, !dpy.entity_ggeom.is_active_self);
                 }
@@ -202,7 +202,7 @@ namespace VRSketch4
             }
 
             // else register it as an "add text" operation
-            var closest = FindClosest(ctrl, maxdist: 32);
+            var closest = FindClosest(ctrl, ignore: 32);
             string s = closest.GetText("attach text to ");
             if (s == "")
                 s = "add text pointing here";
@@ -281,13 +281,13 @@ namespace VRSketch4
             // given 'new_position' and the end-point 'add_end_closest', draw the correct lines
             var other_position = add_end_closest.GetPoint();
 
-            OverlayEdge(new_position, other_position, lineNewMat, only_halfthick: HALFTHICK_LINE);
+            OverlayEdge(new_position, other_position, lineNewMat, thickness: HALFTHICK_LINE);
             // Two extra edges from the arrow-end points to the target draw the arrow head preview.
             TextNotes.ComputeArrowEnd((Vector3)new_position, (Vector3)other_position,
                 out Vector3 arrow_end1, out Vector3 arrow_end2);
 
-            OverlayEdge(arrow_end1, other_position, lineNewMat, only_halfthick: HALFTHICK_LINE);
-            OverlayEdge(arrow_end2, other_position, lineNewMat, only_halfthick: HALFTHICK_LINE);
+            OverlayEdge(arrow_end1, other_position, lineNewMat, thickness: HALFTHICK_LINE);
+            OverlayEdge(arrow_end2, other_position, lineNewMat, thickness: HALFTHICK_LINE);
         }
 
         void HandleAcceptAdd()
@@ -330,7 +330,7 @@ namespace VRSketch4
             });
             ops.Add(apply_add_text);
 
-            OverlayEdge(new_position, add_end_closest.GetPoint());
+            OverlayEdge(new_position, add_end_closest.GetPoint(), null, 0);
             ExecuteOp.ExecuteOperations(nat, ops);
         }
 
@@ -371,7 +371,7 @@ namespace VRSketch4
             if (mode == Mode.MoveArrowEnd)        // only for the arrow end we allow snapping
             {
                 const int MAX_MOVE_TEXT = 80;
-                c = FindClosest(follow_ctrl, maxdist: MAX_MOVE_TEXT);
+                c = FindClosest(follow_ctrl, ignore: MAX_MOVE_TEXT);
                 AddOtherInputPointsLockable(other_ctrl, ref c, initial_input_point);
 
                 ToolBase.AutoAdjust(ref c, new AdjustOpt

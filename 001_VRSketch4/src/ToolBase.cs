@@ -16,6 +16,7 @@ namespace VRSketch4
     {
         // Some useful constants
         public const double EPSILON = 0.00001;
+        public const double EPSILON2 = EPSILON * EPSILON;
 
         protected static ToolSelectionUI tsel_ui;
         protected static Model model;

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Sentry;
 
 
 namespace VRSketch4 {

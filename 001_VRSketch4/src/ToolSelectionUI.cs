@@ -167,12 +167,13 @@ public class ToolSelectionUI : MonoBehaviour
     }
 
     /// <summary>
-    /// A tutorial offers only the tool with its pointer; the model's configuration may also
-    /// list by name the entries offered.
+    /// The tool box offers its active entries (the inactive ones carry tools that other tools or
+    /// dialogs start). A tutorial offers only the tool with its pointer; the model's
+    /// configuration may also list by name the entries offered.
     /// </summary>
     bool IsAllowed(GrayTool gray)
     {
-        if (gray == null)
+        if (gray == null || !gray.gameObject.activeSelf)
             return false;
         var model = SceneLoader.Get<Model>();
         if (model != null && model.tutorialTool != null && gray.executeCmd == null

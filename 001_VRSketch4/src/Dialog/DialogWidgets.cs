@@ -82,9 +82,9 @@ namespace VRSketch4.Dialog
             var tr = canvas.transform.Find("Hint");
             if (tr == null)
             {
-                var go = new GameObject("Hint");
-                go.transform.SetParent(canvas.transform, false);
+                var go = new GameObject("Hint", typeof(RectTransform));
                 tr = go.transform;
+                tr.SetParent(canvas.transform, false);
                 var text = go.AddComponent<Text>();
                 ((RectTransform)tr).sizeDelta = new Vector2(400f, 120f);
                 text.alignment = TextAnchor.UpperCenter;

@@ -36,7 +36,8 @@ namespace VRSketch4.Dialog
     /// <summary>
     /// One sphere of a materials page, for the material 'materialIndex' of the page; the pointer on
     /// it highlights, presses and takes that material. Its copies used as borders (no _srcmat)
-    /// pass the pointer on to the sphere they border.
+    /// pass the pointer on to the sphere they border. A sphere is named after its material, so
+    /// that a path reaches it.
     /// </summary>
     public class MaterialSphere : MaskableGraphic, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerClickHandler
     {
@@ -51,6 +52,12 @@ namespace VRSketch4.Dialog
             var page = GetComponentInParent<MaterialBaseContent>();
             if (sphere != null && page != null && PopupDialog.AcceptsInput(this))
                 page.SetState(sphere.materialIndex, state);
+        }
+
+        void LateUpdate()
+        {
+            if (_srcmat != null && name != _srcmat.display_name)
+                name = _srcmat.display_name;
         }
 
         void IPointerEnterHandler.OnPointerEnter(PointerEventData eventData) => Report(MaterialBaseContent.EState.Entered);

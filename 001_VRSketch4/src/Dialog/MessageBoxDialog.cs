@@ -79,7 +79,7 @@ namespace VRSketch4.Dialog
             box.noButton.gameObject.SetActive(yes_no);
             box.okButton.gameObject.SetActive(!yes_no);
             box.cancelButton.gameObject.SetActive(with_cancel);
-            box.okButton.GetComponentInChildren<Text>().text = ok_text ?? "OK";
+            box.okButton.GetComponentInChildren<Text>(true).text = ok_text ?? "OK";
 
             box.yesButton.onClick.AddListener(() => box.Answer(() => click_yes_no(Clicker(ctrl), true)));
             box.noButton.onClick.AddListener(() => box.Answer(() => click_yes_no(Clicker(ctrl), false)));

@@ -131,9 +131,10 @@ namespace VRSketch4.Dialog
 
         void Update()
         {
-            if (items == null)
+            // Without a controller, only the buttons choose.
+            if (items == null || ReferenceEquals(ctrl, null))
                 return;
-            if (ctrl == null || !ctrl.isActiveAndEnabled)
+            if (!ctrl || !ctrl.isActiveAndEnabled)
             {
                 Close();
                 return;

@@ -198,7 +198,7 @@ namespace VRSketch4.Dialog {
                     continue;
 
                 if (extra.icon == null)
-                    SceneLoader.Get<NetworkConn>().ExecuteOperations(new List<KBase>() { new KComponentImage { cdef_id = extra.cdef.id } }, untracked: false);
+                    SceneLoader.Get<NetworkConn>().ExecuteOperations(new List<KBase>() { new KComponentImage { cdef_id = extra.cdef.id } });
                     /* Note that untracked is False here because if we don't commit this message, it may mean that it got lost while writing raw data on the
                      * server's socket -- which is bad because that socket may now be reused for some other operation. */
 
@@ -254,7 +254,7 @@ namespace VRSketch4.Dialog {
                 if (mask)
                     mask.SetActive(false);
             };
-            ToolBase.StartUsingTool(tool, ctrl, subsystem: false);
+            ToolBase.StartUsingTool(tool, ctrl);
         }
 
         /// <summary>

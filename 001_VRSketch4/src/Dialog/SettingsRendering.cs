@@ -631,7 +631,7 @@ namespace VRSketch4.Dialog
 				passthroughDropdown.interactable = false;
 			}
 			passthroughDropdown.GetComponentInParent<HintInPopupDialog>().hint = 
-				string.Join('\n', passthrough_not_available_hint);
+				string.Join("\n", passthrough_not_available_hint);
 
 			var on_change_fog = new UnityAction<float>(delegate (float a) {
 				options_follows_sketchup = false;
@@ -667,7 +667,7 @@ namespace VRSketch4.Dialog
 
 		float GetSliderValueFromTextScale( float scale )
 		{
-			if (!float.IsFinite(scale) ||  scale < 1.0E-8f)
+			if (!CheckFinite.IsFinite(scale) ||  scale < 1.0E-8f)
 				scale = 1;
 			// Slider value = 8 * log10(scale): 0 is 1x, 8 is 10x, -8 is 0.1x. Zero, negative or
 			// non-finite scales are shown as 1x.
@@ -729,7 +729,7 @@ namespace VRSketch4.Dialog
 			var pickSunDirection = GetComponentInChildren<T_PickSunDirection>();
 			pickSunDirection.Setup(option_sun_direction_manual);
 			PopupDialogCanvas.Deselect();
-			ToolBase.StartUsingTool(pickSunDirection, pick_in_ctrl, alone_in_popup: false);
+			ToolBase.StartUsingTool(pickSunDirection, pick_in_ctrl);
 		}
 
 		public static void UpdateOptions()
@@ -738,10 +738,10 @@ namespace VRSketch4.Dialog
 			if (options_follows_sketchup) {
 				// The comparison must come before option_hide_rest_of_model is overwritten below,
 				// so the notification is scheduled only when the model actually changes the value.
-				if (option_hide_rest_of_model != model.allowed_actions[(int)Model.Actions.CmdHideRestOfModel])
+				if (option_hide_rest_of_model != model.allowed_actions[Model.AA_HIDE_REST_OF_MODEL])
 					SceneLoader.OneShotEvent(SceneLoader.Get<NetworkConn>().HideRestOfModelSettingChanged);
-				option_show_edges = !model.allowed_actions[(int)Model.Actions.CmdHideEdges];
-				option_hide_rest_of_model = model.allowed_actions[(int)Model.Actions.CmdHideRestOfModel];
+				option_show_edges = !model.allowed_actions[Model.AA_HIDE_EDGES];
+				option_hide_rest_of_model = model.allowed_actions[Model.AA_HIDE_REST_OF_MODEL];
 				option_fog = model.linear_fog_info;
 			}
 			if (model.geometry != null)
@@ -828,7 +828,7 @@ namespace VRSketch4.Dialog
 			pick_sky_orientation.Setup();
 			pick_sky_orientation.reenable = () => this_dlg.SetActive(true);
 			PopupDialogCanvas.Deselect();
-			ToolBase.StartUsingTool(pick_sky_orientation, ctrl, alone_in_popup: false);
+			ToolBase.StartUsingTool(pick_sky_orientation, ctrl);
 			this_dlg.SetActive(false);
 		}
 

@@ -49,11 +49,11 @@ namespace VRSketch4.Dialog
 
                 Vector3d p1 = (Vector3d)model.transform.InverseTransformPoint(new Vector3(-radius, 0, face));
                 Vector3d p2 = (Vector3d)model.transform.InverseTransformPoint(new Vector3(+radius, 0, face));
-                OverlayEdge(p1, p2, groundLineMat);
+                OverlayEdge(p1, p2, groundLineMat, 0);
 
                 p1 = (Vector3d)model.transform.InverseTransformPoint(new Vector3(face, 0, -radius));
                 p2 = (Vector3d)model.transform.InverseTransformPoint(new Vector3(face, 0, +radius));
-                OverlayEdge(p1, p2, groundLineMat);
+                OverlayEdge(p1, p2, groundLineMat, 0);
             }
 
             for (int q = 0; q < 4; q++)
@@ -63,7 +63,7 @@ namespace VRSketch4.Dialog
                 int sign1 = ((q & 0x1) == 0 ? +1 : -1), sign2 = ((q & 0x2) == 0 ? +1 : -1);
                 Vector3d p1 = (Vector3d)model.transform.InverseTransformPoint(new Vector3(sign1 * 5000, 0, sign1 * 5000));
                 Vector3d p2 = (Vector3d)model.transform.InverseTransformPoint(new Vector3(sign1 * sign2 * 5000, 0, -sign1 * sign2 * 5000));
-                OverlayEdge(p1, p2, groundLineMat);
+                OverlayEdge(p1, p2, groundLineMat, 0);
             }
 
             // -------------------------- computing the direction --------------------------
@@ -74,7 +74,7 @@ namespace VRSketch4.Dialog
             if (!follow_ctrl.triggerPressed)
             {
                 OverlayEdge(point, point + direction, hoverLineMat, THICK_LINE);
-                CustomHint(follow_ctrl, null, done: "done");
+                CustomHint(follow_ctrl, null, touchpad_hint: "done");
                 // Releasing the trigger clears the grab, so the next press takes a fresh
                 // reference.
                 direction_picked = false;

@@ -36,8 +36,8 @@ namespace VRSketch4.Dialog
             AutoAdjust(ref pointed_at, auto_adjust);
 
             CustomHintAndInputPoint(follow_ctrl, pointed_at,
-                hover: "place component" + pointed_at.GetText(" on "));
-            pointed_at.FlashSnatchIcon();
+                hint: "place component" + pointed_at.GetText(" on "));
+            pointed_at.FlashSnatchIcon(false);
 
             // Offsets by the insertion point so that point lands on the target: target (2,0,1)
             // with insertion (0.5,0,0) puts the origin at (1.5,0,1).
@@ -45,7 +45,7 @@ namespace VRSketch4.Dialog
 
             var groupSelectionOverlayMat =
                 Selection.SelectGroup.GetMaterialForGroupSelection(copyMat.color);
-            OverlayBox(GetNABounds(), groupSelectionOverlayMat, block_visibility: true);
+            OverlayBox(GetNABounds(), groupSelectionOverlayMat);
         }
 
         NotAlignedBounds GetNABounds()
@@ -73,7 +73,7 @@ namespace VRSketch4.Dialog
         {
             reenable();
             // The edge outline stays as feedback at the placed spot.
-            OverlayBoxEdges(GetNABounds());
+            OverlayBoxEdges(GetNABounds(), null, 0);
 
             NativeTransform transform = ExecuteOp.GetNativeGroupTransform();
             var ops = new System.Collections.Generic.List<KBase>();

@@ -62,8 +62,8 @@ namespace VRSketch4.Dialog
                 hint = $"{hint} ({GetModelSizeHint(mdl.model_size)})";
 
             CustomHintAndInputPoint(follow_ctrl, pointed_at,
-                hover: hint);
-            pointed_at.FlashSnatchIcon();
+                hint: hint);
+            pointed_at.FlashSnatchIcon(false);
 
             // The box is placed at the point itself with no rotation.
             target_position = pointed_at.GetPoint();
@@ -111,7 +111,7 @@ namespace VRSketch4.Dialog
                         triangle[0] = (Vector3d)pts[i0];
                         triangle[1] = (Vector3d)pts[i1];
                         triangle[2] = (Vector3d)pts[i2];
-                        OverlayLoop(triangle, mat, block_visibility: true);
+                        OverlayLoop(triangle, mat);
                     }
                 }
             }
