@@ -61,11 +61,13 @@ public partial class SceneLoader : MonoBehaviour
         BuildProgramScene();
         foreach (var root in scene_roots)
             root.SetActive(true);
+        SceneActivated();
     }
 
     // The rest of the start scene, the program's own objects (Model, NetworkConn, the tools, the
     // dialogs...): StartScene.cs.
     partial void BuildProgramScene();
+    partial void SceneActivated();
 
     void Update()
     {

@@ -68,9 +68,10 @@ namespace Player
             }
             if (quitAtEnd || code != 0)
             {
-                EngineLoop.Quit();
+                // Written first: the program's own OnApplicationQuit may end the process.
                 AudioSource.WriteOutputWav();
                 AudioSource.outputWavFile = Microphone.inputWavFile = null;
+                EngineLoop.Quit();
             }
             EngineLoop.realTime = false;
             return code;

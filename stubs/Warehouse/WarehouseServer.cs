@@ -67,7 +67,7 @@ namespace WarehouseStandIn
             {
                 listener.Start();
             }
-            catch (HttpListenerException e)
+            catch (Exception e) when (e is HttpListenerException || e is System.Net.Sockets.SocketException)
             {
                 Debug.LogWarning("Warehouse stand-in not started: " + e.Message);
                 listener = null;

@@ -100,6 +100,8 @@ namespace UnityEngine
                 return active_self && (p == null ? !is_asset : p.go.activeInHierarchy);
             }
         }
+        // Component queries on a prefab look at its own active flags, as on an asset in the engine.
+        internal bool activeForQueries => active_self && (transform.parent_tr == null || transform.parent_tr.go.activeForQueries);
 
         public void SetActive(bool value)
         {
@@ -141,7 +143,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var tr = transform; tr != null; tr = tr.parent_tr)
-                if (includeInactive || tr.go.activeInHierarchy)
+                if (includeInactive || tr.go.activeForQueries)
                     foreach (var c in tr.go.components)
                         if (c is T t && !c.destroyed)
                             return t;
@@ -151,7 +153,7 @@ namespace UnityEngine
         {
             var l = new List<T>();
             for (var tr = transform; tr != null; tr = tr.parent_tr)
-                if (includeInactive || tr.go.activeInHierarchy)
+                if (includeInactive || tr.go.activeForQueries)
                     foreach (var c in tr.go.components)
                         if (c is T t && !c.destroyed)
                             l.Add(t);
@@ -167,7 +169,7 @@ namespace UnityEngine
             while (stack.Count > 0)
             {
                 var tr = stack.Pop();
-                if (deep && !includeInactive && !tr.go.activeInHierarchy)
+                if (deep && !includeInactive && !tr.go.activeForQueries)
                     continue;
                 foreach (var c in tr.go.components)
                     if (!c.destroyed && c is T t && (type == null || type.IsInstanceOfType(c)))
