@@ -43,7 +43,7 @@ namespace VRSketchCloud
             SelfClientId = self_client_id;
         }
 
-        internal static string ServerAddress => MessageBox.ReadRegistry("unity_cloud_server", "127.0.0.1:17353");
+        internal static string ServerAddress => MessageBox.ReadRegistry("unity_cloud_server", "127.0.0.1:17354");
 
         /// <summary>Connects to the server at 'address' and sends the request; null if no server
         /// answers.</summary>

@@ -33,7 +33,17 @@ public partial class SceneLoader
             model.largeSketchPrefab = sketch;
         });
         Add<Materials>("Materials", null);
-        Register(ScriptableObject.CreateInstance<Selection>());
+        var selection = ScriptableObject.CreateInstance<Selection>();
+        // The distance hints: a canvas with the text and its see-through copy; colour schemes 1
+        // (plain), 2 (highlighted) and 4 (darker) are used.
+        var hint = Prefab<O_TextHint>("Text Hint");
+        var hint_canvas = Child(hint.gameObject, "Canvas");
+        hint_canvas.AddComponent<Canvas>();
+        hint.ui_text = Child(hint_canvas, "Text").AddComponent<Text>();
+        hint.ui_seethrough_text = Child(hint_canvas, "See-through Text").AddComponent<Text>();
+        hint.colors = new[] { Color.white, Color.white, Color.yellow, Color.red, Color.gray };
+        selection.textHintPrefab = hint;
+        Register(selection);
         Add<SplashScreen>("Splash Screen", splash =>
         {
             splash.gameObject.AddComponent<Canvas>();
@@ -66,7 +76,7 @@ public partial class SceneLoader
         clouds.modelPointCloudPrefab = cloud.transform;
         Register(clouds);
         Add<Teleporter>("Teleporter", null);
-        Add<VSM_VRSketch>("VSM", null);
+        Add<VSM_VRSketch>("VSM", vsm => Child(vsm.gameObject, "Shadow Map").AddComponent<ShadowVSM>());
         Add<StaticGroupFrames>("Static Group Frames", frames =>
         {
             frames.gameObject.AddComponent<O_InstancedBoxEdges>();   // the groups' frames
@@ -107,9 +117,10 @@ public partial class SceneLoader
         WarehouseStandIn.WarehouseServer.Start();
     }
 
-    // Once every object of the scene is awake: the tools' statics.
+    // Once every object of the scene is awake: the selection, then the tools' statics.
     partial void SceneActivated()
     {
+        Get<Selection>().Setup();
         ToolBase.InitializeAfterLoading();
     }
 
@@ -201,7 +212,7 @@ public partial class SceneLoader
     }
 
     /* Blank placeholders for the unset serialized fields (public, or [SerializeField]) that hold
-     * art: a material named after the field, an empty mesh, a blank texture or sprite, a shader,
+     * art: a material named after the field, an empty mesh, a blank texture or sprite, a shader or compute shader,
      * or a prefab holding the component that the field asks for (filled the same way). A field
      * whose component type the scene holds gets the scene's object. Overlays get distinct ids. */
     static int next_overlay_id = 1;
@@ -257,6 +268,8 @@ public partial class SceneLoader
             return new Material(Shader.Find("Standard")) { name = name };
         if (type == typeof(Shader))
             return Shader.Find(name);
+        if (type == typeof(ComputeShader))
+            return new ComputeShader { name = name };
         if (type == typeof(Mesh))
             return new Mesh { name = name };
         if (type == typeof(Texture) || type == typeof(Texture2D))
@@ -275,6 +288,12 @@ public partial class SceneLoader
         if (typeof(Component).IsAssignableFrom(type))
         {
             var go = PlaceholderPrefab(name);
+            if (typeof(O_Mesh).IsAssignableFrom(type))
+            {
+                // An overlay mesh owns the mesh of the filter on its own object.
+                go.AddComponent<MeshFilter>();
+                go.AddComponent<MeshRenderer>();
+            }
             var component = go.GetComponent(type) ?? go.AddComponent(type);
             FillPlaceholders(component, depth + 1);
             return component;

@@ -108,11 +108,11 @@ namespace Plug
     }
 
     /// <summary>
-    /// Turns the JSON model into the load sequence: clearmodel, materials, material..., layers,
-    /// start_update, setentities per definition, modelcomplete, scenes, set_scene...,
-    /// texture..., texturescomplete.
+    /// Turns the JSON model into the load sequence: clearmodel, setconfig allowed_actions,
+    /// materials, material..., layers, start_update, setentities per definition, modelcomplete,
+    /// scenes, set_scene..., texture..., texturescomplete.
     /// </summary>
-    class ModelEncoder
+    public class ModelEncoder
     {
         const double INCH = 0.0254;
         const int T_LINE = 1, T_INSTANCE = 3, T_FACE = 5, T_TEXT = 6, T_POLYLINE = 8;
@@ -167,6 +167,12 @@ namespace Plug
             msgs.Add((Cmd("clearmodel", new {
                 id = 230000, history = new[] { (string)model["name"] ?? "model" }, transform = world,
                 v = new double[] { definitions.Count, 0, 23, 0, 3 } }), null));
+            // What the user may do (Model.AA_* indices): teleporting (0), moving and rotating the
+            // model (1), editing (2) and saving (11); no names: every tool of the tool box.
+            var allowed = new double[14];
+            foreach (int i in new[] { 0, 1, 2, 11 })
+                allowed[i] = 1;
+            msgs.Add((Cmd("setconfig", new { name = "allowed_actions", v = allowed }), null));
             msgs.Add((Cmd("materials", new { names = materials.Select(m => (string)m["name"]).ToArray(), transform = IDENTITY }), null));
             foreach (var m in materials)
                 msgs.Add((Cmd("material", new { name = (string)m["name"], material_def = MaterialDef(m) }), null));

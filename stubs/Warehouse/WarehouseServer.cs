@@ -36,7 +36,7 @@ namespace WarehouseStandIn
 
         /// <summary>
         /// Serves the samples of 'folder' (by default stubs/Warehouse/samples, found upwards from
-        /// the program's folder) at http://127.0.0.1:17353/.
+        /// the program's folder or else from the current folder) at http://127.0.0.1:17353/.
         /// </summary>
         public static void Start(string folder = null)
         {
@@ -78,12 +78,13 @@ namespace WarehouseStandIn
 
         static string FindSamples()
         {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                var candidate = Path.Combine(dir.FullName, "stubs", "Warehouse", "samples");
-                if (Directory.Exists(candidate))
-                    return candidate;
-            }
+            foreach (var start in new[] { AppDomain.CurrentDomain.BaseDirectory, Environment.CurrentDirectory })
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                {
+                    var candidate = Path.Combine(dir.FullName, "stubs", "Warehouse", "samples");
+                    if (Directory.Exists(candidate))
+                        return candidate;
+                }
             return null;
         }
 

@@ -15,7 +15,7 @@ public class ControllerTests
         Camera.onPostRender += hook;
         try
         {
-            Player.Program.RunScript(script);
+            Scene.Run(script);
         }
         finally
         {
