@@ -7,6 +7,7 @@ using System.Threading;
 using BAPointCloudRenderer.ObjectCreation;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using VRSketch4;
 
 namespace BAPointCloudRenderer.CloudController
 {
@@ -196,18 +197,13 @@ namespace BAPointCloudRenderer.ObjectCreation
         }
 
         /// <summary>
-        /// Hides the points inside a box given in world space by its members center, dx, dy, dz (the center
-        /// and three orthogonal half-axes, as the program's NotAlignedBounds has). A flat box hides nothing.
+        /// Hides the points inside a box given in world space (its center and three orthogonal
+        /// half-axes). A flat box hides nothing.
         /// </summary>
-        public void HidePointsInBounds<TBounds>(TBounds bounds)
+        public void HidePointsInBounds(NotAlignedBounds bounds)
         {
-            Vector3 Member(string name)
-            {
-                var t = typeof(TBounds);
-                return (Vector3)(t.GetField(name)?.GetValue(bounds) ?? t.GetProperty(name).GetValue(bounds));
-            }
-            Vector3 center = Member("center");
-            Vector3[] axes = { Member("dx"), Member("dy"), Member("dz") };
+            Vector3 center = bounds.center;
+            Vector3[] axes = { bounds.dx, bounds.dy, bounds.dz };
             if (axes.Any(a => a.sqrMagnitude == 0))
                 return;
             Matrix4x4 to_world = transform.localToWorldMatrix;

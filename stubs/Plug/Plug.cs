@@ -164,8 +164,10 @@ namespace Plug
             if (world[0] > world[3])
                 world = new double[6];
 
+            // No temporary model id (history[0]): a repeated one makes the front-end only clear the
+            // geometry of the model it shows instead of loading a new one.
             msgs.Add((Cmd("clearmodel", new {
-                id = 230000, history = new[] { (string)model["name"] ?? "model" }, transform = world,
+                id = 230000, history = new string[0], transform = world,
                 v = new double[] { definitions.Count, 0, 23, 0, 3 } }), null));
             // What the user may do (Model.AA_* indices): teleporting (0), moving and rotating the
             // model (1), editing (2) and saving (11); no names: every tool of the tool box.

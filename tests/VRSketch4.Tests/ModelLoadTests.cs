@@ -20,7 +20,7 @@ public class ModelLoadTests
         && SceneLoader.Get<ToolSelectionUI>().tools_activated;
 
     [Fact]
-    public void SampleModelLoadsFromThePlug()
+    public void SampleModelLoadsFromThePlugAndASecondClearModelReplacesIt()
     {
         Scene.Run("frames 2");
         var model = SceneLoader.Get<Model>();
@@ -54,5 +54,13 @@ public class ModelLoadTests
         var text = top.text_definitions.Single();
         Assert.Equal("Entrance", text.text);
         AssertClose(new Vector3d(0, 0, -3), text.v1);
+
+        // A second connection sends clearmodel again: the old geometry's threads are shut down.
+        var old_thread = geometry.bkgnd_thread;
+        Scene.StartPlug();
+        Assert.True(Scene.FramesUntil(() => Loaded(model, geometry)), "the model was not replaced");
+        var threads = (System.Collections.IEnumerable)typeof(GeomBkgndThread)
+            .GetField("bkgnd_threads", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(old_thread);
+        Assert.All(threads.Cast<Thread>(), t => Assert.False(t.IsAlive));
     }
 }

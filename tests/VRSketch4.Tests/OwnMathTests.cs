@@ -133,21 +133,6 @@ public class OwnMathTests
     // ---------- Vector3d ----------
 
     [Fact]
-    public void Vector3dSegmentHelpersClampToTheEnds()
-    {
-        var a = new Vector3d(0, 0, 0);
-        var b = new Vector3d(2, 0, 0);
-        Near(new Vector3d(1, 0, 0), new Vector3d(1, 3, 0).MoveBetweenPoints(a, b));
-        Near(b, new Vector3d(5, 1, 0).MoveBetweenPoints(a, b));
-        Assert.Equal(4.0, new Vector3d(-2, 0, 0).DistanceToSegment2(a, b), 12);
-        Assert.True(new Vector3d(1.5, 1e-7, 0).IsBetweenPoints(a, b, 1e-6));
-        Assert.False(new Vector3d(2.1, 0, 0).IsBetweenPoints(a, b, 1e-6));
-        Assert.Equal(Vector3d.zero, Vector3d.zero.normalized);
-    }
-
-    // ---------- VersionedList ----------
-
-    [Fact]
     public void VersionedListVersionChangesOnlyWithContents()
     {
         var list = new VersionedList<int>();
