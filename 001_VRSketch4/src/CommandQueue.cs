@@ -368,7 +368,7 @@ namespace VRSketch4
             }
             catch (SocketException e)
             {
-                if (e.SocketErrorCode != SocketError.Shutdown) // if it is, want to silently fail like this
+                if (e.SocketErrorCode != SocketError.Shutdown && e.SocketErrorCode != SocketError.Interrupted) // if it is, want to silently fail like this
                     Debug.LogWarning(e);
                 return -1;
             }
