@@ -172,21 +172,6 @@ namespace BAPointCloudRenderer.ObjectCreation
         readonly List<Vector3> positions = new List<Vector3>();
         readonly List<bool> visible = new List<bool>();
 
-        public int PointCount
-        {
-            get { lock (positions) return positions.Count; }
-        }
-
-        public Vector3 GetPointPosition(int index)
-        {
-            lock (positions) return positions[index];
-        }
-
-        public bool IsPointVisible(int index)
-        {
-            lock (positions) return visible[index];
-        }
-
         internal void AddPoints(Vector3[] points)
         {
             lock (positions)

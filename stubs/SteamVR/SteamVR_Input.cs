@@ -50,7 +50,6 @@ namespace Valve.VR
         public bool GetState(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, false).x != 0;
         public bool GetLastState(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, true).x != 0;
         public bool GetStateDown(SteamVR_Input_Sources source) => GetState(source) && !GetLastState(source);
-        public bool GetStateUp(SteamVR_Input_Sources source) => !GetState(source) && GetLastState(source);
     }
 
     public class SteamVR_Action_Single : SteamVR_Action, ISteamVR_Action_In

@@ -70,8 +70,6 @@ namespace UnityEngine
         public static event AudioConfigurationChangeHandler OnAudioConfigurationChanged;
 
         public static int outputSampleRate => 48000;
-        public static double dspTime => clock.Elapsed.TotalSeconds;
-        internal static void RaiseConfigurationChanged(bool deviceWasChanged) => OnAudioConfigurationChanged?.Invoke(deviceWasChanged);
     }
 
     // Plays nothing audible: the playback position advances with the frame time, and the
@@ -91,8 +89,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public int priority { get; set; } = 128;
-        public float spatialBlend { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public bool isPlaying => playing && !paused;
 
         public float time

@@ -24,7 +24,6 @@ namespace UnityEngine
             set { if (this is Component c) c.gameObject.object_name = value; else object_name = value ?? ""; }
         }
 
-        public int GetInstanceID() => instance_id;
         public override int GetHashCode() => instance_id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -53,7 +52,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj, float t = 0f) => EngineLoop.DestroyLater(obj, t);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => EngineLoop.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
@@ -220,15 +218,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            var all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            EngineLoop.FindObjects(typeof(GameObject), false, false).ConvertAll(o => (GameObject)o).FindAll(g => g.tag == tag).ToArray();
     }
 
     public class Component : Object
@@ -291,7 +280,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => EngineLoop.Invoke(this, methodName, time);
         public void CancelInvoke() => EngineLoop.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => EngineLoop.CancelInvoke(this, methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

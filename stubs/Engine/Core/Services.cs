@@ -38,17 +38,13 @@ namespace UnityEngine
         }
 
         public static float time => (float)time_d;
-        public static double timeAsDouble => time_d;
         public static float deltaTime => in_fixed ? fixedDeltaTime : delta;
         public static float unscaledTime => (float)unscaled_d;
         public static float unscaledDeltaTime => unscaled_delta;
-        public static float smoothDeltaTime => delta;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static int frameCount => frame_count;
-        public static float fixedTime => (float)fixed_time;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
-        public static float timeSinceLevelLoad => time;
     }
 
     public static class Debug
@@ -57,13 +53,10 @@ namespace UnityEngine
 
         public static void Log(object message) => Write("", message);
         public static void Log(object message, Object context) => Write("", message);
-        public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
         public static void LogWarning(object message) => Write("Warning: ", message);
         public static void LogWarning(object message, Object context) => Write("Warning: ", message);
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning: ", string.Format(format, args));
         public static void LogError(object message) => Write("Error: ", message);
         public static void LogError(object message, Object context) => Write("Error: ", message);
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error: ", string.Format(format, args));
         public static void LogException(Exception exception) => Write("Exception: ", exception);
         public static void LogException(Exception exception, Object context) => Write("Exception: ", exception);
         public static void LogAssertion(object message) => Write("Assertion failed: ", message);
@@ -72,10 +65,7 @@ namespace UnityEngine
         public static void Assert(bool condition, string message) { if (!condition) Write("Assertion failed: ", message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write("Assertion failed: ", message); }
         public static void Break() { }
-        public static bool isDebugBuild => true;
     }
-
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
 
     // Paths under $VRSKETCH4_DATA, by default $HOME/.vrsketch4-data.
     public static class Application
@@ -90,19 +80,9 @@ namespace UnityEngine
             return dir;
         }
 
-        public static string dataPath => Dir("Data");
-        public static string streamingAssetsPath => Dir(Path.Combine("Data", "StreamingAssets"));
         public static string persistentDataPath => Dir("persistent");
-        public static string temporaryCachePath => Dir("cache");
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static RuntimePlatform platform =>
-            Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer :
-            Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string version => "4.0";
-        public static string productName => "VRSketch4";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static event UnityAction onBeforeRender;
 
         public static void Quit() => EngineLoop.quitRequested = true;
@@ -147,10 +127,7 @@ namespace UnityEngine
         public EventModifiers modifiers { get; set; }
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public void Use() { type = EventType.Used; }
     }
 
@@ -180,7 +157,6 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static float dpi => 96f;
     }
 
     public struct LayerMask

@@ -157,7 +157,6 @@ namespace UnityEngine
             list.Remove(e);
             list.Insert(System.Math.Max(0, System.Math.Min(index, list.Count)), e);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         // A path of child names "a/b/c", inactive children included.
@@ -245,11 +244,6 @@ namespace UnityEngine
         public Vector2 sizeDelta { get => size_delta; set => Change(() => size_delta = value); }
         public Vector2 pivot { get => pivot_point; set => Change(() => pivot_point = value); }
         public Vector2 anchoredPosition { get => anchored_position; set => anchored_position = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchored_position.x, anchored_position.y, local_position.z);
-            set { anchored_position = value; local_position.z = value.z; }
-        }
         public Vector2 offsetMin
         {
             get => anchored_position - Vector2.Scale(size_delta, pivot_point);
@@ -289,21 +283,6 @@ namespace UnityEngine
                 size_delta[i] = size;
             });
             anchored_position[i] = far ? -inset - size * (1f - pivot_point[i]) : inset + size * pivot_point[i];
-        }
-
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0f);
-            corners[1] = new Vector3(r.xMin, r.yMax, 0f);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0f);
-            corners[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            GetLocalCorners(corners);
-            for (int i = 0; i < 4; i++)
-                corners[i] = TransformPoint(corners[i]);
         }
 
         void Change(System.Action set)

@@ -29,10 +29,7 @@ namespace UnityEngine
         public static Color grey => gray;
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(Math.Max(r, g), b);
         public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
-        public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
 
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) =>
@@ -59,21 +56,6 @@ namespace UnityEngine
             if (!hdr)
                 c = new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b));
             return c;
-        }
-
-        public static void RGBToHSV(Color c, out float H, out float S, out float V)
-        {
-            float max = c.maxColorComponent, min = Math.Min(Math.Min(c.r, c.g), c.b), d = max - min;
-            V = max;
-            S = max > 0f ? d / max : 0f;
-            if (d <= 0f)
-                H = 0f;
-            else if (max == c.r)
-                H = ((c.g - c.b) / d + 6f) % 6f / 6f;
-            else if (max == c.g)
-                H = ((c.b - c.r) / d + 2f) / 6f;
-            else
-                H = ((c.r - c.g) / d + 4f) / 6f;
         }
 
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);

@@ -38,8 +38,6 @@ namespace UnityEngine
         public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static float Round(float f) => (float)Math.Round(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
@@ -48,8 +46,6 @@ namespace UnityEngine
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float SmoothStep(float from, float to, float t)
@@ -61,28 +57,13 @@ namespace UnityEngine
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Math.Abs(t - length);
-        }
         public static float DeltaAngle(float current, float target)
         {
             float d = Repeat(target - current, 360f);
             return d > 180f ? d - 360f : d;
         }
-        public static int NextPowerOfTwo(int v)
-        {
-            int p = 1;
-            while (p < v && p > 0)
-                p <<= 1;
-            return v <= 0 ? 0 : p;
-        }
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
         public static float GammaToLinearSpace(float c) =>
             c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055) / 1.055, 2.4);
-        public static float LinearToGammaSpace(float c) =>
-            c <= 0.0031308f ? c * 12.92f : (float)(1.055 * Math.Pow(c, 1 / 2.4) - 0.055);
     }
 
     public static class Random
@@ -92,7 +73,6 @@ namespace UnityEngine
 
         static double Next() { lock (mutex) return rng.NextDouble(); }
 
-        public static void InitState(int seed) { lock (mutex) rng = new System.Random(seed); }
         public static float value => (float)Next();
         public static float Range(float min, float max) => min + (max - min) * (float)Next();
         public static int Range(int min, int max) => max <= min ? min : min + (int)Math.Min(max - min - 1, Math.Floor(Next() * (max - min)));
@@ -102,15 +82,6 @@ namespace UnityEngine
             {
                 double z = Next() * 2 - 1, a = Next() * 2 * Math.PI, r = Math.Sqrt(1 - z * z);
                 return new Vector3((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)), (float)z);
-            }
-        }
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(Next(), 1.0 / 3.0);
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                double a = Next() * 2 * Math.PI, r = Math.Sqrt(Next());
-                return new Vector2((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)));
             }
         }
     }

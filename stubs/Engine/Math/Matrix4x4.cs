@@ -50,12 +50,10 @@ namespace UnityEngine
 
         public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-        public bool isIdentity => this == identity;
 
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
         public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
         public void SetColumn(int i, Vector4 v) { this[0, i] = v.x; this[1, i] = v.y; this[2, i] = v.z; this[3, i] = v.w; }
-        public void SetRow(int i, Vector4 v) { this[i, 0] = v.x; this[i, 1] = v.y; this[i, 2] = v.z; this[i, 3] = v.w; }
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -95,7 +93,6 @@ namespace UnityEngine
         {
             return new Matrix4x4(q * new Vector3(s.x, 0f, 0f), q * new Vector3(0f, s.y, 0f), q * new Vector3(0f, 0f, s.z), new Vector4(pos.x, pos.y, pos.z, 1f));
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
         public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
         public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
         public static Matrix4x4 Scale(Vector3 v) => TRS(Vector3.zero, Quaternion.identity, v);
@@ -163,8 +160,6 @@ namespace UnityEngine
         public Matrix4x4 inverse { get { Solve(out var r); return r; } }
         public float determinant => Solve(out _);
         public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
-        public static float Determinant(Matrix4x4 m) => m.determinant;
 
         public Vector3 lossyScale
         {
@@ -177,14 +172,6 @@ namespace UnityEngine
         }
 
         public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
-
-        public bool ValidTRS()
-        {
-            if (m30 != 0f || m31 != 0f || m32 != 0f || m33 != 1f)
-                return false;
-            float det3 = Vector3.Dot(Vector3.Cross(GetColumn(0), GetColumn(1)), GetColumn(2));
-            return !float.IsNaN(det3) && !float.IsInfinity(det3) && det3 != 0f;
-        }
 
         public bool Equals(Matrix4x4 o)
         {

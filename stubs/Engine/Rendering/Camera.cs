@@ -48,7 +48,6 @@ namespace UnityEngine
                 }
             }
         }
-        public static int allCamerasCount => allCameras.Length;
 
         // The first enabled camera on an active object tagged "MainCamera".
         public static Camera main
@@ -66,7 +65,6 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public bool useOcclusionCulling { get; set; } = true;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
@@ -74,49 +72,6 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
         public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
         public float aspect { get => aspect_set > 0f ? aspect_set : (float)pixelWidth / pixelHeight; set => aspect_set = value; }
-
-        // Camera space looks down -z, as in the engine.
-        public Matrix4x4 worldToCameraMatrix =>
-            Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                float n = nearClipPlane, f = farClipPlane;
-                float t = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-                return new Matrix4x4 { m00 = t / aspect, m11 = t, m22 = -(f + n) / (f - n), m23 = -2f * f * n / (f - n), m32 = -1f };
-            }
-        }
-
-        // Viewport (0..1, z = distance along the view direction) to the camera's local space.
-        Vector3 ViewportToLocal(Vector3 v)
-        {
-            float hy = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * v.z, hx = hy * aspect;
-            return new Vector3((2f * v.x - 1f) * hx, (2f * v.y - 1f) * hy, v.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position) => transform.position + transform.rotation * ViewportToLocal(position);
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float hy = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * l.z, hx = hy * aspect;
-            return new Vector3(l.x / hx * 0.5f + 0.5f, l.y / hy * 0.5f + 0.5f, l.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        // Rays start on the near plane.
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            return new Ray(near, near - transform.position);
-        }
-        public Ray ScreenPointToRay(Vector3 position) =>
-            ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
 
         public void Render() { }
 
@@ -131,8 +86,6 @@ namespace UnityEngine
             if (cmdbufs.TryGetValue(evt, out var list))
                 list.Remove(buffer);
         }
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) =>
-            cmdbufs.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
 
         // The engine's render step for one frame, run by the frame loop (EngineLoop.render): each
         // camera, by depth, gets the culling and rendering callbacks and messages; nothing is drawn.

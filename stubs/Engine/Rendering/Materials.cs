@@ -45,8 +45,6 @@ namespace UnityEngine
         public static void SetGlobalInt(string name, int value) => SetGlobalInt(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => SetGlobal(nameID, value);
         public static void SetGlobalVector(string name, Vector4 value) => SetGlobal(PropertyToID(name), value);
-        public static int GetGlobalInt(int nameID) => (int)GetGlobal<float>(nameID);
-        public static Vector4 GetGlobalVector(int nameID) => GetGlobal<Vector4>(nameID);
     }
 
     public class Material : Object
@@ -76,7 +74,6 @@ namespace UnityEngine
             keywords = new HashSet<string>(m.keywords);
             render_queue = m.render_queue;
         }
-        public void CopyPropertiesFromMaterial(Material mat) => CopyFrom(mat, false);
 
         // Every stand-in shader has a colour and a main texture; other properties exist once set.
         public bool HasProperty(int nameID) => nameID == id_color || nameID == id_main_tex || props.ContainsKey(nameID);
@@ -102,10 +99,6 @@ namespace UnityEngine
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetBuffer(int nameID, ComputeBuffer value) => props[nameID] = value;
         public void SetBuffer(int nameID, GraphicsBuffer value) => props[nameID] = value;
-
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         // Passes are known by name: each new name gets the next index, so a pass is never missing.
         public int FindPass(string passName)

@@ -233,7 +233,6 @@ namespace UnityEngine
             bounds = new Bounds();
         }
 
-        public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         internal Mesh CloneMesh()

@@ -11,7 +11,6 @@ namespace UnityEngine
         readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
 
@@ -65,7 +64,6 @@ namespace UnityEngine
             if (properties == null) block.Clear();
             else properties.CopyTo(block);
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => block.CopyTo(dest);
 
         // The mesh bounds carried to world space, as an axis-aligned box around the 8 corners.
         public Bounds bounds

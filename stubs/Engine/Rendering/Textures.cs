@@ -29,7 +29,6 @@ namespace UnityEngine
         }
         public static Texture2D whiteTexture => white ?? (white = Solid(Color.white));
         public static Texture2D grayTexture => gray ?? (gray = Solid(new Color(0.5f, 0.5f, 0.5f, 0.5f)));
-        public static Texture2D blackTexture => black ?? (black = Solid(new Color(0f, 0f, 0f, 0f)));
 
         Color32[] Pix
         {
@@ -45,12 +44,9 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y) => Pix[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) Pix[y * w + x] = c; }
         public Color[] GetPixels() => Array.ConvertAll(Pix, c => (Color)c);
         public void SetPixels(Color[] colors) => pixels = Array.ConvertAll(colors, c => (Color32)c);
-        public Color32[] GetPixels32() => (Color32[])Pix.Clone();
-        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         // Nothing is ever rendered, so the pixels read back are blank.

@@ -13,42 +13,13 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-
-        public bool isRootCanvas
-        {
-            get { return transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null; }
-        }
-
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas root = this;
-                for (var t = transform.parent; t != null; t = t.parent)
-                {
-                    var c = t.GetComponent<Canvas>();
-                    if (c != null)
-                        root = c;
-                }
-                return root;
-            }
-        }
-
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
 
@@ -58,7 +29,6 @@ namespace UnityEngine
         public bool cull { get; set; }
         public Color GetColor() { return m_Color; }
         public void SetColor(Color color) { m_Color = color; }
-        public float GetAlpha() { return m_Color.a; }
         public void SetAlpha(float alpha) { m_Color.a = alpha; }
         public void Clear() { }
     }
@@ -69,7 +39,6 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public bool dynamic { get { return true; } }
         public int fontSize { get { return 0; } }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) { return new Font(fontname); }
     }
 
     public struct TextGenerationSettings
@@ -104,7 +73,6 @@ namespace UnityEngine
         public TextGenerator(int initialCapacity) { }
 
         public int characterCount { get; private set; }
-        public int characterCountVisible { get { return characterCount; } }
         public int lineCount { get; private set; }
         public Rect rectExtents { get; private set; }
 

@@ -12,10 +12,7 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDisable() { }
         protected virtual void OnDestroy() { }
         protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnTransformParentChanged() { }
-        protected virtual void OnCanvasGroupChanged() { }
         public virtual bool IsActive() { return isActiveAndEnabled; }
-        public bool IsDestroyed() { return this == null; }
     }
 
     public class EventSystem : UIBehaviour
@@ -42,9 +39,6 @@ namespace UnityEngine.EventSystems
 
         public bool alreadySelecting { get; private set; }
         public GameObject currentSelectedGameObject { get { return m_Selected == null ? null : m_Selected; } }
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
 
         protected override void OnEnable()
         {
@@ -101,12 +95,6 @@ namespace UnityEngine.EventSystems
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
 
         EventSystem system { get { return m_EventSystem ?? EventSystem.current; } }
-
-        public GameObject selectedObject
-        {
-            get { return system.currentSelectedGameObject; }
-            set { system.SetSelectedGameObject(value, this); }
-        }
     }
 
     public class PointerEventData : BaseEventData
@@ -117,37 +105,12 @@ namespace UnityEngine.EventSystems
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public GameObject pointerEnter { get; set; }
-        public GameObject lastPress { get; private set; }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
-        public bool eligibleForClick { get; set; }
-        public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public float clickTime { get; set; }
         public int clickCount { get; set; }
-        public bool useDragThreshold { get; set; } = true;
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-
-        public GameObject pointerPress
-        {
-            get { return m_PointerPress; }
-            set
-            {
-                if (m_PointerPress == value)
-                    return;
-                lastPress = m_PointerPress;
-                m_PointerPress = value;
-            }
-        }
-
-        public bool IsPointerMoving() { return delta.sqrMagnitude > 0f; }
-        public bool IsScrolling() { return scrollDelta.sqrMagnitude > 0f; }
     }
 
     public interface IEventSystemHandler { }
@@ -182,21 +145,11 @@ namespace UnityEngine.EventSystems
         static PointerEventData P(BaseEventData d) { return ValidateEventData<PointerEventData>(d); }
 
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(P(d));
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(P(d));
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(P(d));
         public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(P(d));
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(P(d));
-        public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } = (h, d) => h.OnInitializePotentialDrag(P(d));
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(P(d));
-        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(P(d));
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(P(d));
-        public static EventFunction<IDropHandler> dropHandler { get; } = (h, d) => h.OnDrop(P(d));
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(P(d));
-        public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = (h, d) => h.OnUpdateSelected(d);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
 
         // The enabled components of an active GameObject that implement T.
         static List<T> GetEventList<T>(GameObject go) where T : IEventSystemHandler

@@ -22,7 +22,6 @@ namespace UnityEngine.Events
         protected Delegate[] Snapshot() { return listeners.ToArray(); }
 
         public void RemoveAllListeners() { listeners.Clear(); }
-        public int GetPersistentEventCount() { return 0; }
     }
 
     [Serializable]

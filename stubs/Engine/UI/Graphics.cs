@@ -23,7 +23,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
         public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
@@ -50,7 +49,6 @@ namespace UnityEngine.UI
 
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
 
         // The fade is instant: the target color goes straight to the CanvasRenderer.
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
@@ -81,32 +79,23 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         float m_FillAmount = 1f;
 
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get { return m_FillAmount; } set { m_FillAmount = Mathf.Clamp01(value); } }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
         public Texture mainTexture { get { return texture; } }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Text : MaskableGraphic, ILayoutElement
@@ -164,18 +153,6 @@ namespace UnityEngine.UI
         }
 
         Vector2 rectSize { get { var rt = rectTransform; return rt == null ? Vector2.zero : rt.rect.size; } }
-
-        // Populated with the current text in the current rect.
-        public TextGenerator cachedTextGenerator
-        {
-            get
-            {
-                if (m_Generator == null)
-                    m_Generator = new TextGenerator();
-                m_Generator.Populate(m_Text, GetGenerationSettings(rectSize));
-                return m_Generator;
-            }
-        }
 
         public TextGenerator cachedTextGeneratorForLayout
         {
@@ -238,9 +215,6 @@ namespace UnityEngine.UI
 
     public class Shadow : BaseMeshEffect
     {
-        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow { }

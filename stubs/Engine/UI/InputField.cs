@@ -36,17 +36,6 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
-        public int characterLimit
-        {
-            get { return m_CharacterLimit; }
-            set
-            {
-                m_CharacterLimit = Math.Max(0, value);
-                if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit)
-                    text = m_Text.Substring(0, m_CharacterLimit);
-            }
-        }
-
         public string text { get { return m_Text; } set { SetText(value, true); } }
 
         public void SetTextWithoutNotify(string input) { SetText(input, false); }

@@ -31,7 +31,6 @@ namespace TMPro
 
         public float fontSize { get { return m_FontSize; } set { m_FontSize = value; SetLayoutDirty(); } }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public bool enableWordWrapping { get; set; } = true;
         public bool richText { get; set; } = true;
     }
 
