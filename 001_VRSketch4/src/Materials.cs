@@ -87,8 +87,6 @@ public class Materials : MonoBehaviour
 
     public SourceMaterial GetSelectedMaterial() => selected_material ?? GetDefaultMaterial();
 
-    public IReadOnlyList<SourceMaterial> QuickAccessMaterials => quick_access;
-
     /// <summary>
     /// Forgets the previous model's materials (the default material stays).
     /// </summary>
