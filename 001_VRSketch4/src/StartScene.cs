@@ -57,7 +57,12 @@ public partial class SceneLoader
         Add<TutorialStand>("Tutorial/Stand", stand => stand.gameObject.SetActive(false));
         Add<LessonManager1>("Tutorial/Lesson Manager", lessons => lessons.tutorialStand = Get<TutorialStand>());
         Add<NetworkConn>("NetworkConn", null);
-        Add<TextOnController>("Text On Controller", null);
+        Add<TextOnController>("Text On Controller", toc =>
+        {
+            // SetText writes into the child Text and schedules the dialog's rendering.
+            toc.gameObject.AddComponent<BaroqueUI.Dialog>();
+            Child(toc.gameObject, "Text").AddComponent<Text>();
+        });
         Add<TextNotes>("Text Notes", notes =>
         {
             notes.textNotePrefab = Prefab<TextNoteDisplay>("Text Note");
