@@ -181,7 +181,7 @@ namespace Plug
             msgs.Add((Cmd("layers", new {
                 names = layers.Select(l => (string)l["name"]).ToArray(),
                 id_list = layers.Select(l => (bool?)l["visible"] ?? true ? 1 : 0).ToArray(),
-                v = new double[] { 1 } }), null));
+                v = new double[] { 0 } }), null));   // 0: the host's own layers (1 would be a cloud session's)
             msgs.Add((Cmd("start_update", new {
                 transform = IDENTITY, id_list = definitions.Select(d => (int)d["id"]).ToArray(),
                 v = new double[0], history = new string[0], undone_ops = 0 }), null));
