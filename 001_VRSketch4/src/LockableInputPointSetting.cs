@@ -5,7 +5,7 @@ using VRSketch4.AffineSpace;
 namespace VRSketch4
 {
     /// <summary>
-    /// Locking the direction of the current operation (like the shift key in SketchUp). Each
+    /// Locking the direction of the current operation (like the shift key in the CAD host). Each
     /// frame the alignment guides drawn from input points are recorded (Start, Add,
     /// SetFinalPosition). A guide can then be locked, from the popup menu or by clicking on it
     /// with the other controller; while locked, the point of the operation stays on that guide

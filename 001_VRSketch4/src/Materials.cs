@@ -244,17 +244,24 @@ public class Materials : MonoBehaviour
     }
 
     /// <summary>
-    /// Shader variants follow the display quality in the real renderer; nothing is drawn here.
+    /// The display quality settings pick the shader variant (high quality or plain), the ambient
+    /// light and the edge style that the huge sketches draw the materials with.
     /// </summary>
     public void AdjustShadersForQuality()
     {
+        SceneLoader.Get<Model>().geometry?.UpdateEdgeStyle();
     }
 
     /// <summary>
-    /// Ambient colour of the faces; the huge sketch's own ambient setting covers it here.
+    /// The ambient light of the faces, from the "ambient light" percentage setting, in the huge
+    /// sketches' shaders.
     /// </summary>
     public void UpdateAmbientColor()
     {
+        var geometry = SceneLoader.Get<Model>().geometry;
+        if (geometry != null)
+            foreach (var large_sketch in geometry.large_sketches)
+                large_sketch.SetGlobalAmbientLight(VRSketch4.Dialog.SettingsRendering.AmbientLightPercentageSetting / 100f);
     }
 
     /* ---- keeping the huge sketch's materials in step ---- */

@@ -8,7 +8,7 @@ namespace VRSketch4
     /// The 3D notes: hand-drawn polylines in model coordinates, each with a key, a colour, a tag
     /// (layer) and a width scale. The Plug sends them all ("notes") or the changes ("notes_delta":
     /// a note replaces the one with its key, a note of no point removes it); the points follow in
-    /// the raw data as SketchUp float triples. A note drawn here is shown at once (AddNewNoteLine)
+    /// the raw data as the CAD host's float triples. A note drawn here is shown at once (AddNewNoteLine)
     /// and hidden if it can't be sent. The notes of one colour are drawn as one mesh under the
     /// model, rebuilt when they change.
     /// </summary>
@@ -122,7 +122,7 @@ namespace VRSketch4
             return lines.TryGetValue(key, out qnl);
         }
 
-        /// <summary>Points as the Plug takes them: SketchUp (x, y, z) float triples, in inches.</summary>
+        /// <summary>Points as the Plug takes them: the CAD host's (x, y, z) float triples, in inches.</summary>
         public static float[] Vec3aFloat(QNoteLine qnl)
         {
             var pts = qnl.pts ?? new Vector3[0];

@@ -1,3 +1,4 @@
+// Stand-in for the headset's passthrough (a device): no passthrough headset here.
 using System;
 using UnityEngine.Rendering;
 

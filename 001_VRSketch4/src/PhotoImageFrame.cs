@@ -122,7 +122,7 @@ namespace VRSketch4
         public bool TakePhoto(bool from_world)
         {
             var res = T_Photo.GetImageResolutionSettings(video: false);
-            string path = Path.Combine(PhotoFolder, "VRSketch " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss-fff") + ".png");
+            string path = Path.Combine(PhotoFolder, "Photo " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss-fff") + ".png");
             var hidden = new List<GameObject>();
             if (from_world)
                 foreach (var frame in FindObjectsOfType<PhotoImageFrame>())
@@ -146,7 +146,7 @@ namespace VRSketch4
         {
             StopVideoRecording();
             var res = T_Photo.GetImageResolutionSettings(video: true);
-            string folder = Path.Combine(VideoFolder, "VRSketch " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
+            string folder = Path.Combine(VideoFolder, "Video " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
             try
             {
                 Directory.CreateDirectory(folder);

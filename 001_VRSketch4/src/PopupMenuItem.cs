@@ -60,8 +60,9 @@ namespace VRSketch4
         public PopupMenuItem(string text, UnityAction action, string tooltip = null)
             : this(new[] { text }, null, null, Color.white, ECheckbox.None, Single(action), tooltip) { }
 
-        public PopupMenuItem(string text, ECheckbox checkbox, UnityAction action = null, string tooltip = null)
-            : this(new[] { text }, null, null, Color.white, checkbox, Single(action), tooltip) { }
+        // Callers name the tooltip either way.
+        public PopupMenuItem(string text, ECheckbox checkbox, UnityAction action = null, string tooltip = null, string help_popup = null)
+            : this(new[] { text }, null, null, Color.white, checkbox, Single(action), tooltip ?? help_popup) { }
 
         public PopupMenuItem(string text, string right_text, UnityAction action, string help_popup = null)
             : this(new[] { text }, right_text, null, Color.white, ECheckbox.None, Single(action), help_popup) { }

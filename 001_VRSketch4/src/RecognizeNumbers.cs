@@ -5,7 +5,7 @@ using UnityEngine;
 namespace VRSketch4
 {
     /// <summary>
-    /// Numbers typed on the keyboard while a tool works, like SketchUp's measurements box: an
+    /// Numbers typed on the keyboard while a tool works, like the CAD host's measurements box: an
     /// optional operator (+ - * /) in front, one number or two separated by ',' or 'x', then
     /// Enter. Lengths are in the model's length format (metres, feet, or inches for the
     /// architectural and fractional formats), unless they end in mm, cm, m, ' or "; ' followed by

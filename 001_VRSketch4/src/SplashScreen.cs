@@ -89,12 +89,12 @@ namespace VRSketch4
 
         /// <summary>
         /// Shows the screen where the code of a collaborative session is entered, unless it is
-        /// already there. console_start: the session was started from SketchUp's side, whose code
+        /// already there. console_start: the session was started from the CAD host's side, whose code
         /// follows.
         /// </summary>
         public void ShowCollabScreenNote(bool console_start)
         {
-            titleText.text = console_start ? "Joining the collaborative session started in SketchUp..."
+            titleText.text = console_start ? "Joining the collaborative session started in the CAD host..."
                                            : "Enter the code of the collaborative session";
             progressText.text = "";
             splashRoot.SetActive(true);

@@ -3,8 +3,8 @@ using System;
 namespace VRSketch4
 {
     /// <summary>
-    /// The extrude tool's edit commands; the first commit builds faces with KAddFace (the tube of
-    /// T_CopyAlongSpline).
+    /// The extrude tool's edit commands: KAddFace adds one face (T_CopyAlongSpline builds its tube
+    /// with it).
     /// </summary>
     public static class T_Extrude
     {

@@ -1064,7 +1064,7 @@ namespace VRSketch4
                 PopupMenuItem.separator,
                 new PopupMenuItem("keep vertical axis", PopupMenuItem.CheckedIf(lock_z),
                                                     () => lock_z = !lock_z,
-                                                    tooltip: "only rotate in a horizontal\nplane (no tilt)"),
+                                                    help_popup: "only rotate in a horizontal\nplane (no tilt)"),
                 PopupMenuItem.separator,
                 new PopupMenuItem("make group fall", "▼", PopupMenuItem.ActionIf(act_freef, () => AskForFreefallNow(ctrl)),
                                                     help_popup: "when moving or copying a group,\nuse this menu item or scroll down\nto make it fall (gives it gravity,\nbounces off the rest of the model)"),

@@ -633,7 +633,8 @@ namespace VRSketch4
             // its length.
             if (v_initial.sqrMagnitude < (double)rsize_f * rsize_f)
                 v_initial *= rsize_f / v_initial.magnitude;
-            ToolBase.OverlayEdgeForAlignment(source_position + v_initial, source_position, THICK_LINE);
+            ToolBase.OverlayEdgeForAlignment(source_position + v_initial, source_position, THICK_LINE,
+                                             false, false);
 
             double closest_distance = Vector3d.Distance(a.p1, cp);
             CheckFinite.Check(closest_distance);

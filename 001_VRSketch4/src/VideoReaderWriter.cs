@@ -3,13 +3,13 @@ using System.Text;
 namespace VRSketch4
 {
     /// <summary>
-    /// A recorded VR Sketch session (a "video" of the head, the hands and the tools, with the
+    /// A recorded session of the program (a "video" of the head, the hands and the tools, with the
     /// model's moves): a file starting with HEADER, then records of [int tag][int length][data].
     /// NetworkConn drives the one in use from FixedUpdate and from each position update.
     /// </summary>
     public abstract class VideoReaderWriter
     {
-        protected static readonly byte[] HEADER = Encoding.ASCII.GetBytes("VRSketch recording\n\x1a");
+        protected static readonly byte[] HEADER = Encoding.ASCII.GetBytes("Session recording\n\x1a");
 
         public abstract void Open(string filename);
         public abstract void Close();

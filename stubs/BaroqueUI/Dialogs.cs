@@ -28,10 +28,14 @@ namespace BaroqueUI
             EventSystem.current.SetSelectedGameObject(null);
         }
 
-        /* The object that 'ctrl' presses in this dialog: none, as no laser points at dialogs here. */
+        /* The object that 'ctrl' presses in this dialog: the dialog's selected object (the one last
+         * clicked), while 'ctrl' is the controller whose trigger went down last and still holds it. */
         public GameObject CurrentlyPressing(Controller ctrl)
         {
-            return null;
+            if (ctrl != last_pressing_ctrl || !ctrl.triggerPressed)
+                return null;
+            var selected = EventSystem.current.currentSelectedGameObject;
+            return selected != null && selected.transform.IsChildOf(transform) ? selected : null;
         }
 
         /* Hides the laser cursor of 'ctrl' over this dialog; no cursor is drawn here. */

@@ -1,4 +1,4 @@
-// Stand-in for the CAD host (SketchUp) and its VR Sketch extension, "the Plug": it connects to the
+// Stand-in for the CAD host and its extension, "the Plug": it connects to the
 // front-end on TCP (retrying until it listens), sends the model described in a JSON file, prints
 // every command it receives as one line (and what it sends, prefixed ">>"), and answers each
 // batch's "feedback" with "cancelwait". It applies no edit to its model.

@@ -1,4 +1,4 @@
-// Stand-in for SimpleJSON (a JSON node tree): the first commit imports the namespace
+// Stand-in for SimpleJSON (a JSON node tree): the program imports the namespace
 // (`using SimpleJSON;` in SettingsScenes.cs and SettingsWarehouse.cs) and uses nothing from it.
 namespace SimpleJSON
 {

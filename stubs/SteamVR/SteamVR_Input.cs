@@ -55,19 +55,16 @@ namespace Valve.VR
     public class SteamVR_Action_Single : SteamVR_Action, ISteamVR_Action_In
     {
         public float GetAxis(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, false).x;
-        public float GetLastAxis(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, true).x;
     }
 
     public class SteamVR_Action_Vector2 : SteamVR_Action, ISteamVR_Action_In
     {
         public Vector2 GetAxis(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, false);
-        public Vector2 GetLastAxis(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, true);
     }
 
     public class SteamVR_Action_Vector3 : SteamVR_Action, ISteamVR_Action_In
     {
         public Vector3 GetAxis(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, false);
-        public Vector3 GetLastAxis(SteamVR_Input_Sources source) => ScriptDevice.Read(GetShortName(), source, true);
     }
 
     /* Poses are in tracking space, i.e. local to the camera rig; every pose action reads the device's pose of the source. */

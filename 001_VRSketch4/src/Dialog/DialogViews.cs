@@ -505,7 +505,7 @@ namespace VRSketch4.Dialog
             float lx = -370f, rx = 20f, y = 270f;
             float Next() { y -= 38f; return y + 38f; }
 
-            page.followsToggle = Tgl("Follows", p, "settings follow SketchUp", lx, Next());
+            page.followsToggle = Tgl("Follows", p, "settings follow the CAD host", lx, Next());
             page.hideEdgesToggle = Tgl("HideEdges", p, "hide edges", lx, Next());
             page.edgeStyleStandaloneToggle = Tgl("EdgesStandalone", p, "edges: standalone", lx, Next());
             page.edgeStyleOnFaceToggle = Tgl("EdgesOnFace", p, "edges: on faces", lx, Next());
@@ -577,7 +577,7 @@ namespace VRSketch4.Dialog
             Btn("Clear", page.keyboardBox, "clear", 30f, -45f, 200f, 44f, page.SearchFieldClear);
 
             ScrollView("Results", p, 0f, -110f, 760f, 380f, out page.contentRtr, clickable: true);
-            page.labelNoEdit = Label("NoEdit", p, "Connect to SketchUp to place models from the warehouse",
+            page.labelNoEdit = Label("NoEdit", p, "Connect to the CAD host to place models from the warehouse",
                                      0f, 160f, 760f, 60f, null, TextAnchor.MiddleCenter).gameObject;
             page.labelNoEdit.SetActive(false);
             page.marginTop = 10f;

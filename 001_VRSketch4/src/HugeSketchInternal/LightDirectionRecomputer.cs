@@ -4,8 +4,9 @@ namespace HugeSketchInternal
 {
     /// <summary>
     /// Wraps one kernel of the huge sketch's compute shader: the per-mesh light-direction pass and
-    /// the mesh re-extraction passes. Nothing runs on a GPU here: Recompute only records its last
-    /// inputs, and the re-extractions read back the data that the mesh's buffers hold.
+    /// the mesh re-extraction passes. Nothing runs on a GPU here: the light-direction pass is a
+    /// renderer's and does nothing, and the re-extractions read back the data that the mesh's
+    /// buffers hold.
     /// </summary>
     public class LightDirectionRecomputer
     {
@@ -14,15 +15,8 @@ namespace HugeSketchInternal
             public Vector3 front_uvq, back_uvq;
         }
 
-        readonly ComputeShader shader;
-        readonly int kernel;
-        bool[] anim_flags = new bool[0];
-        Vector3 last_light_direction;
-
         public LightDirectionRecomputer(ComputeShader shader, string kernel_name)
         {
-            this.shader = shader;
-            kernel = shader != null ? shader.FindKernel(kernel_name) : -1;
         }
 
         /// <summary>
@@ -39,17 +33,13 @@ namespace HugeSketchInternal
         /// </summary>
         public void ClearAnimFlagsBuffer(int mesh_count)
         {
-            if (anim_flags.Length != mesh_count)
-                anim_flags = new bool[mesh_count];
-            else
-                System.Array.Clear(anim_flags, 0, mesh_count);
         }
 
+        /// <summary>
+        /// The GPU pass that relights mesh_index's vertices for the light direction.
+        /// </summary>
         public void Recompute(ComputeBuffersUVQ cbs, Vector3 light_direction, int mesh_index)
         {
-            last_light_direction = light_direction;
-            if (mesh_index >= 0 && mesh_index < anim_flags.Length)
-                anim_flags[mesh_index] = cbs != null && cbs.MNormals != null;
         }
 
         static int VertexSlots(ComputeBuffersUVQ cbs) =>

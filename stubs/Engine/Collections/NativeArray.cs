@@ -16,7 +16,6 @@ namespace Unity.Collections
         public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
 
         public int Length => items.Length;
-        public bool IsCreated => items != null;
         public T this[int index] { get => items[index]; set => items[index] = value; }
 
         public T[] ToArray() => (T[])items.Clone();

@@ -39,7 +39,6 @@ namespace UnityEngine
         public int renderQueue => 2000;
 
         static void SetGlobal(int id, object v) { lock (globals) globals[id] = v; }
-        static T GetGlobal<T>(int id) { lock (globals) return globals.TryGetValue(id, out var v) && v is T t ? t : default; }
 
         public static void SetGlobalInt(int nameID, int value) => SetGlobal(nameID, (float)value);
         public static void SetGlobalInt(string name, int value) => SetGlobalInt(PropertyToID(name), value);

@@ -242,11 +242,9 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
-        bool created;
 
-        public bool Create() { created = true; return true; }
-        public bool IsCreated() => created;
-        public void Release() { created = false; }
+        public bool Create() => true;
+        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
