@@ -182,8 +182,8 @@ namespace BAPointCloudRenderer.ObjectCreation
         }
 
         /// <summary>
-        /// Hides the points inside a box given in world space (its center and three orthogonal
-        /// half-axes). A flat box hides nothing.
+        /// Hides the points inside a box given in the parent's (the model's) space (its center and
+        /// three orthogonal half-axes). A flat box hides nothing.
         /// </summary>
         public void HidePointsInBounds(NotAlignedBounds bounds)
         {
@@ -191,12 +191,12 @@ namespace BAPointCloudRenderer.ObjectCreation
             Vector3[] axes = { bounds.dx, bounds.dy, bounds.dz };
             if (axes.Any(a => a.sqrMagnitude == 0))
                 return;
-            Matrix4x4 to_world = transform.localToWorldMatrix;
+            Matrix4x4 to_parent = Matrix4x4.TRS(transform.localPosition, transform.localRotation, transform.localScale);
             lock (positions)
             {
                 for (int i = 0; i < positions.Count; i++)
                 {
-                    Vector3 d = to_world.MultiplyPoint3x4(positions[i]) - center;
+                    Vector3 d = to_parent.MultiplyPoint3x4(positions[i]) - center;
                     if (axes.All(a => Mathf.Abs(Vector3.Dot(d, a)) <= a.sqrMagnitude))
                         visible[i] = false;
                 }

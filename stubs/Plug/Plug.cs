@@ -19,7 +19,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Plug
 {
-    static class Program
+    static partial class Program
     {
         static NetworkStream stream;
         static readonly object send_lock = new object();
@@ -32,15 +32,16 @@ namespace Plug
             {
                 if (args[i] == "--host" && i + 1 < args.Length) host = args[++i];
                 else if (args[i] == "--port" && i + 1 < args.Length) port = int.Parse(args[++i]);
-                else path = args[i];
+                else if (!HostOption(args, ref i)) path = args[i];
             }
             if (path == null)
             {
                 Console.Error.WriteLine("usage: Plug MODEL.json [--host ADDRESS] [--port N]");
                 return 2;
             }
-            var messages = new ModelEncoder(JObject.Parse(File.ReadAllText(path)),
-                                            Path.GetDirectoryName(Path.GetFullPath(path))).LoadSequence();
+            var encoder = new ModelEncoder(JObject.Parse(File.ReadAllText(path)),
+                                           Path.GetDirectoryName(Path.GetFullPath(path)));
+            var messages = encoder.LoadSequence();
             TcpClient client;
             while (true)
             {
@@ -56,6 +57,7 @@ namespace Plug
                 Console.WriteLine("no my_window received; sending the model anyway");
             foreach (var (json, raw) in messages)
                 Send(json, raw);
+            HostAfterLoad(encoder);
             reader.Join();
             return 0;
         }
@@ -95,13 +97,15 @@ namespace Plug
                 try { msg = JObject.Parse(line); }
                 catch (JsonException) { Console.WriteLine("<< (not JSON) " + line); continue; }
                 int rawlength = (int?)msg["rawlength"] ?? 0;
-                for (int i = 0; i < rawlength && input.ReadByte() >= 0; i++) { }
+                var raw = new byte[rawlength];
+                for (int i = 0, n; i < rawlength && (n = input.Read(raw, i, rawlength - i)) > 0; i += n) { }
                 Console.WriteLine("<< " + msg.ToString(Formatting.None) + (rawlength > 0 ? $" (+{rawlength} raw bytes)" : ""));
                 string cmd = (string)msg["cmd"];
                 if (cmd == "my_window")
                     got_window.Set();
                 else if (cmd == "feedback")
                     Send(new JObject { ["cmd"] = "cancelwait", ["id"] = (int?)msg["id"] ?? 0 });
+                HostAnswer(msg, raw);
             }
             Console.WriteLine("disconnected");
         }
@@ -112,14 +116,14 @@ namespace Plug
     /// materials, material..., layers, start_update, setentities per definition, modelcomplete,
     /// scenes, set_scene..., texture..., texturescomplete.
     /// </summary>
-    public class ModelEncoder
+    public partial class ModelEncoder
     {
         const double INCH = 0.0254;
         const int T_LINE = 1, T_INSTANCE = 3, T_FACE = 5, T_TEXT = 6, T_POLYLINE = 8;
         static readonly double[] IDENTITY = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
 
-        readonly JObject model;
-        readonly string dir;
+        internal readonly JObject model;
+        internal readonly string dir;
         readonly List<JObject> materials, layers, definitions;
         int next_id = 1000;
         readonly Dictionary<int, double[]> own_bounds = new Dictionary<int, double[]>();
@@ -332,7 +336,8 @@ namespace Plug
                 entries.AddRange(chars);
                 string leader = (string)text["leader"] ?? "none";
                 int flags = leader == "none" ? 0 : leader == "dot" ? 32 | 128 : leader == "arrow" ? 32 | 64 : 32;
-                Entity(w, T_TEXT, flags, next_id++, entries);
+                texts[next_id] = (def, text, flags, entries);
+                Entity(w, T_TEXT, flags | (text["voice_note"] != null ? 256 : 0), next_id++, entries);
                 points.Add(p);
             }
             var min = new double[3];
