@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using VRSketch4;
+using VRSketchTutorial;
+using Xunit;
+
+[Collection("Engine")]
+public class TutorialTests
+{
+    [Fact]
+    public void ALessonShowsTheStandAndTheRecordingsGhostHeadReachesItsRecordedPositions()
+    {
+        // tutorial.vrrec: four frames 0.5 s apart, the head at (0.5 k, 1.6, 0) in the model.
+        Scene.LoadModel("sample_model.json", "--tutorial", "1", "--tutorial-video",
+                        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tutorial.vrrec"));
+        var stand = SceneLoader.Get<TutorialStand>();
+        Assert.True(Scene.FramesUntil(() => stand.gameObject.activeSelf, 300), "no lesson shown");
+        var head = BaroqueUI.Baroque.GetHeadTransform().position;
+        Assert.Equal(1.2f, new Vector2(stand.transform.position.x - head.x, stand.transform.position.z - head.z).magnitude, 3);
+
+        Transform ghost = null;
+        foreach (int k in Enumerable.Range(0, 4))
+            Assert.True(Scene.FramesUntil(() => (object)(ghost = ghost ?? SceneLoader.Get<Model>().transform.Cast<Transform>().FirstOrDefault(t => t.name.StartsWith("ghostHeadset"))) != null
+                                                && (ghost.localPosition - new Vector3(0.5f * k, 1.6f, 0)).magnitude < 1e-4f, 120), "frame " + k);
+    }
+}
