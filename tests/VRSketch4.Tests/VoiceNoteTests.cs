@@ -55,5 +55,7 @@ public class VoiceNoteTests
         Scene.Do("click AudioDlgPlayer/Canvas/Rec\nframes 20");
         Assert.Equal(-1, (int)Scene.Received().Last(m => (string)m["cmd"] == "edit_move_text")["record"]);
         AudioSource.outputWavFile = Microphone.inputWavFile = null;
+        File.Delete(mic);
+        File.Delete(speaker);
     }
 }
