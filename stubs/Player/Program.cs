@@ -155,6 +155,10 @@ namespace Player
                     if (w.Length < 2)
                         return "usage: click PATH";
                     return Click(trimmed.Substring(6).Trim());
+                case "slider":
+                    if (w.Length < 3 || !Nums(w.Length - 1, 1))
+                        return "usage: slider PATH VALUE";
+                    return SliderDrag(trimmed.Substring(7, trimmed.LastIndexOf(' ') - 7).Trim(), f[w.Length - 1]);
                 case "left":
                 case "right":
                     return ControllerLine(w);
@@ -186,6 +190,18 @@ namespace Player
             ExecuteEvents.Execute(go, data, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.Execute(go, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.Execute(go, data, ExecuteEvents.pointerClickHandler);
+            return null;
+        }
+
+        // A controller drag that brings the slider at this path to the value (clamped to its range):
+        // onValueChanged fires if the value changes; a slider that is not interactable does not move.
+        static string SliderDrag(string path, float value)
+        {
+            var slider = GameObject.Find(path)?.GetComponent<Slider>();
+            if (slider == null)
+                return "slider: no active Slider '" + path + "'";
+            if (slider.IsActive() && slider.IsInteractable())
+                slider.value = value;
             return null;
         }
 

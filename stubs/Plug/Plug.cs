@@ -1,7 +1,8 @@
 // Stand-in for the CAD host (SketchUp) and its VR Sketch extension, "the Plug": it connects to the
 // front-end on TCP (retrying until it listens), sends the model described in a JSON file, prints
 // every command it receives as one line (and what it sends, prefixed ">>"), and answers each
-// batch's "feedback" with "cancelwait". It applies no edit to its model.
+// batch's "feedback" with "cancelwait" and "component_image" with a thumbnail. It applies no edit
+// to its model.
 //   dotnet run --project stubs/Plug -- MODEL.json [--host ADDRESS] [--port N]
 // The address may also come from the environment variable VRSKETCH_HOST (default 127.0.0.1).
 // Messages are a JSON object, a NUL byte, then `rawlength` raw bytes. Model files: see
@@ -23,6 +24,7 @@ namespace Plug
     {
         static NetworkStream stream;
         static readonly object send_lock = new object();
+        static ModelEncoder encoder;
 
         static int Main(string[] args)
         {
@@ -39,8 +41,8 @@ namespace Plug
                 Console.Error.WriteLine("usage: Plug MODEL.json [--host ADDRESS] [--port N]");
                 return 2;
             }
-            var messages = new ModelEncoder(JObject.Parse(File.ReadAllText(path)),
-                                            Path.GetDirectoryName(Path.GetFullPath(path))).LoadSequence();
+            var messages = (encoder = new ModelEncoder(JObject.Parse(File.ReadAllText(path)),
+                                            Path.GetDirectoryName(Path.GetFullPath(path)))).LoadSequence();
             TcpClient client;
             while (true)
             {
@@ -102,6 +104,8 @@ namespace Plug
                     got_window.Set();
                 else if (cmd == "feedback")
                     Send(new JObject { ["cmd"] = "cancelwait", ["id"] = (int?)msg["id"] ?? 0 });
+                else if (cmd == "component_image" && encoder.Thumbnail((int?)msg["cdef_id"] ?? 0) is byte[] png)
+                    Send(new JObject { ["cmd"] = "component_thumbnail", ["id"] = (int)msg["cdef_id"] }, png);
             }
             Console.WriteLine("disconnected");
         }
@@ -110,7 +114,7 @@ namespace Plug
     /// <summary>
     /// Turns the JSON model into the load sequence: clearmodel, setconfig allowed_actions,
     /// materials, material..., layers, start_update, setentities per definition, modelcomplete,
-    /// scenes, set_scene..., texture..., texturescomplete.
+    /// scenes, set_scene..., texture..., texturescomplete, components, shadow_info.
     /// </summary>
     public class ModelEncoder
     {
@@ -202,7 +206,57 @@ namespace Plug
             foreach (var m in textured)
                 msgs.Add((Cmd("texture", new { name = (string)m["name"], material_def = MaterialDef(m) }), TextureBytes(m["texture"])));
             msgs.Add((Cmd("texturescomplete", new { names = new string[0] }), null));
+            msgs.AddRange(ComponentsAndShadowInfo());
             return msgs;
+        }
+
+        /* ---- components, their thumbnails, shadow info ---- */
+
+        /// <summary>
+        /// `components`: the component definitions (all but the model, except those used only as
+        /// plain groups), sorted by name, with `transform` = per component its box min, max
+        /// (inches, with nested instances) and insertion point (its origin). `shadow_info` from the
+        /// model file: `v` = the direction towards the sun, 0, the shadow time (seconds since 1970).
+        /// </summary>
+        List<(JObject, byte[])> ComponentsAndShadowInfo()
+        {
+            var instances = definitions.SelectMany(d => (d["instances"] ?? new JArray()).Cast<JObject>()).ToList();
+            var comps = definitions.Skip(1).Where(d => instances.All(i => (int)i["definition"] != (int)d["id"])
+                || instances.Any(i => (int)i["definition"] == (int)d["id"] && ((bool?)i["component"] ?? false)))
+                .OrderBy(d => (string)d["name"], StringComparer.OrdinalIgnoreCase).ToList();
+            var boxes = comps.Select(d => WorldBounds((int)d["id"], IDENTITY, 0)).Select(b => b[0] > b[3] ? new double[6] : b);
+            var msgs = new List<(JObject, byte[])> { (Cmd("components", new {
+                names = comps.Select(d => (string)d["name"]).ToArray(), id_list = comps.Select(d => (int)d["id"]).ToArray(),
+                transform = boxes.SelectMany(b => b.Concat(new double[3])).ToArray() }), null) };
+            if (model["shadow_info"] is JObject shadow)
+            {
+                var time = DateTime.Parse((string)shadow["time"], System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
+                var v = shadow["sun_direction"].Select(x => (double)x).Concat(new[] { 0, (time - new DateTime(1970, 1, 1)).TotalSeconds });
+                msgs.Add((Cmd("shadow_info", new { v = v.ToArray() }), null));
+            }
+            return msgs;
+        }
+
+        /// <summary>
+        /// The answer to `component_image`: a 32-pixel square PNG in the colour of the definition's
+        /// first face's material (white: the default material); null for an unknown definition.
+        /// </summary>
+        public byte[] Thumbnail(int cdef_id)
+        {
+            var def = definitions.FirstOrDefault(d => (int)d["id"] == cdef_id);
+            if (def == null)
+                return null;
+            int m = MaterialIndex(def["faces"]?.FirstOrDefault()?["material"]);
+            var rgb = (m >= 0 ? materials[m]["color"] : null)?.Select(x => (byte)(int)x).ToArray() ?? new byte[] { 255, 255, 255 };
+            var raw = new MemoryStream();
+            for (int y = 0; y < 32; y++)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < 32; x++)
+                    raw.Write(rgb, 0, 3);
+            }
+            return Png(32, 32, raw.ToArray());
         }
 
         static object MaterialDef(JObject m)
@@ -316,6 +370,7 @@ namespace Plug
                 var entries = new List<double> { (int)inst["definition"], MaterialIndex(inst["material"]) };
                 entries.AddRange(InstanceMatrix(inst));
                 int flags = ((bool?)inst["component"] ?? false ? 32 : 0) | ((bool?)inst["locked"] ?? false ? 256 : 0);
+                if (inst["animation"] is JObject animation) { flags |= 64; entries.AddRange(Animation(animation)); }
                 if (inst["layer"] != null)
                 {
                     flags |= 128;
@@ -344,6 +399,22 @@ namespace Plug
             }
             bounds = min.Concat(max).ToArray();
             return ms.ToArray();
+        }
+
+        /// <summary>
+        /// An instance's animation (flag 64): `variable` (x, z, y, rotx, rotz, roty: 0 to 5, the
+        /// host's axes of the group), `current`, `min`, `max` (metres, or degrees for rotations),
+        /// `speed` (seconds), `ease_in`, `ease_out` (percent), `sequence` (values).
+        /// </summary>
+        static List<double> Animation(JObject a)
+        {
+            int v = Array.IndexOf(new[] { "x", "z", "y", "rotx", "rotz", "roty" }, (string)a["variable"]);
+            double s = v < 3 ? 1 / INCH : 1;
+            var seq = (a["sequence"] ?? new JArray()).Select(x => (double)x * s).ToList();
+            var entries = new List<double> { v, (double)a["current"] * s, (double)a["min"] * s, (double)a["max"] * s,
+                (double?)a["speed"] ?? 0, (double?)a["ease_in"] ?? 0, (double?)a["ease_out"] ?? 100, seq.Count };
+            entries.AddRange(seq);
+            return entries;
         }
 
         /// <summary>

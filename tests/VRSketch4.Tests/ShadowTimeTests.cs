@@ -1,0 +1,27 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+[Collection("Engine")]
+public class ShadowTimeTests
+{
+    [Fact]
+    public void MovingTheTimeSliderSendsTheShadowTimeItShows()
+    {
+        Scene.LoadModel();   // the sample model's shadow time: 2024-06-21 15:00
+        Scene.ChooseTool(-1f, -0.65f);   // the configuration entry opens the settings dialog
+        const string shadows = "SettingsDialog/Canvas/SettingsRendering/Shadows/";
+        Scene.Do($"frames 30\nclick SettingsDialog/Canvas/Rendering\nframes 30");
+        var time = GameObject.Find(shadows + "ShadowTime").GetComponent<Slider>();
+        Assert.True(time.interactable);
+        Assert.Equal(15 * 3600, time.value);
+        Assert.Equal("jun.21", GameObject.Find(shadows + "ShadowDate").GetComponentInChildren<Text>().text);
+
+        Scene.Do($"slider {shadows}ShadowTime 52200\nframes 30");   // 14:30
+        Assert.Equal("14:30", time.GetComponentInChildren<Text>().text);
+        var sent = Scene.Received().Single(m => (string)m["cmd"] == "shadow_time");
+        Assert.Equal(new DateTime(2024, 6, 21, 14, 30, 0), new DateTime(1970, 1, 1).AddSeconds((long)sent["time_t"]));
+    }
+}
