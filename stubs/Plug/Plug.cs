@@ -104,7 +104,7 @@ namespace Plug
                     got_window.Set();
                 else if (cmd == "feedback")
                     Send(new JObject { ["cmd"] = "cancelwait", ["id"] = (int?)msg["id"] ?? 0 });
-                else if (cmd == "component_image" && encoder.Thumbnail((int?)msg["cdef_id"] ?? 0) is byte[] png)
+                else if (cmd == "component_image" && encoder.Thumbnail((int)msg["cdef_id"]) is byte[] png)
                     Send(new JObject { ["cmd"] = "component_thumbnail", ["id"] = (int)msg["cdef_id"] }, png);
             }
             Console.WriteLine("disconnected");
