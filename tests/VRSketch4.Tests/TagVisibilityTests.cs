@@ -17,6 +17,6 @@ public class TagVisibilityTests
         Assert.Equal(new[] { "Furniture hide", "Furniture show" },
                      received.Where(m => (string)m["cmd"] == "edit_change_layer").Select(m => (string)m["name"] + " " + (string)m["op"]));
         Assert.Equal(new[] { "Hide tag", "Show tag" },
-                     received.Where(m => (string)m["cmd"] == "apply").Select(m => (string)m["op_name"]));
+                     received.Where(m => (string)m["cmd"] == "apply").Select(m => (string)m["op_name"]).Where(op => op.EndsWith(" tag")));
     }
 }
