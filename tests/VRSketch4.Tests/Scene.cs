@@ -13,8 +13,8 @@ using Xunit;
 
 /// <summary>
 /// Runs the program's start in-process, one scene after another. The program only stops listening
-/// for the Plug when it quits (which ends the process), so the previous scene's listener is closed
-/// before a new scene starts.
+/// for the Plug when it quits (which ends the process), so the previous scene's listener and
+/// connection are closed before a new scene starts.
 /// </summary>
 static class Scene
 {
@@ -22,7 +22,10 @@ static class Scene
     {
         var conn = UnityEngine.Object.FindObjectOfType<NetworkConn>(true);
         if (conn != null)
+        {
             (typeof(NetworkConn).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(conn) as TcpListener)?.Stop();
+            conn.ShutdownConn();   // the previous Plug sees the end of its connection and stops
+        }
         Player.Program.RunScript(script);
     }
 
@@ -39,14 +42,23 @@ static class Scene
     /// <summary>What the program and the Plug printed since the last LoadModel.</summary>
     public static StringWriter Output;
 
+    /// <summary>A StringWriter that threads may write to while the test reads it.</summary>
+    sealed class LockedWriter : StringWriter
+    {
+        public override void Write(char value) { lock (this) base.Write(value); }
+        public override void Write(string value) { lock (this) base.Write(value); }
+        public override void Write(char[] buffer, int index, int count) { lock (this) base.Write(buffer, index, count); }
+        public override string ToString() { lock (this) return base.ToString(); }
+    }
+
     /// <summary>
     /// The program's start, then the Plug in-process with its arguments (a model file next to the
     /// tests, sample_model.json by default), until the model is loaded and the tools are activated.
     /// </summary>
     public static void LoadModel(params string[] plug_args)
     {
-        Output = new StringWriter();
-        Console.SetOut(TextWriter.Synchronized(Output));
+        Output = new LockedWriter();
+        Console.SetOut(Output);
         Run("frames 2");
         StartPlug(plug_args);
         Assert.True(FramesUntil(() => SceneLoader.Get<ToolSelectionUI>().tools_activated), "the model did not load");
