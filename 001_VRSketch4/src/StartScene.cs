@@ -138,7 +138,6 @@ public partial class SceneLoader
         typeof(T_PushPull), typeof(T_Offset), typeof(T_Eraser), typeof(T_FreeHand), typeof(T_TapeMeasure),
         typeof(T_Bucket), typeof(T_Text), typeof(T_Note), typeof(T_Photo), typeof(T_Teleport),
         typeof(T_SectionPlane), typeof(T_LaserSelect), typeof(T_CopyAlongSpline), typeof(T_MoveFreehand),
-        typeof(T_PointCloud),
     };
     static readonly Type[] started_tools = { typeof(T_EditUV), typeof(T_EditAnimation), typeof(T_FixingModel), typeof(T_Animation) };
 
@@ -160,10 +159,27 @@ public partial class SceneLoader
             }
             index++;
         }
+        // The point-cloud tool, next on the grid: the tool box adds it (PointCloudStarter.AddGrayTool).
+        var cloud_tool = Prefab<T_PointCloud>("T_PointCloud");
+        cloud_tool.transform.localPosition = new Vector3(0.1f * (index % 5 - 2), 0.2f - 0.1f * (index / 5), 0f);
+        prefabs_to_fill.Add(Get<PointCloudStarter>().pointCloudGrayPrefab = cloud_tool.gameObject.AddComponent<GrayTool>());
         foreach (var type in started_tools)
             AddTool(box, type, Vector3.zero, false);
         var note = Get<T_Note>();
         note.allColors = new[] { Color.black, Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta };
+        // The camera's frame (its camera, label and visual) and the icon of a fixed camera (its
+        // child 0 is what the controller grabs to move it).
+        var photo = Get<T_Photo>();
+        photo.imageFramePrefab = Prefab<O_Pointer>("Image Frame");
+        var frame = photo.imageFramePrefab.gameObject.AddComponent<PhotoImageFrame>();
+        frame.photoCamera = Child(frame.gameObject, "Camera").AddComponent<Camera>();
+        frame.label = Child(frame.gameObject, "Label").AddComponent<TextMeshPro>();
+        frame.frameVisual = Child(frame.gameObject, "Frame");
+        photo.cameraIconPrefab = Prefab<O_Pointer>("Camera Icon");
+        var icon = Child(photo.cameraIconPrefab.gameObject, "Icon");
+        icon.AddComponent<BoxCollider>().size = new Vector3(0.06f, 0.04f, 0.04f);
+        icon.AddComponent<LocalTool>();
+        prefabs_to_fill.Add(photo.cameraIconPrefab.gameObject.AddComponent<PhotoDragCamera>());
     }
 
     static Component AddTool(Transform box, Type type, Vector3 position, bool in_box)
@@ -183,14 +199,14 @@ public partial class SceneLoader
     static O_Pointer Loudspeaker(string name, int renderers)
     {
         var pointer = Prefab<O_Pointer>(name);
-        pointer.gameObject.AddComponent<SphereCollider>();
+        pointer.gameObject.AddComponent<SphereCollider>().radius = 0.0075f;
         pointer.gameObject.layer = 9;
         for (int i = 0; i < renderers; i++)
             Child(pointer.gameObject, "Renderer " + i).AddComponent<MeshRenderer>();
         pointer.gameObject.AddComponent<T_Loudspeaker>();
         var local_tool = Child(pointer.gameObject, "Local Tool");
         local_tool.AddComponent<LocalToolForLoudspeaker>();
-        local_tool.AddComponent<BoxCollider>();
+        local_tool.AddComponent<BoxCollider>().size = new Vector3(0.015f, 0.015f, 0.015f);
         return pointer;
     }
 
@@ -299,6 +315,9 @@ public partial class SceneLoader
                 go.AddComponent<MeshFilter>();
                 go.AddComponent<MeshRenderer>();
             }
+            else if (type == typeof(MeshFilter))
+                // A mesh prefab: the filter with its renderer of one material.
+                go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             var component = go.GetComponent(type) ?? go.AddComponent(type);
             FillPlaceholders(component, depth + 1);
             return component;

@@ -75,6 +75,7 @@ public class ToolSelectionUI : MonoBehaviour
 
     void Start()
     {
+        SceneLoader.Get<PointCloudStarter>().AddGrayTool(this);
         foreach (var tool in GetComponentsInChildren<ToolBase>(true))
             tool.PrepareMenuOptions(AddGrayedTool);
     }
