@@ -39,6 +39,7 @@ namespace Plug
                 Console.Error.WriteLine("usage: Plug MODEL.json [--host ADDRESS] [--port N]");
                 return 2;
             }
+            model_file = Path.GetFullPath(path);
             var messages = new ModelEncoder(JObject.Parse(File.ReadAllText(path)),
                                             Path.GetDirectoryName(Path.GetFullPath(path))).LoadSequence();
             TcpClient client;
@@ -102,8 +103,54 @@ namespace Plug
                     got_window.Set();
                 else if (cmd == "feedback")
                     Send(new JObject { ["cmd"] = "cancelwait", ["id"] = (int?)msg["id"] ?? 0 });
+                AnswerHistory(cmd, msg);
             }
             Console.WriteLine("disconnected");
+        }
+
+        /* ---- the host's undo history, saving and the open group ---- */
+
+        static readonly List<string> history = new List<string>();
+        static int undone_ops;
+        static JArray group_path = new JArray();
+        static string model_file;
+
+        /// <summary>
+        /// Each operation applied joins the undo history (dropping the undone ones), undo and redo
+        /// move the undone count, open and close group change the open group's path; each is
+        /// answered with start_update carrying them, then updatecomplete. Nothing is applied to the
+        /// model. save without a name asks to confirm the model file's name, with one it is saved.
+        /// </summary>
+        static void AnswerHistory(string cmd, JObject msg)
+        {
+            if (cmd == "apply")
+            {
+                history.RemoveRange(history.Count - undone_ops, undone_ops);
+                history.Add((string)msg["op_name"] ?? "");
+                undone_ops = 0;
+            }
+            else if (cmd == "undo" && undone_ops < history.Count)
+                undone_ops++;
+            else if (cmd == "redo" && undone_ops > 0)
+                undone_ops--;
+            else if (cmd == "edit_open_group")
+                group_path.Add((int)msg["id"]);
+            else if (cmd == "edit_close_group")
+                for (int i = (int?)msg["levels"] ?? 1; i > 0 && group_path.Count > 0; i--)
+                    group_path.RemoveAt(group_path.Count - 1);
+            else if (cmd == "save")
+            {
+                string name = (string)msg["name"];
+                Send(new JObject { ["cmd"] = "model_filename_save", ["id"] = string.IsNullOrEmpty(name) ? -1 : 1,
+                                   ["name"] = string.IsNullOrEmpty(name) ? model_file : name, ["names"] = new JArray() });
+                return;
+            }
+            else if (cmd != "undo" && cmd != "redo")
+                return;
+            Send(new JObject { ["cmd"] = "start_update", ["transform"] = new JArray(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1),
+                               ["id_list"] = new JArray(), ["v"] = new JArray(group_path), ["history"] = new JArray(history),
+                               ["undone_ops"] = undone_ops });
+            Send(new JObject { ["cmd"] = "updatecomplete" });
         }
     }
 
