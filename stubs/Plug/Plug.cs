@@ -112,7 +112,7 @@ namespace Plug
 
         static readonly List<string> history = new List<string>();
         static int undone_ops;
-        static JArray group_path = new JArray();
+        static readonly JArray group_path = new JArray();
         static string model_file;
 
         /// <summary>
@@ -123,6 +123,13 @@ namespace Plug
         /// </summary>
         static void AnswerHistory(string cmd, JObject msg)
         {
+            if (cmd == "my_window")     // a new window: the model is sent again, with an empty history
+            {
+                history.Clear();
+                undone_ops = 0;
+                group_path.Clear();
+                return;
+            }
             if (cmd == "apply")
             {
                 history.RemoveRange(history.Count - undone_ops, undone_ops);
@@ -136,7 +143,7 @@ namespace Plug
             else if (cmd == "edit_open_group")
                 group_path.Add((int)msg["id"]);
             else if (cmd == "edit_close_group")
-                for (int i = (int?)msg["levels"] ?? 1; i > 0 && group_path.Count > 0; i--)
+                for (int i = (int)msg["levels"]; i > 0 && group_path.Count > 0; i--)
                     group_path.RemoveAt(group_path.Count - 1);
             else if (cmd == "save")
             {

@@ -62,7 +62,7 @@ static class Scene
 
     /// <summary>The commands that the Plug received so far, in order.</summary>
     public static List<JObject> Received() =>
-        Output.ToString().Split('\n').Where(l => l.StartsWith("<< {"))
+        Printed().Split('\n').Where(l => l.StartsWith("<< {"))
               .Select(l => JObject.Parse(l.Substring(3, l.LastIndexOf('}') - 2))).ToList();
 
     /// <summary>Runs frames until the Plug has received the command (with the op_name, for apply).</summary>
@@ -94,5 +94,15 @@ static class Scene
             Thread.Sleep(5);
         }
         return condition();
+    }
+
+    /// <summary>
+    /// What was printed so far, read under the console writer's lock: the in-process Plug prints
+    /// from its own thread.
+    /// </summary>
+    public static string Printed()
+    {
+        lock (Console.Out)
+            return Output.ToString();
     }
 }
