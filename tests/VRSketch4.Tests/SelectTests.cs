@@ -17,7 +17,7 @@ public class SelectTests
     /// <summary>Opens the common menu with the Menu button; the text of each item.</summary>
     static string[] OpenMenu()
     {
-        Scene.Do("right press Menu\nframes 3\nright release Menu\nframes 10");
+        Scene.Do("right press Menu\nframes 3\nright release Menu\nframes 20");     // it takes clicks after 0.2 s
         return GameObject.Find("Popup Menu/Items").transform.Cast<Transform>()
                          .Select(row => row.GetComponentInChildren<Text>()?.text).ToArray();
     }
