@@ -24,6 +24,7 @@ public class GuidePointTests
     public void GuidePointSetWithTheTapeMeasureAlignsAPencilLineUntilRemoved()
     {
         Scene.LoadModel();
+        Assert.True(Scene.FramesUntilSnappingFollowsScale());
         // The tape measure from the floor corner (3, -3, 0) to about (0.82, -1.24, 0) leaves a guide point there.
         Scene.ChooseTool(-1f, 0f);
         Scene.Do("right pose 0.64 0.4 1.36\n" + Trigger + "\nright pose 0.53333 0.4 1.46667\nframes 6\nright pose 0.32 0.4 1.616\nframes 6\n" +

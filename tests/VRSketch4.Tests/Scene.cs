@@ -105,4 +105,12 @@ static class Scene
         lock (Console.Out)
             return Output.ToString();
     }
+
+    /// <summary>
+    /// Runs frames until the tools' snapping distances follow the model's scale. The load's
+    /// teleport sets them; in a later scene it waits for the end of a teleport booked in an
+    /// earlier one (the program's static queue, against the engine's time that starts again).
+    /// </summary>
+    public static bool FramesUntilSnappingFollowsScale() =>
+        FramesUntil(() => Math.Abs(SceneLoader.Get<Selection>().ScaleDistance(1) * SceneLoader.Get<Model>().transform.localScale.y - 1) < 1e-6, 3000);
 }

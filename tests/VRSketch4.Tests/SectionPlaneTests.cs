@@ -16,6 +16,7 @@ public class SectionPlaneTests
     public void SectionPlaneMadeOnAWallIsMovedAndRemovedFromTheMenu()
     {
         Scene.LoadModel();
+        Assert.True(Scene.FramesUntilSnappingFollowsScale());
         Scene.ChooseTool(-0.5f, -0.5f);   // Section plane
         Scene.Do("right pose 0 1.25333 1.78667\n" + Trigger);     // empty space: no face
         Assert.False(T_SectionPlane.TryGetSectionPlane(out _));
