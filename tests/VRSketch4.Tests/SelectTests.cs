@@ -57,6 +57,8 @@ public class SelectTests
         Assert.True(Scene.FramesUntilReceived("edit_open_group"));
         Assert.Equal(500, (int)Scene.Received().Single(m => (string)m["cmd"] == "edit_open_group")["id"]);
         Assert.True(Scene.FramesUntil(() => !geometry.CurrentGroupIsTopLevel(), 300), "the group did not open");
+        Scene.Do("frames 60\nright press Main\nframes 3\nright release Main\nframes 10");     // inside: the table top's face
+        Assert.True(Scene.FramesUntil(() => Selections().LastOrDefault() == "1024", 300));
 
         Scene.Do("right pose 0 1.25333 1.78667\n" + DoubleClick);
         Assert.True(Scene.FramesUntilReceived("edit_close_group"));
