@@ -111,7 +111,8 @@ namespace Plug
             Entity(w, T_TEXT, flags | (voice ? 256 : 0), id, entries);
             int def_id = (int)def["id"];
             return new List<(JObject, byte[])> {
-                (Cmd("start_update", new { transform = IDENTITY, id_list = new[] { def_id }, v = new double[0], history = new string[0], undone_ops = 0 }), null),
+                (Cmd("start_update", new { transform = IDENTITY, id_list = new[] { def_id }, v = Program.group_path,
+                                            history = Program.history, undone_ops = Program.undone_ops }), null),
                 (Cmd("addentities", new { id = def_id, name = (string)def["name"], transform = own_bounds[def_id] }), ms.ToArray()),
                 (Cmd("updatecomplete"), null) };
         }

@@ -18,7 +18,7 @@ public class EditAnimationTests
     [Fact]
     public void EditingTheAnimatedDoorSendsTheDraggedAmount()
     {
-        Scene.LoadModel();
+        Scene.LoadModel("door_model.json");
         // The door (group 502, hinged at (2, -2, 0)) turns around its z axis, from 0 to 90 degrees.
         var geometry = SceneLoader.Get<Model>().geometry;
         GroupDefinition door;

@@ -43,7 +43,7 @@ public class MoveTests
         AssertDelta(new[] { 0.5 * INCH, 0, 0 }, received[2]["delta"].ToObject<double[]>());
         Assert.Equal("Move", (string)received[3]["op_name"]);
         // The moved group's shadow mesh was made (its prefab's renderer found).
-        Assert.DoesNotContain("Exception", Scene.Output.ToString());
+        Assert.Empty(Scene.Exceptions());
     }
 
     [Fact]
@@ -80,6 +80,6 @@ public class MoveTests
         Assert.Equal(500, (int)received.Single(m => (string)m["cmd"] == "edit_pick_group")["id"]);
         AssertDelta(new[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0.5 * INCH, 0, 0, 1 },
                     received.Single(m => (string)m["cmd"] == "edit_move")["delta"].ToObject<double[]>());
-        Assert.DoesNotContain("Exception", Scene.Output.ToString());
+        Assert.Empty(Scene.Exceptions());
     }
 }

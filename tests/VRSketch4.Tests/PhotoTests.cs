@@ -28,6 +28,6 @@ public class PhotoTests
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, header.Take(4));
             Assert.Equal(new byte[] { 0, 0, 0x07, 0x80, 0, 0, 0x04, 0x38 }, header.Skip(16));
         }
-        Assert.DoesNotContain("Exception", Scene.Output.ToString());
+        Assert.Empty(Scene.Exceptions());
     }
 }

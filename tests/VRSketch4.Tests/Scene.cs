@@ -26,6 +26,9 @@ static class Scene
             (typeof(NetworkConn).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(conn) as TcpListener)?.Stop();
             conn.ShutdownConn();   // the previous Plug sees the end of its connection and stops
         }
+        // The engine's time starts again with each scene: a teleport booked in an earlier one ends at once.
+        typeof(Model.TeleportingBase).GetField("current_teleporting_end", BindingFlags.NonPublic | BindingFlags.Static)
+            .SetValue(null, BaroqueUI.Timed.Time.Zero);
         Player.Program.RunScript(script);
     }
 
@@ -61,25 +64,57 @@ static class Scene
         Console.SetOut(Output);
         Run("frames 2");
         StartPlug(plug_args);
-        Assert.True(FramesUntil(() => SceneLoader.Get<ToolSelectionUI>().tools_activated), "the model did not load");
+        // The load ends with a teleport to the model's start position, at its scale.
+        Assert.True(FramesUntil(() => SceneLoader.Get<ToolSelectionUI>().tools_activated && Model.TeleportingBase.IsQueueEmpty), "the model did not load");
     }
 
-    /// <summary>Input-script lines (README, "Input script"), run on the current scene.</summary>
+    /// <summary>
+    /// Input-script lines (README, "Input script"), run on the current scene. Frames are paced as
+    /// FramesUntil paces them, so that the Plug's answers arrive as they would at the frame rate.
+    /// </summary>
     public static void Do(string script)
     {
         var command = typeof(Player.Program).GetMethod("Command", BindingFlags.NonPublic | BindingFlags.Static);
         foreach (var line in script.Split('\n'))
-            Assert.Null(command.Invoke(null, new object[] { line.TrimEnd('\r'), null }));
+        {
+            var words = line.Split('#')[0].Trim().Split(' ');
+            if (words[0] == "frames" && words.Length == 2)
+                FramesUntil(() => false, int.Parse(words[1]));
+            else
+                Assert.Null(command.Invoke(null, new object[] { line.TrimEnd('\r'), null }));
+        }
     }
+
+    /// <summary>
+    /// The lines of exceptions in the output, but for the warning that the program logs when a Plug
+    /// drops its connection (a test's second Plug, or the previous scene's).
+    /// </summary>
+    public static string[] Exceptions() =>
+        Output.ToString().Split('\n').Where(l => l.Contains("Exception") && !l.Contains("SocketException")).ToArray();
 
     /// <summary>The commands that the Plug received so far, in order.</summary>
     public static List<JObject> Received() =>
         Output.ToString().Split('\n').Where(l => l.StartsWith("<< {"))
               .Select(l => JObject.Parse(l.Substring(3, l.LastIndexOf('}') - 2))).ToList();
 
-    /// <summary>Runs frames until the Plug has received the command (with the op_name, for apply).</summary>
+    /// <summary>
+    /// Runs frames until the Plug has received the command (with the op_name, for apply) and
+    /// answered what it received (FramesUntilAnswered).
+    /// </summary>
     public static bool FramesUntilReceived(string cmd, string op_name = null, int max_frames = 300) =>
-        FramesUntil(() => Received().Any(m => (string)m["cmd"] == cmd && (op_name == null || (string)m["op_name"] == op_name)), max_frames);
+        FramesUntil(() => Received().Any(m => (string)m["cmd"] == cmd && (op_name == null || (string)m["op_name"] == op_name)), max_frames)
+        && FramesUntilAnswered();
+
+    /// <summary>
+    /// Runs frames until the Plug has answered every operation's feedback, then a few more for the
+    /// program to read the answers: until then it takes no new operation.
+    /// </summary>
+    public static bool FramesUntilAnswered() =>
+        FramesUntil(() =>
+        {
+            var lines = Output.ToString().Split('\n');
+            return lines.Count(l => l.StartsWith("<< ") && l.Contains("\"cmd\":\"feedback\"")) == lines.Count(l => l.StartsWith(">> {\"cmd\":\"cancelwait\""));
+        }, 300) && !FramesUntil(() => false, 5);
 
     /// <summary>The right hand chooses the tool-box entry that the touchpad position points at.</summary>
     public static void ChooseTool(float x, float y)
@@ -103,7 +138,7 @@ static class Scene
             if (condition())
                 return true;
             EngineLoop.RunFrame();
-            Thread.Sleep(5);
+            Thread.Sleep(2);
         }
         return condition();
     }

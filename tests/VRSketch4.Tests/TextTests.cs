@@ -43,6 +43,6 @@ public class TextTests
         Scene.StartPlug();
         Assert.True(Scene.FramesUntil(() => SceneLoader.Get<Model>().geometry != geometry && SceneLoader.Get<ToolSelectionUI>().tools_activated
                                             && Object.FindObjectsOfType<TextNoteDisplay>().Any(t => t.mesh.text == "Entrance")), "the second model did not load");
-        Assert.DoesNotContain("Exception", Scene.Output.ToString());
+        Assert.Empty(Scene.Exceptions());
     }
 }
