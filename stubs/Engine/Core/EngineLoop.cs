@@ -98,7 +98,8 @@ namespace UnityEngine
             DestroyAll();
         }
 
-        // Destroys everything and restarts time, for a fresh in-process run.
+        // Destroys everything, for a fresh in-process run; the time runs on, as the program's static
+        // fields keep times from the earlier runs.
         public static void Reset()
         {
             DestroyAll();

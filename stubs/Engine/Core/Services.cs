@@ -30,9 +30,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             clock = Stopwatch.StartNew();
-            time_d = unscaled_d = fixed_time = fixed_next = 0;
             delta = unscaled_delta = 0f;
-            frame_count = 0;
             timeScale = 1f;
             fixedDeltaTime = 0.02f;
         }
