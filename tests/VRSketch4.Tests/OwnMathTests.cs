@@ -130,7 +130,7 @@ public class OwnMathTests
         Assert.True(Quaternion.Angle(Quaternion.Euler(10, 20, 30), back.ExtractRotation()) < 0.01f);
     }
 
-    // ---------- Vector3d ----------
+    // ---------- VersionedList ----------
 
     [Fact]
     public void VersionedListVersionChangesOnlyWithContents()
