@@ -19,8 +19,15 @@ public class TeleportTests
     /// yaw (degrees) and scale (model units per metre around the user).</summary>
     internal static (Vector3 pos, float yaw, float scale) Head()
     {
-        int sent = Pos().Count;
-        Assert.True(Scene.FramesUntil(() => Pos().Count > sent + 1, 60));
+        // With no frame running, the program sends nothing: once the count holds still, the Plug
+        // has printed every `pos` sent so far.
+        int sent;
+        do
+        {
+            sent = Pos().Count;
+            System.Threading.Thread.Sleep(100);
+        } while (Pos().Count != sent);
+        Assert.True(Scene.FramesUntil(() => Pos().Count > sent, 60));
         var m = Pos().Last()["m"].Select(x => (float)x).ToArray();
         return (new Vector3(m[13], m[14], m[15]), Mathf.Atan2(m[2], m[1]) * Mathf.Rad2Deg, new Vector3(m[1], m[2], m[3]).magnitude);
     }
