@@ -35,9 +35,10 @@ public class PositionModelTests
         var moved = TeleportTests.Head();
         Near(scaled.pos - new Vector3(0.4f, 0.3f, 0) * k, moved.pos);
         Scene.Do("right pose 0.1 1.0 0.8\n" + Click + "right pose 0.6 1.0 0.3\n" + Click + "frames 20");
-        // The head, 0.6 m left of and 0.8 m behind the anchor, now sees it 0.6 m behind and 0.8 m to its right.
+        // The anchor is at the head + (0.6, 0.8) m in the model; the head's offset from it,
+        // (-0.6, -0.8) m, turns a quarter to (-0.8, 0.6) m.
         var turned = TeleportTests.Head();
-        Near(moved.pos + new Vector3(0.6f - 0.8f, 0.8f + 0.6f, 0) * k, turned.pos);
+        Near(moved.pos + new Vector3(0.6f, 0.8f, 0) * k + new Vector3(-0.8f, 0.6f, 0) * k, turned.pos);
         Assert.Equal(-90f, turned.yaw, 1);
         Assert.Equal(scaled.scale, turned.scale, 3);
 
