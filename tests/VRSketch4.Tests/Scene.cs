@@ -26,9 +26,6 @@ static class Scene
             (typeof(NetworkConn).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(conn) as TcpListener)?.Stop();
             conn.ShutdownConn();   // the previous Plug sees the end of its connection and stops
         }
-        // The engine's time starts again with each scene: a teleport booked in an earlier one ends at once.
-        typeof(Model.TeleportingBase).GetField("current_teleporting_end", BindingFlags.NonPublic | BindingFlags.Static)
-            .SetValue(null, BaroqueUI.Timed.Time.Zero);
         Player.Program.RunScript(script);
     }
 
@@ -106,15 +103,18 @@ static class Scene
         && FramesUntilAnswered();
 
     /// <summary>
-    /// Runs frames until the Plug has answered every operation's feedback, then a few more for the
-    /// program to read the answers: until then it takes no new operation.
+    /// Runs frames until the Plug has answered every operation's feedback and the program has
+    /// applied the updates that the Plug sent (its history): until then the tools take no input.
     /// </summary>
-    public static bool FramesUntilAnswered() =>
-        FramesUntil(() =>
+    public static bool FramesUntilAnswered()
+    {
+        var updating = typeof(NetworkConn).GetField("model_is_updating", BindingFlags.NonPublic | BindingFlags.Instance);
+        return FramesUntil(() =>
         {
             var lines = Output.ToString().Split('\n');
             return lines.Count(l => l.StartsWith("<< ") && l.Contains("\"cmd\":\"feedback\"")) == lines.Count(l => l.StartsWith(">> {\"cmd\":\"cancelwait\""));
-        }, 300) && !FramesUntil(() => false, 5);
+        }, 300) && !FramesUntil(() => false, 5) && FramesUntil(() => !(bool)updating.GetValue(SceneLoader.Get<NetworkConn>()), 300);
+    }
 
     /// <summary>The right hand chooses the tool-box entry that the touchpad position points at.</summary>
     public static void ChooseTool(float x, float y)
