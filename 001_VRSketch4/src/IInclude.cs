@@ -2,9 +2,9 @@ namespace VRSketch4
 {
     /// <summary>
     /// What T_CopyAlongSpline lets FindClosest pick, said as the Selection flags that FindClosest
-    /// takes: groups are accepted; with a path, edges and points stay pickable (nothing to ignore);
-    /// without one, only faces are picked. The selection is not a pick flag, so SELECTED_ONLY
-    /// adds nothing.
+    /// takes: groups are accepted; edges, points and faces stay pickable, with a path or without
+    /// one (nothing to ignore), so edges can be clicked to define the path. The selection is not
+    /// a pick flag, so SELECTED_ONLY adds nothing.
     /// </summary>
     public static class IInclude
     {
@@ -12,6 +12,6 @@ namespace VRSketch4
         public const int ALL_EDGES = 0;
         public const int POINTS = 0;
         public const int SELECTED_ONLY = 0;
-        public const int FACE_PICK_INSIDE = Selection.ONLY_FACE;
+        public const int FACE_PICK_INSIDE = 0;
     }
 }

@@ -1330,13 +1330,13 @@ namespace VRSketch4
         }
 
         /// <summary>
-        /// Edges and faces outside a subgroup are never added here. Other kinds, or anything inside
-        /// a subgroup, are appended only when no SameAs match is already selected. Returns true
+        /// Edges, faces and subgroups are added here; other kinds are not. They are appended only
+        /// when no SameAs match is already selected. Returns true
         /// only if the list grew.
         /// </summary>
         public bool EnsureSelection(Select sel)
         {
-            if ((!(sel is SelectAlongEdge) && !(sel is SelectOnFace)) || sel.IsSubgroup())
+            if (sel is SelectAlongEdge || sel is SelectOnFace || sel.IsSubgroup())
             {
                 if (GetSelectedIndex(sel) < 0)
                 {

@@ -164,6 +164,7 @@ public partial class SceneLoader
             AddTool(box, type, Vector3.zero, false);
         var note = Get<T_Note>();
         note.allColors = new[] { Color.black, Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta };
+        Get<T_CopyAlongSpline>().maximumNumberOfCopies = 60;
     }
 
     static Component AddTool(Transform box, Type type, Vector3 position, bool in_box)

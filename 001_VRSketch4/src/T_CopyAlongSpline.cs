@@ -134,8 +134,8 @@ namespace VRSketch4
                 else nearest_edge = disp.nearest_edge;
             }
 
-            // With a path, edges and points become pickable, restricted to the selection when the
-            // path came from it. Without a path, faces are picked from inside.
+            // Edges and points are pickable, with a path restricted to the selection when the
+            // path came from it. Without a path, faces are picked from inside, and edges too.
             int include = IInclude.GROUPS;
             if (nearest_edge.HasValue)
             {

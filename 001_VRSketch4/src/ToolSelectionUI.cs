@@ -84,6 +84,8 @@ public class ToolSelectionUI : MonoBehaviour
         var controllers = Baroque.GetControllers().Where(c => c.isActiveAndEnabled).ToArray();
         for (int i = 0; i < update_events.Length; i++)
             update_events[i]?.Invoke(controllers);
+        if (tools_activated)
+            T_Teleport.DoJoystickTrackingForContinuousMovement(controllers);
     }
 
     public void SetUpdateEvent(UpdateEventNum num, ControllersUpdateEvent ev)

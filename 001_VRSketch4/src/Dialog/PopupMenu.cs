@@ -10,8 +10,8 @@ namespace VRSketch4.Dialog
     /// the item's index; a row of several choices has "Choice K" children). While it is open the
     /// tools are suspended. With that controller, the finger on the touchpad points at a row (top
     /// of the touchpad = first row) and, in a row of choices, at a choice (left to right); the
-    /// trigger chooses it; the Menu button or a touchpad press closes the menu. Clicking an
-    /// item's button does the same. Grayed items (no action) and titles can't be chosen.
+    /// trigger chooses it when released; the Menu button or a touchpad press closes the menu.
+    /// Clicking an item's button does the same. Grayed items (no action) and titles can't be chosen.
     /// </summary>
     public class PopupMenu : MonoBehaviour
     {
@@ -142,7 +142,7 @@ namespace VRSketch4.Dialog
             // Buttons already held when the menu opens are not presses.
             bool continuous = last_frame == Time.frameCount - 1;
             last_frame = Time.frameCount;
-            bool trigger_down = continuous && ctrl.triggerPressed && !prev_trigger;
+            bool trigger_up = continuous && !ctrl.triggerPressed && prev_trigger;
             bool menu_down = continuous && ctrl.menuPressed && !prev_menu;
             bool touchpad_down = continuous && ctrl.touchpadPressed && !prev_touchpad;
             prev_trigger = ctrl.triggerPressed;
@@ -152,7 +152,7 @@ namespace VRSketch4.Dialog
             if (ctrl.touchpadTouched)
                 PointWithTouchpad(ctrl.touchpadPosition);
 
-            if (trigger_down)
+            if (trigger_up)
             {
                 if (highlight >= 0)
                     Choose(highlight, column);

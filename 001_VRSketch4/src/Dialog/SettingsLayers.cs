@@ -505,7 +505,7 @@ namespace VRSketch4.Dialog
                 if (mask)
                     mask.SetActive(false);
             };
-            ToolBase.StartUsingTool(tool, ctrl);
+            ToolBase.StartUsingTool(tool, ctrl, true);
         }
 
         private void ChangeLayerVisibility(bool layer0, Model.LayerOrFolder layer_or_folder, bool visibility,

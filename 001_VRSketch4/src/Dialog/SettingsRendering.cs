@@ -495,8 +495,8 @@ namespace VRSketch4.Dialog
 					text_date = string.Format("{0}.{1:D2}", months[((DateTime)option_shadow_time).Month - 1],
 						((DateTime)option_shadow_time).Day);
 				}
-				shadowTimeSlider.GetComponentInChildren<Text>().text = text_time;
-				shadowDateSlider.GetComponentInChildren<Text>().text = text_date;
+				shadowTimeSlider.GetComponentInChildren<Text>(true).text = text_time;
+				shadowDateSlider.GetComponentInChildren<Text>(true).text = text_date;
 			};
 			UnityAction<float> send_time_date = delegate (float a)
 			{
