@@ -9,6 +9,9 @@ public class SunDirectionTests
     public void TheSunPickedWithTheControllerShinesAlongIt()
     {
         Scene.LoadModel();
+        // No teleport is pending (the pick first takes the model out of the warehouse, whose sun
+        // is fixed); one booked by an earlier scene of this process may end late.
+        Assert.True(Scene.FramesUntil(() => Model.TeleportingBase.IsQueueEmpty, 6000));
         // The settings dialog's Rendering page: "sun from date and time" unchecked, then "pick
         // the sun's direction", the controller turned 45 degrees down and 30 to the right, a click.
         Scene.ChooseTool(-1f, -0.65f);
