@@ -5,11 +5,10 @@ using Xunit;
 [Collection("Engine")]
 public class ContinuousMovementTests
 {
-    /// <summary>The head's translation in each `pos` message, read while the Plug prints nothing.</summary>
+    /// <summary>The head's translation in each `pos` message.</summary>
     static List<double[]> Heads()
     {
-        lock (System.Console.Out)
-            return Scene.Received().Where(m => (string)m["cmd"] == "pos").Select(m => m["m"].Skip(13).Take(3).Select(v => (double)v).ToArray()).ToList();
+        return Scene.ReceivedSafely().Where(m => (string)m["cmd"] == "pos").Select(m => m["m"].Skip(13).Take(3).Select(v => (double)v).ToArray()).ToList();
     }
 
     [Fact]

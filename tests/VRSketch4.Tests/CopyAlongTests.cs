@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -18,10 +17,6 @@ public class CopyAlongTests
         }
     }
 
-    /// <summary>What the Plug received, read while it prints nothing (it prints from its own thread).</summary>
-    static List<JObject> Received() { lock (System.Console.Out) return Scene.Received(); }
-    static bool FramesUntilApplied(string op) => Scene.FramesUntil(() => Received().Any(m => (string)m["op_name"] == op), 300);
-
     static Vector3 Inches(double x, double y, double z) => new Vector3((float)(x / 0.0254), (float)(y / 0.0254), (float)(z / 0.0254));
     static Vector3 At(JToken v, int i) => new Vector3((float)v[i], (float)v[i + 1], (float)v[i + 2]);
 
@@ -34,8 +29,8 @@ public class CopyAlongTests
         // from the path start): a copy at the start, at 0.5, 1.0 and 1.5 m.
         Scene.ChooseTool(0.56f, -0.5f);
         Click("-0.37333 0.40213 1.552", "-0.384 0.56 2.34133", "-0.42667 0.40213 1.68");
-        Assert.True(FramesUntilApplied("Copy Along"));
-        var moves = Received().Where(m => (string)m["cmd"] == "edit_move" && (int)m["copy"] == 1)
+        Assert.True(Scene.FramesUntilApplied("Copy Along"));
+        var moves = Scene.ReceivedSafely().Where(m => (string)m["cmd"] == "edit_move" && (int)m["copy"] == 1)
                          .Select(m => m["delta"]).ToList();
         Assert.Equal(4, moves.Count);
         // The first and last copies are not turned: they are 1.5 m apart along the path; the
@@ -47,8 +42,8 @@ public class CopyAlongTests
         // A tube: the path, a point beside it, then 0.1 m out: 24 quads along each of the three
         // segments; the ring at the path start has a radius of 0.1 m.
         Click("-0.37333 0.40213 1.552", "-0.26667 0.464 1.552", "-0.26667 0.42347 1.552");
-        Assert.True(FramesUntilApplied("Tube"));
-        var quads = Received().Where(m => (string)m["cmd"] == "edit_add_face").Select(m => m["v_list"]).ToList();
+        Assert.True(Scene.FramesUntilApplied("Tube"));
+        var quads = Scene.ReceivedSafely().Where(m => (string)m["cmd"] == "edit_add_face").Select(m => m["v_list"]).ToList();
         Assert.Equal(72, quads.Count);
         Assert.All(quads.Take(24), q => Assert.Equal(0.1 / 0.0254, Vector3.Distance(Inches(-2, -2, 0.01), At(q, 0)), 2));
     }

@@ -16,8 +16,8 @@ public class EraserTests
         // The eraser at the middle of the loose edge (-3,-3,0)-(-3,-3,2.5) m of the sample model.
         Scene.ChooseTool(0.56f, 0.5f);
         Scene.Do("right pose -0.64 0.66667 1.36\n" + Click);
-        Assert.True(Scene.FramesUntilReceived("apply", "Erase"));
-        var r = Scene.Received();
+        Assert.True(Scene.FramesUntilApplied("Erase"));
+        var r = Scene.ReceivedSafely();
         var pick = r.Single(m => (string)m["cmd"] == "edit_pick_new_edge");
         Assert.Equal(new[] { -118.110, -118.110, 0 }, pick["v1"].Select(v => System.Math.Round((double)v, 3)));
         Assert.Equal(new[] { -118.110, -118.110, 98.425 }, pick["v2"].Select(v => System.Math.Round((double)v, 3)));
@@ -35,8 +35,8 @@ public class EraserTests
             foreach (int item in items)
                 Menu(item);
         }
-        Assert.True(Scene.FramesUntilReceived("apply", "Paste in place"));
-        var cmds = Scene.Received().Skip(before).Select(m => m["cmd"] + " " + (m["id"] ?? m["op_name"])).ToList();
+        Assert.True(Scene.FramesUntilApplied("Paste in place"));
+        var cmds = Scene.ReceivedSafely().Skip(before).Select(m => m["cmd"] + " " + (m["id"] ?? m["op_name"])).ToList();
         int Find(string c, int from) => cmds.IndexOf(c, from);
         int hide = Find("edit_hide ", Find("edit_pick_group 500", 0));
         Assert.True(hide > 0 && cmds[hide + 1] == "apply Hide", string.Join("\n", cmds));

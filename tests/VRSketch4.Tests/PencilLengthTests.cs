@@ -18,8 +18,8 @@ public class PencilLengthTests
                  "right release Main\nright release TrackpadTouch\nframes 20\n" +
                  "click DistanceKeypad/Canvas/InputField\ntype 0.5\nframes 5\nclick DistanceKeypad/Canvas/UnitsDecimal/m\nframes 10\n" +
                  "right pose 0.25 0.9 1\nframes 5\nright press Main\nframes 3\nright release Main");
-        Assert.True(Scene.FramesUntilReceived("apply", "Line"));
-        var edge = Scene.Received().Single(m => (string)m["cmd"] == "edit_add_edge");
+        Assert.True(Scene.FramesUntilApplied("Line"));
+        var edge = Scene.ReceivedSafely().Single(m => (string)m["cmd"] == "edit_add_edge");
         // The start, in the host's inches: the rig's (0, 0.9, 1) is (0, -4.6875, 2.34375) m.
         Assert.Equal(new[] { 0, -184.547, 92.274 }, edge["v1"].Select(v => System.Math.Round((double)v, 3)));
         Assert.Equal(new[] { 0.5 / 0.0254, -184.547, 92.274 }.Select(v => System.Math.Round(v, 3)), edge["v2"].Select(v => System.Math.Round((double)v, 3)));

@@ -95,4 +95,18 @@ static class Scene
         }
         return condition();
     }
+
+    /// <summary>
+    /// Received, read while nothing is printed: the Plug prints from its own thread through the
+    /// synchronized Console.Out, and reading Output meanwhile can throw.
+    /// </summary>
+    public static List<JObject> ReceivedSafely()
+    {
+        lock (Console.Out)
+            return Received();
+    }
+
+    /// <summary>Runs frames until the Plug has received `apply` with this op_name.</summary>
+    public static bool FramesUntilApplied(string op_name, int max_frames = 300) =>
+        FramesUntil(() => ReceivedSafely().Any(m => (string)m["cmd"] == "apply" && (string)m["op_name"] == op_name), max_frames);
 }

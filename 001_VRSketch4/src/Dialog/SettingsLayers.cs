@@ -505,7 +505,7 @@ namespace VRSketch4.Dialog
                 if (mask)
                     mask.SetActive(false);
             };
-            ToolBase.StartUsingTool(tool, ctrl, true);
+            ToolBase.StartUsingTool(tool, ctrl, wait_for_press_and_release: true);
         }
 
         private void ChangeLayerVisibility(bool layer0, Model.LayerOrFolder layer_or_folder, bool visibility,
