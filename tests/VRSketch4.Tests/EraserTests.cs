@@ -7,7 +7,7 @@ public class EraserTests
     const string Click = "frames 10\nright press Main\nframes 3\nright release Main\nframes 60";
 
     static void Menu(int item) =>
-        Scene.Do($"right pose 0.32 2.5 1.5\nright press Menu\nframes 3\nright release Menu\nframes 10\nclick Popup Menu/Items/Item {item}\nframes 30");
+        Scene.Do($"right pose 0.32 2.5 1.5\nframes 10\nright press Menu\nframes 3\nright release Menu\nframes 10\nclick Popup Menu/Items/Item {item}\nframes 30");
 
     [Fact]
     public void EraserErasesALooseEdgeAndItsMenuHidesUnhidesCutsAndPastes()
