@@ -180,6 +180,7 @@ public partial class SceneLoader
         icon.AddComponent<BoxCollider>().size = new Vector3(0.06f, 0.04f, 0.04f);
         icon.AddComponent<LocalTool>();
         prefabs_to_fill.Add(photo.cameraIconPrefab.gameObject.AddComponent<PhotoDragCamera>());
+        Get<T_CopyAlongSpline>().maximumNumberOfCopies = 60;
     }
 
     static Component AddTool(Transform box, Type type, Vector3 position, bool in_box)

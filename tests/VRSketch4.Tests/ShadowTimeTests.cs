@@ -14,6 +14,9 @@ public class ShadowTimeTests
         Scene.ChooseTool(-1f, -0.65f);   // the configuration entry opens the settings dialog
         const string shadows = "SettingsDialog/Canvas/SettingsRendering/Shadows/";
         Scene.Do($"frames 30\nclick SettingsDialog/Canvas/Rendering\nframes 30");
+        // "sun from date and time" on (the option outlives the scene: an earlier test may have unchecked it).
+        if (!GameObject.Find("SettingsDialog/Canvas/SettingsRendering/UseTimeDate").GetComponent<Toggle>().isOn)
+            Scene.Do("click SettingsDialog/Canvas/SettingsRendering/UseTimeDate\nframes 10");
         var time = GameObject.Find(shadows + "ShadowTime").GetComponent<Slider>();
         Assert.True(time.interactable);
         Assert.Equal(15 * 3600, time.value);
