@@ -34,5 +34,6 @@ namespace TMPro
         public bool richText { get; set; } = true;
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMeshPro : TMP_Text { }
 }
