@@ -49,7 +49,8 @@ static class Scene
         Console.SetOut(TextWriter.Synchronized(Output));
         Run("frames 2");
         StartPlug(plug_args);
-        Assert.True(FramesUntil(() => SceneLoader.Get<ToolSelectionUI>().tools_activated), "the model did not load");
+        // A teleport that a previous scene queued (the statics outlive it, the time restarts) delays the placement.
+        Assert.True(FramesUntil(() => SceneLoader.Get<ToolSelectionUI>().tools_activated && Model.TeleportingBase.IsQueueEmpty), "the model did not load");
     }
 
     /// <summary>Input-script lines (README, "Input script"), run on the current scene.</summary>
@@ -62,7 +63,7 @@ static class Scene
 
     /// <summary>The commands that the Plug received so far, in order.</summary>
     public static List<JObject> Received() =>
-        Output.ToString().Split('\n').Where(l => l.StartsWith("<< {"))
+        Text().Split('\n').Where(l => l.StartsWith("<< {"))
               .Select(l => JObject.Parse(l.Substring(3, l.LastIndexOf('}') - 2))).ToList();
 
     /// <summary>Runs frames until the Plug has received the command (with the op_name, for apply).</summary>
@@ -94,5 +95,12 @@ static class Scene
             Thread.Sleep(5);
         }
         return condition();
+    }
+
+    /// <summary>What was printed so far, read while no other thread (the Plug's) prints.</summary>
+    public static string Text()
+    {
+        lock (Console.Out)
+            return Output.ToString();
     }
 }

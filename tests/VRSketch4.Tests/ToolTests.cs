@@ -48,6 +48,6 @@ public class ToolTests
         AssertAt(edges[2], 0, -0.46875, -5.15625, 3.046875);
         AssertAt(edges[2], 1, -0.46875, -5.15625 - 0.95, 3.046875);
         // The Plug answers the operation's feedback.
-        Assert.True(Scene.FramesUntil(() => Scene.Output.ToString().Contains(">> {\"cmd\":\"cancelwait\""), 300));
+        Assert.True(Scene.FramesUntil(() => Scene.Text().Contains(">> {\"cmd\":\"cancelwait\""), 300));
     }
 }
