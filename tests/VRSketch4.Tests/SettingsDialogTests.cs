@@ -69,4 +69,120 @@ public class SettingsDialogTests
             Assert.True(Vector3.Distance(ahead[i], (Vec(added[i]["target"]) - Vec(added[i]["eye"])).normalized) < 1e-4f, $"target {i}: {added[i]["target"]}");
         }
     }
+
+    /// <summary>
+    /// What a new start of the program reads again: the settings file and the options cached
+    /// from it.
+    /// </summary>
+    static void NextStart()
+    {
+        typeof(MessageBox).GetField("settings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        foreach (var f in typeof(SettingsOptions).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            if (!f.IsLiteral && !f.IsInitOnly)
+                f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+    }
+
+    /// <summary>Runs with the settings file in a new data folder; the usual one is back after.</summary>
+    static void WithNewDataFolder(Action<string> run)
+    {
+        var old = Environment.GetEnvironmentVariable("VRSKETCH4_DATA");
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vrsketch4-" + Guid.NewGuid())).FullName;
+        Environment.SetEnvironmentVariable("VRSKETCH4_DATA", dir);
+        NextStart();
+        try
+        {
+            run(Path.Combine(dir, "persistent", "settings.json"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VRSKETCH4_DATA", old);
+            NextStart();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    static string Setting(string file, string name) =>
+        File.Exists(file) ? (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))[name] : null;
+
+    [Fact]
+    public void OptionsAreSavedInTheSettingsFileAndReadBackAtTheNextStart()
+    {
+        const string Options = "SettingsDialog/Canvas/SettingsOptions/";
+        WithNewDataFolder(file =>
+        {
+            OpenSettings();
+            Scene.Do($"click SettingsDialog/Canvas/Options\nframes 30\nclick {Options}ToolboxFixed\nframes 10\n" +
+                     $"click {Options}ShowAllTools\nframes 10\nclick {Options}RoundAlongAxes\nframes 10");
+            // Off, off and on by default: each click turned one over.
+            Assert.True(Scene.FramesUntil(() => Setting(file, "unity_snap_round_distance") == "0"));
+            Assert.Equal("1", Setting(file, "unity_toolbox_fixed"));
+            Assert.Equal("1", Setting(file, "unity_show_all_tools"));
+
+            NextStart();
+            OpenSettings();
+            Scene.Do("click SettingsDialog/Canvas/Options\nframes 30");
+            Assert.Equal(new[] { true, true, false }, new[] { "ToolboxFixed", "ShowAllTools", "RoundAlongAxes" }.Select(
+                name => GameObject.Find(Options + name).GetComponent<Toggle>().isOn));
+            Scene.Do($"click {Options}ToolboxFixed\nframes 10");
+            Assert.True(Scene.FramesUntil(() => Setting(file, "unity_toolbox_fixed") == "0"));
+            Assert.Equal("1", Setting(file, "unity_show_all_tools"));
+        });
+    }
+
+    [Fact]
+    public void TagsHiddenShownAddedRenamedAndDeleted()
+    {
+        OpenSettings();
+        string Knob(string row, int item) => $"click {Tags}{row}\nclick {Tags}{row}/Knob\nframes 20\nclick Popup Menu/Items/Item {item}\nframes 20\n";
+        // Furniture hidden then shown; the first tag (Untagged) can't be hidden, renamed nor deleted.
+        Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 30\nclick {Tags}Furniture/Visible\nframes 20\nclick {Tags}Furniture/Visible\nframes 20\n" +
+                 $"click {Tags}Untagged/Visible\nframes 20\nclick {Tags}AddTag(Clone)\nframes 20\nclick {Tags}AddTag(Clone)\nframes 20\n" +
+                 Knob("Furniture", 0) + "click TextKeypad/Canvas/InputField\ntype Chairs\nclick TextKeypad/Canvas/Enter\nframes 20\n" +
+                 Knob("Furniture", 1) + Knob("Furniture", 2) + Knob("Untagged", 0) + "click Popup Menu/Items/Item 1\nframes 20");
+        Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["cmd"] == "apply") == 7));
+        Scene.Do("frames 30");
+        var edits = Scene.Received().Where(m => ((string)m["cmd"]).StartsWith("edit_") && (string)m["cmd"] != "edit_set_ctx")
+                         .Select(m => m.ToString(Newtonsoft.Json.Formatting.None));
+        Assert.Equal(new[] {
+            "{\"cmd\":\"edit_change_layer\",\"name\":\"Furniture\",\"op\":\"hide\"}",
+            "{\"cmd\":\"edit_change_layer\",\"name\":\"Furniture\",\"op\":\"show\"}",
+            "{\"cmd\":\"edit_add_layer\",\"folder_id\":0}",
+            "{\"cmd\":\"edit_add_layer\",\"folder_id\":0}",
+            "{\"cmd\":\"edit_rename_layer\",\"name\":\"Furniture\",\"new_name\":\"Chairs\"}",
+            "{\"cmd\":\"edit_delete_layer\",\"name\":\"Furniture\",\"remove_geometry\":0}",
+            "{\"cmd\":\"edit_delete_layer\",\"name\":\"Furniture\",\"remove_geometry\":1}" }, edits);
+    }
+
+    [Fact]
+    public void SkyImagePickedAndTurnedBy60DegreesIsSaved()
+    {
+        WithNewDataFolder(file =>
+        {
+            // The file dialog opens in the pictures folder, here a new one with a 32 x 16 image.
+            var pictures = Path.GetDirectoryName(Path.GetDirectoryName(file));
+            var image = Path.Combine(pictures, "grass.png");
+            File.WriteAllBytes(image, new Texture2D(32, 16).EncodeToPNG());
+            var old = Environment.GetEnvironmentVariable("XDG_PICTURES_DIR");
+            Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", pictures);
+            try
+            {
+                OpenSettings();
+                Scene.Do("click SettingsDialog/Canvas/Rendering\nframes 30\nclick SettingsDialog/Canvas/SettingsRendering/SkyImage\nframes 30\n" +
+                         "click FileOpenDialog/Canvas/Files/Viewport/Content/grass.png\nframes 30");
+                Assert.True(Scene.FramesUntil(() => Setting(file, "unity_skybox") == "0;0;0;1;" + image));
+                // The sky grabbed with the trigger held while the hand turns by 60 degrees.
+                Scene.Do("click SettingsDialog/Canvas/SettingsRendering/SkyOrientation\nframes 10\nright pose 0.2 1.1 0.3 0 0 0\nframes 5\n" +
+                         "right press Main\nframes 5\nright pose 0.2 1.1 0.3 0 30 0\nframes 5\nright pose 0.2 1.1 0.3 0 60 0\nframes 45\n" +
+                         "right release Main\nframes 10\nright press ToolSelection\nframes 3\nright release ToolSelection\nframes 10");
+                Assert.True(Scene.FramesUntil(() => Setting(file, "unity_skybox") != "0;0;0;1;" + image));
+                var words = Setting(file, "unity_skybox").Split(';');
+                Assert.Equal(60f, float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture), 2);
+                Assert.Equal(new[] { "0", "0", "1", image }, new[] { words[0], words[2], words[3], words[4] });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_PICTURES_DIR", old);
+            }
+        });
+    }
 }
