@@ -53,6 +53,6 @@ public class MicrophoneTests
         Assert.InRange(tone.Length / 48000.0, 0.95, 1.05);
         Assert.InRange(tone.Max(x => Math.Abs(x)), 0.45, 0.55);
         int crossings = Enumerable.Range(1, tone.Length - 1).Count(i => tone[i - 1] < 0 != tone[i] < 0);
-        Assert.InRange(crossings / 2.0 / (tone.Length / 48000.0), 430, 450);
+        Assert.True(System.Math.Abs(crossings / 2.0 / (tone.Length / 48000.0) - 440) < 10, $"{crossings} crossings in {tone.Length} samples from {first}");
     }
 }
