@@ -52,7 +52,17 @@ public class MicrophoneTests
         var tone = left.Skip(first).Take(last - first + 1).ToArray();
         Assert.InRange(tone.Length / 48000.0, 0.95, 1.05);
         Assert.InRange(tone.Max(x => Math.Abs(x)), 0.45, 0.55);
-        int crossings = Enumerable.Range(1, tone.Length - 1).Count(i => tone[i - 1] < 0 != tone[i] < 0);
-        Assert.True(System.Math.Abs(crossings / 2.0 / (tone.Length / 48000.0) - 440) < 10, $"{crossings} crossings in {tone.Length} samples from {first}");
+        // Its dominant frequency, from 380 to 500 Hz.
+        double Power(int f)
+        {
+            double re = 0, im = 0;
+            for (int i = 0; i < tone.Length; i++)
+            {
+                re += tone[i] * Math.Cos(2 * Math.PI * f * i / 48000);
+                im += tone[i] * Math.Sin(2 * Math.PI * f * i / 48000);
+            }
+            return re * re + im * im;
+        }
+        Assert.InRange(Enumerable.Range(380, 121).OrderByDescending(Power).First(), 437, 443);
     }
 }
