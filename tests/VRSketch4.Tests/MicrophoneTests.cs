@@ -29,12 +29,11 @@ public class MicrophoneTests
         var output = Path.Combine(dir, "speaker.wav");
         try
         {
-            Scene.LoadModel();
+            SettingsDialogTests.OpenSettings();
             Scene.Do($"mic {Path.Combine(dir, "tone.wav")}\nspeaker {output}");
-            Scene.ChooseTool(-1f, -0.65f);
             // The microphone records in real time: the frames follow it, for 4 s.
             EngineLoop.realTime = true;
-            Scene.Do("frames 30\nclick SettingsDialog/Canvas/Microphone\nframes 210");
+            Scene.Do("click SettingsDialog/Canvas/Microphone\nframes 240");
             EngineLoop.realTime = false;
             AudioSource.WriteOutputWav();
         }

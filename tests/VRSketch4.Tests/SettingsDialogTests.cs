@@ -14,10 +14,14 @@ public class SettingsDialogTests
     const string Scenes = "SettingsDialog/Canvas/SettingsScenes/ScrollView/Viewport/Content/";
     const string Tags = "SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/";
 
-    /// <summary>The model and the settings dialog, opened from the tool box's configuration entry.</summary>
-    static void OpenSettings()
+    /// <summary>
+    /// The model, once the tools work (after its arrival teleport), and the settings dialog,
+    /// opened from the tool box's configuration entry.
+    /// </summary>
+    internal static void OpenSettings()
     {
         Scene.LoadModel();
+        Assert.True(Scene.FramesUntil(() => Model.TeleportingBase.IsQueueEmpty, 3000));
         Scene.ChooseTool(-1f, -0.65f);
         Scene.Do("frames 30");
     }

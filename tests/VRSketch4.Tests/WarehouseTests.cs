@@ -11,10 +11,9 @@ public class WarehouseTests
     public void SearchedModelsArePlacedAtTheController()
     {
         const string Page = "SettingsDialog/Canvas/SettingsWarehouse/";
-        Scene.LoadModel();
-        Scene.ChooseTool(-1f, -0.65f);
+        SettingsDialogTests.OpenSettings();
         // An empty search asks the warehouse nothing and lists nothing.
-        Scene.Do($"frames 30\nclick SettingsDialog/Canvas/Warehouse\nframes 30\nclick {Page}Keyboard/Enter\nframes 60");
+        Scene.Do($"click SettingsDialog/Canvas/Warehouse\nframes 30\nclick {Page}Keyboard/Enter\nframes 60");
         var searches = (System.Collections.IDictionary)typeof(WarehouseData).GetField("results", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         Assert.False(searches.Contains(("", false)));
         Assert.Equal(0, GameObject.Find(Page + "Results/Viewport/Content").transform.childCount);
