@@ -1,9 +1,10 @@
 // Stand-in for the CAD host and its extension, "the Plug": it connects to the
 // front-end on TCP (retrying until it listens), sends the model described in a JSON file, prints
 // every command it receives as one line (and what it sends, prefixed ">>"), and answers each
-// batch's "feedback" with "cancelwait" and "component_image" with a thumbnail. It applies no edit
-// to its model.
-//   dotnet run --project stubs/Plug -- MODEL.json [--host ADDRESS] [--port N]
+// batch's "feedback" with "cancelwait" and "component_image" with a thumbnail; it keeps the undo
+// history (apply, undo, redo) and the open groups' path, and answers save (HostJobs.cs: voice
+// notes, point clouds, the tutorial). It applies no edit to its model.
+//   dotnet run --project stubs/Plug -- MODEL.json [--host ADDRESS] [--port N] [--tutorial N] [--tutorial-video FILE]
 // The address may also come from the environment variable VRSKETCH_HOST (default 127.0.0.1).
 // Messages are a JSON object, a NUL byte, then `rawlength` raw bytes. Model files: see
 // sample_model.json (metres, z up); the entity stream they are encoded in: README, "Entity stream".
@@ -38,7 +39,7 @@ namespace Plug
             }
             if (path == null)
             {
-                Console.Error.WriteLine("usage: Plug MODEL.json [--host ADDRESS] [--port N]");
+                Console.Error.WriteLine("usage: Plug MODEL.json [--host ADDRESS] [--port N] [--tutorial N] [--tutorial-video FILE]");
                 return 2;
             }
             model_file = Path.GetFullPath(path);
