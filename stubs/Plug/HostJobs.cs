@@ -14,7 +14,6 @@ namespace Plug
     {
         static int tutorial_lesson = -1;
         static string tutorial_video;
-        static ModelEncoder host_model;
         static readonly Dictionary<int, (double date, List<byte[]> pages)> voice_notes = new Dictionary<int, (double, List<byte[]>)>();
         static List<byte[]> recording = new List<byte[]>(), playing = new List<byte[]>();
 
@@ -30,9 +29,9 @@ namespace Plug
         /// After the load sequence: the texts' voice notes from the model file (pages files next
         /// to it), its point cloud, then the lesson and its recording that the command line asks.
         /// </summary>
-        static void HostAfterLoad(ModelEncoder model)
+        static void HostAfterLoad()
         {
-            host_model = model;
+            var model = encoder;
             voice_notes.Clear();
             foreach (var t in model.texts.Where(t => t.Value.text["voice_note"] != null))
                 voice_notes[t.Key] = (1, ReadPages(Path.Combine(model.dir, (string)t.Value.text["voice_note"])));
@@ -68,7 +67,7 @@ namespace Plug
             int record = (int?)msg["record"] ?? 0;
             if (cmd == "audio" && (string)msg["subcmd"] == "rec")
                 recording.Add(raw);
-            else if (cmd == "edit_move_text" && record != 0 && host_model.texts.ContainsKey((int)msg["id"]))
+            else if (cmd == "edit_move_text" && record != 0 && encoder.texts.ContainsKey((int)msg["id"]))
             {
                 int id = (int)msg["id"];
                 if (record > 0)
@@ -76,7 +75,7 @@ namespace Plug
                 else
                     voice_notes.Remove(id);
                 recording = new List<byte[]>();
-                foreach (var (json, patch) in host_model.TextPatch(id, record > 0))
+                foreach (var (json, patch) in encoder.TextPatch(id, record > 0))
                     Send(json, patch);
             }
             else if (cmd == "audio" && (string)msg["subcmd"] == "play")

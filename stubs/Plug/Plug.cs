@@ -61,7 +61,7 @@ namespace Plug
                 Console.WriteLine("no my_window received; sending the model anyway");
             foreach (var (json, raw) in messages)
                 Send(json, raw);
-            HostAfterLoad(encoder);
+            HostAfterLoad();
             reader.Join();
             return 0;
         }
