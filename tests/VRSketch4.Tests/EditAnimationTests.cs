@@ -8,7 +8,7 @@ using Xunit;
 public class EditAnimationTests
 {
     /// <summary>The right controller's pose line at a point of the model (metres, z up).</summary>
-    static string At(float x, float y, float z)
+    internal static string At(float x, float y, float z)
     {
         var world = SceneLoader.Get<Model>().transform.TransformPoint(new Vector3(x, z, y));
         var rig = BaroqueUI.Baroque.GetControllers()[1].transform.parent.InverseTransformPoint(world);
