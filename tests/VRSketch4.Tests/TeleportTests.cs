@@ -33,7 +33,7 @@ public class TeleportTests
     }
 
     [Fact]
-    public void TeleportMovesTheHeadToTheAimedFloorPointNotOnAWallAndTheThumbstickSnapTurns()
+    public void TeleportMovesTheHeadToTheAimedFloorPointNotOnAWallAndTheThumbstickOrASwipeSnapTurns()
     {
         Scene.LoadModel();
         Scene.ChooseTool(-0.778f, -0.5f);   // Teleport (row 4, column 1)
@@ -65,5 +65,9 @@ public class TeleportTests
         Assert.True(Vector3.Distance(head.pos, Head().pos) < 0.1f);
         Scene.Do("right thumbstick -1 0\nframes 5\nright thumbstick 0 0\nframes 30");
         Assert.Equal(0f, Head().yaw, 1);
+        // A touchpad swipe to the right turns it too.
+        Scene.Do("right press TrackpadTouch\nright touchpad -0.6 0\nframes 1\nright touchpad 0 0\nframes 1\nright touchpad 0.6 0\nframes 1\n" +
+                 "right release TrackpadTouch\nframes 30");
+        Assert.Equal(-30f, Head().yaw, 1);
     }
 }
