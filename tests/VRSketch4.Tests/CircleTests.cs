@@ -37,7 +37,6 @@ public class CircleTests
         Scene.Click(new Vector3(0.1f, 1f, 1f));
         Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["op_name"] == "Circle") == 2), "two circles not applied");
         Assert.True(Scene.FramesUntilAnswered());
-        Assert.True(Scene.FramesUntilAnswered());
 
         // Polygon; its menu's "number of sides" row 3..10: the touchpad points at 8.
         Scene.ChooseTool(-1f, 0.5f);

@@ -10,10 +10,9 @@ public class ComponentTests
     [Fact]
     public void ThePageListsTheComponentsWithTheirThumbnailsAndPlacesOneAtTheController()
     {
-        Scene.LoadModel();
-        Scene.ChooseTool(-1f, -0.65f);   // the configuration entry opens the settings dialog
+        SettingsDialogTests.OpenSettings();
         const string content = "SettingsDialog/Canvas/SettingsComponents/ScrollView/Viewport/Content";
-        Scene.Do("frames 30\nclick SettingsDialog/Canvas/Components\nframes 90");
+        Scene.Do("click SettingsDialog/Canvas/Components\nframes 90");
 
         // The sample model's component definitions, by name; each thumbnail is asked for and
         // answered in the colour of the component's material (Brick, Wood).

@@ -8,8 +8,6 @@ public class EntityInfoTests
     public void EntityInfoShowsNoSelectionThenTheTableThenTheFloorsArea()
     {
         Scene.LoadModel();
-        // The tools work once the model's arrival teleport is done.
-        Assert.True(Scene.FramesUntil(() => VRSketch4.Model.TeleportingBase.IsQueueEmpty, 3000));
         // The Select tool's menu (Menu button), "entity info...".
         Scene.Do("right press Menu\nframes 3\nright release Menu\nframes 20\nclick Popup Menu/Items/Item 8\nframes 30");
         var dlg = PopupDialogsContainer.GetDialog<EntityInfoDlg>();

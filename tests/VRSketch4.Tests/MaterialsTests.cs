@@ -20,7 +20,6 @@ public class MaterialsTests
         try
         {
             Scene.LoadModel();
-            Assert.True(Scene.FramesUntil(() => VRSketch4.Model.TeleportingBase.IsQueueEmpty, 3000));
             // The paint bucket (tool box, third row, second column), its menu: "materials...".
             Scene.ChooseTool(-0.333f, 0f);
             Scene.Do("right press Menu\nframes 3\nright release Menu\nframes 20\nclick Popup Menu/Items/Item 4\nframes 30\n" +

@@ -8,7 +8,7 @@ using Xunit;
 public class MicrophoneTests
 {
     /// <summary>A WAV file: 16-bit PCM, the given channels and rate.</summary>
-    static void WriteWav(string path, short[] samples, int channels, int rate)
+    internal static void WriteWav(string path, short[] samples, int channels, int rate)
     {
         using (var w = new BinaryWriter(File.Create(path)))
         {
@@ -51,7 +51,12 @@ public class MicrophoneTests
         var tone = left.Skip(first).Take(last - first + 1).ToArray();
         Assert.InRange(tone.Length / 48000.0, 0.95, 1.05);
         Assert.InRange(tone.Max(x => Math.Abs(x)), 0.45, 0.55);
-        // Its dominant frequency, from 380 to 500 Hz.
+        Assert.InRange(DominantFrequency(tone), 437, 443);
+    }
+
+    /// <summary>The dominant frequency of a sound at 48 kHz, from 380 to 500 Hz.</summary>
+    internal static int DominantFrequency(double[] tone)
+    {
         double Power(int f)
         {
             double re = 0, im = 0;
@@ -62,6 +67,6 @@ public class MicrophoneTests
             }
             return re * re + im * im;
         }
-        Assert.InRange(Enumerable.Range(380, 121).OrderByDescending(Power).First(), 437, 443);
+        return Enumerable.Range(380, 121).OrderByDescending(Power).First();
     }
 }

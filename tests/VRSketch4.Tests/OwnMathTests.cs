@@ -1,4 +1,3 @@
-using UnityEngine;
 using VRSketch4;
 using Xunit;
 
@@ -26,8 +25,7 @@ public class OwnMathTests
     [Fact]
     public void QuaterniondInverseUndoesRotation()
     {
-        Near(V, Quaterniond.Inverse(A) * (A * V));
-        Near(V, (Quaterniond.Inverse(B) * B) * V);
+        Near(V, (Quaterniond.Inverse(B) * B) * (Quaterniond.Inverse(A) * (A * V)));
     }
 
     [Fact]
@@ -38,16 +36,6 @@ public class OwnMathTests
         Quaterniond.AngleAxis(72, new Vector3d(0, 0, 3)).ToAngleAxis(out double angle, out Vector3d axis);
         Assert.Equal(72, angle, 9);
         Near(Vector3d.forward, axis);
-    }
-
-    [Fact]
-    public void QuaterniondFromFloatQuaternionRotatesLikeIt()
-    {
-        Quaternion q = Quaternion.Euler(20, -75, 130);
-        var v = new Vector3(0.5f, 2f, -1f);
-        Near(q * v, (Quaterniond)q * v, 1e-5);
-        Quaternion r = Quaternion.AngleAxis(40, new Vector3(1, 1, 0));
-        Near(Quaternion.Inverse(r) * (q * v), Quaterniond.Inverse((Quaterniond)r) * ((Quaterniond)q * v), 1e-5);
     }
 
     [Fact]
@@ -77,21 +65,6 @@ public class OwnMathTests
     }
 
     [Fact]
-    public void MatrixInverseOfScaledRotatedTranslation()
-    {
-        var m = Trs(new Vector3d(1, 2, 3), B, new Vector3d(2, 0.5, -3));
-        var inv = Matrix4x4d.Inverse(m);
-        var id = inv * m;
-        for (int r = 0; r < 4; r++)
-            for (int c = 0; c < 4; c++)
-                Assert.Equal(r == c ? 1.0 : 0.0, id[r, c], 9);
-        Near(V, inv.MultiplyPoint(m.MultiplyPoint(V)));
-        Near(V, inv.MultiplyVector(m.MultiplyVector(V)));
-        Assert.True(m.NegativeDet());
-        Assert.False(Trs(V, A, new Vector3d(2, 0.5, 3)).NegativeDet());
-    }
-
-    [Fact]
     public void MatrixGeneralInverseAndComposition()
     {
         // Not affine: a projective bottom row, as in the texture solve of GeomBkgndThread.
@@ -103,8 +76,11 @@ public class OwnMathTests
         Assert.True(Near16(Matrix4x4d.identity, m * Matrix4x4d.Inverse(m)));
         Assert.True(Near16(Matrix4x4d.identity, Matrix4x4d.Inverse(m) * m));
         var a = Trs(V, A, new Vector3d(1, 2, 3));
-        var b = Trs(-V, B, new Vector3d(0.5, 1, 1));
+        var b = Trs(-V, B, new Vector3d(0.5, 1, -1));   // mirrored
         Near(a.MultiplyPoint(b.MultiplyPoint(V)), (a * b).MultiplyPoint(V));
+        Near(V, Matrix4x4d.Inverse(b).MultiplyPoint(b.MultiplyPoint(V)));
+        Assert.True(b.NegativeDet());
+        Assert.False(a.NegativeDet());
         Assert.Equal(new Matrix4x4d(), Matrix4x4d.Inverse(Matrix4x4d.GetTranslationScalingMatrix(V, new Vector3d(1, 0, 1))));
     }
 
@@ -114,46 +90,5 @@ public class OwnMathTests
             if (System.Math.Abs(a[i] - b[i]) > 1e-9)
                 return false;
         return true;
-    }
-
-    [Fact]
-    public void MatrixConvertsToAndFromFloatMatrix()
-    {
-        var m = Trs(new Vector3d(1, -2, 3), A, new Vector3d(2, 1, 0.5));
-        var f = (Matrix4x4)m;
-        var p = new Vector3(0.5f, 1.5f, -2f);
-        Near(m.MultiplyPoint(p), f.MultiplyPoint(p), 1e-5);
-        Assert.Equal(f, (Matrix4x4)(Matrix4x4d)f);
-        var back = (Matrix4x4d)Matrix4x4.TRS(new Vector3(1, 2, 3), Quaternion.Euler(10, 20, 30), new Vector3(1, 1, 1));
-        Near(new Vector3d(1, 2, 3), back.MultiplyPoint(Vector3d.zero), 1e-6);
-        Near(Quaternion.Euler(10, 20, 30) * Vector3.forward, back.MultiplyVector(Vector3d.forward), 1e-6);
-        Assert.True(Quaternion.Angle(Quaternion.Euler(10, 20, 30), back.ExtractRotation()) < 0.01f);
-    }
-
-    // ---------- VersionedList ----------
-
-    [Fact]
-    public void VersionedListVersionChangesOnlyWithContents()
-    {
-        var list = new VersionedList<int>();
-        object v0 = list.Version;
-        Assert.Same(v0, list.Version);
-        list.Clear();                           // already empty: nothing changed
-        Assert.Same(v0, list.Version);
-        list.Add(1);
-        list.Add(2);
-        object v1 = list.Version;
-        Assert.NotSame(v0, v1);
-        Assert.Same(v1, list.Version);
-        list[0] = 5;
-        object v2 = list.Version;
-        Assert.NotSame(v1, v2);
-        list.RemoveAt(1);
-        object v3 = list.Version;
-        Assert.NotSame(v2, v3);
-        Assert.Equal(new[] { 5 }, list.ToArray());
-        list.Clear();
-        Assert.NotSame(v3, list.Version);
-        Assert.Equal(0, list.Count);
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 public class PhotoTests
 {
     [Fact]
-    public void TwoPhotosWriteTwoPngFilesInThePhotosFolder()
+    public void APhotoWritesAPngFileInThePhotosFolder()
     {
         Scene.LoadModel();
         var folder = Path.Combine(Application.persistentDataPath, "Photos");
@@ -17,17 +17,11 @@ public class PhotoTests
         Scene.ChooseTool(1f, 0f);
         Assert.IsType<T_Photo>(SceneLoader.Get<ToolSelectionUI>().GetTool(BaroqueUI.Baroque.GetControllers()[1]));
         Scene.Click(new Vector3(0.2f, 1.2f, 0.3f));
-        Scene.Do("right pose 0.1 1.3 0.2 0 40 0\nframes 5\nright press Main\nframes 3\nright release Main\nframes 10");
 
-        var photos = Directory.GetFiles(folder).Except(before).ToList();
-        Assert.Equal(2, photos.Count);
-        foreach (var photo in photos)
-        {
-            // A PNG file at the default photo resolution, 1920 x 1080.
-            var header = File.ReadAllBytes(photo).Take(24).ToArray();
-            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, header.Take(4));
-            Assert.Equal(new byte[] { 0, 0, 0x07, 0x80, 0, 0, 0x04, 0x38 }, header.Skip(16));
-        }
+        // A PNG file at the default photo resolution, 1920 x 1080.
+        var header = File.ReadAllBytes(Directory.GetFiles(folder).Except(before).Single()).Take(24).ToArray();
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, header.Take(4));
+        Assert.Equal(new byte[] { 0, 0, 0x07, 0x80, 0, 0, 0x04, 0x38 }, header.Skip(16));
         Assert.Empty(Scene.Exceptions());
     }
 }

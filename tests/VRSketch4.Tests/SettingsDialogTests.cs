@@ -21,7 +21,6 @@ public class SettingsDialogTests
     internal static void OpenSettings()
     {
         Scene.LoadModel();
-        Assert.True(Scene.FramesUntil(() => Model.TeleportingBase.IsQueueEmpty, 3000));
         Scene.ChooseTool(-1f, -0.65f);
         Scene.Do("frames 30");
     }
@@ -155,6 +154,7 @@ public class SettingsDialogTests
             "{\"cmd\":\"edit_rename_layer\",\"name\":\"Furniture\",\"new_name\":\"Chairs\"}",
             "{\"cmd\":\"edit_delete_layer\",\"name\":\"Furniture\",\"remove_geometry\":0}",
             "{\"cmd\":\"edit_delete_layer\",\"name\":\"Furniture\",\"remove_geometry\":1}" }, edits);
+        Assert.Equal(new[] { "Hide tag", "Show tag" }, Scene.Received().Where(m => (string)m["cmd"] == "apply").Select(m => (string)m["op_name"]).Take(2));
     }
 
     [Fact]

@@ -10,10 +10,9 @@ public class ShadowTimeTests
     [Fact]
     public void MovingTheTimeSliderSendsTheShadowTimeItShows()
     {
-        Scene.LoadModel();   // the sample model's shadow time: 2024-06-21 15:00
-        Scene.ChooseTool(-1f, -0.65f);   // the configuration entry opens the settings dialog
+        SettingsDialogTests.OpenSettings();   // the sample model's shadow time: 2024-06-21 15:00
         const string shadows = "SettingsDialog/Canvas/SettingsRendering/Shadows/";
-        Scene.Do($"frames 30\nclick SettingsDialog/Canvas/Rendering\nframes 30");
+        Scene.Do("click SettingsDialog/Canvas/Rendering\nframes 30");
         // "sun from date and time" on (the option outlives the scene: an earlier test may have unchecked it).
         if (!GameObject.Find("SettingsDialog/Canvas/SettingsRendering/UseTimeDate").GetComponent<Toggle>().isOn)
             Scene.Do("click SettingsDialog/Canvas/SettingsRendering/UseTimeDate\nframes 10");

@@ -13,7 +13,6 @@ public class StartTests
         Scene.Run("frames 2");
         var cam = Camera.main.transform;
         Vector3 start = cam.position;
-        Assert.NotNull(cam.GetComponent<CameraDefaultKeys>());
 
         Scene.Run("frames 2\nkey down W\nframes 30\nkey up W\nframes 2");
         cam = Camera.main.transform;

@@ -8,12 +8,11 @@ public class SunDirectionTests
     [Fact]
     public void TheSunPickedWithTheControllerShinesAlongIt()
     {
-        Scene.LoadModel();
+        SettingsDialogTests.OpenSettings();
         // The settings dialog's Rendering page: "sun from date and time" unchecked (the option
         // outlives the scene), then "pick
         // the sun's direction", the controller turned 45 degrees down and 30 to the right, a click.
-        Scene.ChooseTool(-1f, -0.65f);
-        Scene.Do("frames 20\nclick SettingsDialog/Canvas/Rendering\nframes 30");
+        Scene.Do("click SettingsDialog/Canvas/Rendering\nframes 30");
         if (GameObject.Find("SettingsDialog/Canvas/SettingsRendering/UseTimeDate").GetComponent<UnityEngine.UI.Toggle>().isOn)
             Scene.Do("click SettingsDialog/Canvas/SettingsRendering/UseTimeDate\nframes 10");
         Scene.Do("click SettingsDialog/Canvas/SettingsRendering/PickSun\nframes 10\n" +

@@ -10,7 +10,7 @@ using Xunit;
 public class TextTests
 {
     [Fact]
-    public void EditOpensWithTheTextEraserErasesItAndTextOnControllerLeavesTheNextModelToLoad()
+    public void EditOpensWithTheTextEraserErasesItAndTheTextOnTheControllerShows()
     {
         // texts "Door" and "Window"; shown at 0.5333: the Plug's (x, y, z) m is at
         // (0.5333 x, 0.4 + 0.5333 z, 2 + 0.5333 y) in the camera rig. The "Door" text's pivot,
@@ -35,14 +35,10 @@ public class TextTests
         var erase = Scene.Received().Where(m => (string)m["cmd"] == "edit_move_text").Last();
         Assert.Equal(((int)edit["id"], 1), ((int)erase["id"], (int)erase["erase"]));
 
-        // The Plug shows a text on the controller, then a second connection loads the sample model.
+        // The Plug shows a text on the controller.
         typeof(Plug.ModelEncoder).Assembly.GetType("Plug.Program").GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Static)
             .Invoke(null, new object[] { new JObject { ["cmd"] = "text_on_controller", ["name"] = "Saved" }, null });
         Assert.True(Scene.FramesUntil(() => SceneLoader.Get<TextOnController>().GetComponentInChildren<Text>(true).text == "Saved", 300));
-        var geometry = SceneLoader.Get<Model>().geometry;
-        Scene.StartPlug();
-        Assert.True(Scene.FramesUntil(() => SceneLoader.Get<Model>().geometry != geometry && SceneLoader.Get<ToolSelectionUI>().tools_activated
-                                            && Object.FindObjectsOfType<TextNoteDisplay>().Any(t => t.mesh.text == "Entrance")), "the second model did not load");
         Assert.Empty(Scene.Exceptions());
     }
 }

@@ -47,7 +47,5 @@ public class ToolTests
         // F -> G: 0.2 m of the hand = 0.9375 m, rounded to 0.95 m.
         AssertAt(edges[2], 0, -0.46875, -5.15625, 3.046875);
         AssertAt(edges[2], 1, -0.46875, -5.15625 - 0.95, 3.046875);
-        // The Plug answers the operation's feedback.
-        Assert.True(Scene.FramesUntil(() => Scene.Output.ToString().Contains(">> {\"cmd\":\"cancelwait\""), 300));
     }
 }

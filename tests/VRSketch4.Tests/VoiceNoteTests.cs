@@ -13,15 +13,7 @@ public class VoiceNoteTests
     {
         // A 1 s, 440 Hz tone (44.1 kHz mono 16-bit) for the microphone.
         string mic = Path.GetTempFileName(), speaker = Path.GetTempFileName();
-        using (var w = new BinaryWriter(File.Create(mic)))
-        {
-            w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + 88200);
-            w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16); w.Write((short)1); w.Write((short)1);
-            w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16);
-            w.Write(System.Text.Encoding.ASCII.GetBytes("data")); w.Write(88200);
-            for (int i = 0; i < 44100; i++)
-                w.Write((short)(0.5 * Math.Sin(2 * Math.PI * 440 * i / 44100) * 32767));
-        }
+        MicrophoneTests.WriteWav(mic, Enumerable.Range(0, 44100).Select(i => (short)(0.5 * Math.Sin(2 * Math.PI * 440 * i / 44100) * 32767)).ToArray(), 1, 44100);
         Scene.LoadModel("voice_model.json");
         Scene.Do($"mic {mic}\nspeaker {speaker}");
         // The Text tool; the trigger on the loudspeaker of "Door" opens its player, which records 1.5 s.
@@ -48,8 +40,7 @@ public class VoiceNoteTests
             left[i] = BitConverter.ToInt16(bytes, 44 + 4 * i) / 32767.0;
         int first = Array.FindIndex(left, x => Math.Abs(x) > 0.01), last = Array.FindLastIndex(left, x => Math.Abs(x) > 0.01);
         Assert.InRange((last - first) / 48000.0, 0.9, 1.2);
-        int crossings = Enumerable.Range(first + 1, last - first).Count(i => left[i - 1] < 0 != left[i] < 0);
-        Assert.InRange(crossings / 2.0 / ((last - first) / 48000.0), 430, 450);
+        Assert.InRange(MicrophoneTests.DominantFrequency(left.Skip(first).Take(last - first + 1).ToArray()), 437, 443);
 
         // The record button of the player, ready to play again, erases the note.
         Scene.Do("click AudioDlgPlayer/Canvas/Rec\nframes 20");
