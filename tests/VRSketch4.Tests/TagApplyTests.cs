@@ -10,7 +10,7 @@ public class TagApplyTests
         // The settings dialog from the tool box; on its Tags page, the "Group" button of the
         // first tag, then the trigger held from table 500 to table 501.
         SettingsDialogTests.OpenSettings();
-        Scene.Do("click SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/Untagged\n" +
+        Scene.Do("click SettingsDialog/Canvas/Tags\nframes 30\nclick SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/Untagged\n" +
                  "click SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/Untagged/Group\nframes 20\n" +
                  "right pose 0.32 0.9 1.5 25.5 0 0\nframes 10\nright press Main\nframes 10\n" +
                  "right pose 0.32 0.9 1.5 17.2 -39.9 0\nframes 10\nright release Main");
