@@ -16,7 +16,6 @@ namespace BaroqueUI
     public static class Baroque
     {
         static Controller[] controllers;
-        static Color fade_color = Color.clear;
 
         /* Both hands, left (index 0) then right (index 1), tracked or not. */
         public static Controller[] GetControllers()
@@ -47,10 +46,9 @@ namespace BaroqueUI
             return Camera.allCameras;
         }
 
-        /* The view fades to 'color' over 'duration' seconds; nothing is drawn here, the target is kept. */
+        /* The view fades to 'color' over 'duration' seconds; nothing is drawn here. */
         public static void FadeToColor(Color color, float duration)
         {
-            fade_color = color;
         }
     }
 
@@ -81,9 +79,6 @@ namespace BaroqueUI
         Vector2 _touchpadPosition;
         Vector3 _velocity, _angularVelocity;
         bool _tracking;
-        string[] hints = new string[5];
-        CreateCustomHint custom_hint;
-        bool scroll_wheel;
 
         SteamVR_Input_Sources source => index == 0 ? SteamVR_Input_Sources.LeftHand : SteamVR_Input_Sources.RightHand;
 
@@ -120,18 +115,15 @@ namespace BaroqueUI
             SteamVR_Input.GetAction<SteamVR_Action_Vibration>("Haptic").Execute(0f, seconds, 1f / seconds, 1f, source);
         }
 
-        /* Text hints next to the trigger, grip, joystick, touchpad and menu button, or custom ones; only kept. */
+        /* Text hints next to the trigger, grip, joystick, touchpad and menu button, or custom ones; nothing is shown here. */
         public void SetControllerHints(string trigger, string grip, string joystick, string touchpad, string menu,
                                        CreateCustomHint create_custom_hint)
         {
-            hints = new[] { trigger, grip, joystick, touchpad, menu };
-            custom_hint = create_custom_hint;
         }
 
-        /* Shows the scroll wheel on the touchpad; only kept. */
+        /* Shows the scroll wheel on the touchpad; nothing is shown here. */
         public void SetScrollWheel(bool enabled)
         {
-            scroll_wheel = enabled;
         }
 
         /* One T per controller in 'array' (made or grown on demand), returned by reference. */

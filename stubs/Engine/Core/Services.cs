@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (Time, Debug, Application, Event, KeyCode, Screen, LayerMask, SystemInfo, QualitySettings, XR, SceneManagement, Profiling).
+// Stand-in for the Unity engine (Time, Debug, Application, Event, KeyCode, LayerMask, SystemInfo, QualitySettings, XR, SceneManagement, Profiling).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -79,8 +79,6 @@ namespace UnityEngine
         }
 
         public static string persistentDataPath => Dir("persistent");
-        public static bool isPlaying => true;
-        public static string version => "4.0";
         public static event UnityAction onBeforeRender;
 
         public static void Quit() => EngineLoop.quitRequested = true;
@@ -149,12 +147,6 @@ namespace UnityEngine
         LeftControl = 306, RightAlt = 307, LeftAlt = 308, RightCommand = 309, LeftCommand = 310, LeftWindows = 311,
         RightWindows = 312, AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
-    }
-
-    public static class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
     }
 
     public struct LayerMask

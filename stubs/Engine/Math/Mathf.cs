@@ -45,7 +45,6 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
@@ -71,7 +70,6 @@ namespace UnityEngine
 
         static double Next() { lock (mutex) return rng.NextDouble(); }
 
-        public static float value => (float)Next();
         public static float Range(float min, float max) => min + (max - min) * (float)Next();
         public static int Range(int min, int max) => max <= min ? min : min + (int)Math.Min(max - min - 1, Math.Floor(Next() * (max - min)));
         public static Vector3 onUnitSphere

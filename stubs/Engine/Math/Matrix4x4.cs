@@ -159,7 +159,6 @@ namespace UnityEngine
 
         public Matrix4x4 inverse { get { Solve(out var r); return r; } }
         public float determinant => Solve(out _);
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
 
         public Vector3 lossyScale
         {

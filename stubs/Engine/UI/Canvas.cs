@@ -26,7 +26,6 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         Color m_Color = Color.white;
-        public bool cull { get; set; }
         public Color GetColor() { return m_Color; }
         public void SetColor(Color color) { m_Color = color; }
         public void SetAlpha(float alpha) { m_Color.a = alpha; }
@@ -75,8 +74,6 @@ namespace UnityEngine
         public int characterCount { get; private set; }
         public int lineCount { get; private set; }
         public Rect rectExtents { get; private set; }
-
-        public void Invalidate() { }
 
         public bool Populate(string str, TextGenerationSettings settings)
         {

@@ -101,8 +101,6 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
 
-        GameObject m_PointerPress;
-
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public List<GameObject> hovered = new List<GameObject>();

@@ -22,7 +22,6 @@ namespace UnityEngine.UI
         [NonSerialized] string m_OriginalText = "";
         [NonSerialized] int m_CaretPosition, m_CaretSelectPosition;   // selection anchor and focus (the caret)
         [NonSerialized] bool m_AllowInput, m_WasCanceled;
-        int m_CharacterLimit;
 
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
@@ -58,8 +57,6 @@ namespace UnityEngine.UI
             value = value.Replace("\0", "");
             if (lineType == LineType.SingleLine)
                 value = value.Replace("\n", "").Replace("\t", "");
-            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit)
-                value = value.Substring(0, m_CharacterLimit);
             if (m_Text == value)
                 return;
             m_Text = value;
@@ -214,14 +211,7 @@ namespace UnityEngine.UI
         {
             if (readOnly)
                 return;
-            bool hadSelection = HasSelection();
             DeleteSelection();
-            if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
-            {
-                if (hadSelection)
-                    Changed();
-                return;
-            }
             m_Text = m_Text.Insert(m_CaretPosition, c.ToString());
             m_CaretPosition = m_CaretSelectPosition = m_CaretPosition + 1;
             Changed();

@@ -492,7 +492,7 @@ namespace UnityEngine.UI
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
+        Scrollbar m_VerticalScrollbar;
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
@@ -584,9 +584,8 @@ namespace UnityEngine.UI
             else
                 v.y = 0;
             velocity = v;
-            var bar = axis == 0 ? m_HorizontalScrollbar : m_VerticalScrollbar;
-            if (bar != null)
-                bar.SetValueWithoutNotify(GetNormalizedPosition(axis));
+            if (axis == 1 && m_VerticalScrollbar != null)
+                m_VerticalScrollbar.SetValueWithoutNotify(GetNormalizedPosition(1));
             onValueChanged.Invoke(normalizedPosition);
         }
     }
@@ -610,7 +609,6 @@ namespace UnityEngine.UI
         List<OptionData> m_Options = new List<OptionData>();
         int m_Value;
 
-        public RectTransform template { get; set; }
         public Text captionText { get; set; }
         public Image captionImage { get; set; }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
