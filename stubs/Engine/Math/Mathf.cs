@@ -70,8 +70,6 @@ namespace UnityEngine
 
         static double Next() { lock (mutex) return rng.NextDouble(); }
 
-        public static float Range(float min, float max) => min + (max - min) * (float)Next();
-        public static int Range(int min, int max) => max <= min ? min : min + (int)Math.Min(max - min - 1, Math.Floor(Next() * (max - min)));
         public static Vector3 onUnitSphere
         {
             get

@@ -66,25 +66,6 @@ namespace UnityEngine
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) =>
             Angle(from, to) * (Dot(axis, Cross(from, to)) < 0f ? -1f : 1f);
 
-
-        // Spherical interpolation of direction, linear interpolation of length.
-        public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
-        {
-            float ma = a.magnitude, mb = b.magnitude;
-            if (ma < kEpsilon || mb < kEpsilon)
-                return LerpUnclamped(a, b, t);
-            Vector3 na = a / ma, nb = b / mb;
-            float dot = Mathf.Clamp(Dot(na, nb), -1f, 1f);
-            float len = ma + (mb - ma) * t;
-            if (dot > 0.9999f)
-                return LerpUnclamped(na, nb, t).normalized * len;
-            Vector3 axis = Cross(na, nb);
-            if (axis.sqrMagnitude < 1e-12f)
-                axis = Cross(na, Math.Abs(na.x) < 0.9f ? right : up);
-            float ang = (float)Math.Acos(dot) * t * Mathf.Rad2Deg;
-            return Quaternion.AngleAxis(ang, axis) * na * len;
-        }
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
