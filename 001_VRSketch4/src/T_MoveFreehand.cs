@@ -718,7 +718,7 @@ namespace VRSketch4
                 }
 
                 if (is_already_continuing)
-                    CustomHint(follow_ctrl, hint: "done");
+                    CustomHint(follow_ctrl, null, touchpad_hint: "done");
             }
         }
 

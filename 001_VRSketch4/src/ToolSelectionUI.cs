@@ -387,10 +387,7 @@ public class ToolSelectionUI : MonoBehaviour
             else if (touchpad_down && tools_activated)
             {
                 if (ToolBase.CurrentlyUsingSomeTool)
-                {
-                    if (!SceneLoader.Get<TextOnController>().ScrollWheelEnabled())
-                        ToolCancel();
-                }
+                    ToolCancel();
                 else if (toolbox_ctrl == null && CanShowMenuNow())
                     OpenToolBox(ctrl);
             }

@@ -82,4 +82,26 @@ public class MoveTests
                     received.Single(m => (string)m["cmd"] == "edit_move")["delta"].ToObject<double[]>());
         Assert.Empty(Scene.Exceptions());
     }
+
+    [Fact]
+    public void RepeatedFreehandCopiesEndWithATouchpadPress()
+    {
+        Scene.LoadModel();
+        Scene.ChooseTool(1f, -0.5f);
+        // "copy" in the tool's menu (below undo, redo, save); table 500 dragged 0.5 m along x, then a click places a second copy.
+        Scene.Do("right pose 0.2 1.5 0.3\nframes 5\nright press Menu\nframes 3\nright release Menu\nframes 20\nclick Popup Menu/Items/Item 4\nframes 10\n" +
+                 "right pose 0.32 0.56 2.21333\nframes 10\nright press Main\nframes 5\nright pose 0.384 0.56 2.21333\nframes 10\n" +
+                 "right pose 0.42667 0.56 2.21333\nframes 10\nright release Main\nframes 10");
+        Assert.True(Scene.FramesUntilReceived("apply"), "no copy applied");
+        Scene.Do("right press Main\nframes 3\nright release Main\nframes 10");
+        Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["cmd"] == "apply") == 2, 300), "the copies did not go on");
+        // A touchpad press ends the copies (the tool shows its scroll wheel); the next click sends nothing.
+        Scene.Do("right press ToolSelection\nframes 3\nright release ToolSelection\nframes 10\nright press Main\nframes 3\nright release Main");
+        Scene.FramesUntil(() => false, 60);
+        var copies = Scene.Received().Where(m => (string)m["cmd"] == "edit_move").ToList();
+        Assert.Equal(2, copies.Count);
+        Assert.All(copies, m => Assert.Equal(1, (int)m["copy"]));
+        AssertDelta(new[] { 1.0 * INCH, 0, 0 }, copies[1]["delta"].ToObject<double[]>().Skip(12).Take(3).ToArray());
+        Assert.Empty(Scene.Exceptions());
+    }
 }
