@@ -119,7 +119,6 @@ public partial class SceneLoader
         foreach (var root in scene_roots)
             foreach (var component in root.GetComponentsInChildren<MonoBehaviour>(true))
                 FillPlaceholders(component);
-        WarehouseStandIn.WarehouseServer.Start();
     }
 
     // Once every object of the scene is awake: the selection, then the tools' statics.

@@ -49,6 +49,7 @@ namespace Player
             EngineLoop.realTime = realTime;
             last_mouse = Vector2.zero;
             last_button = 0;
+            WarehouseStandIn.WarehouseServer.Start();   // the web service is up before the scene starts
             new GameObject("SceneLoader").AddComponent<SceneLoader>();
             var lines = scriptText.Split('\n');
             int code = 0;
