@@ -1,6 +1,6 @@
 // Stand-in for the model warehouse web service of the CAD host: a small HTTP server on 127.0.0.1,
-// started in-process by the Player before the scene, answering WarehouseData's searches from a folder of sample models (samples/*.json: the
-// Plug's model format plus "author" and "tags").
+// started in-process by the Player before the scene, answering WarehouseData's searches from a folder of
+// sample models (samples/*.json: the Plug's model format plus "author" and "tags").
 using System;
 using System.Collections.Generic;
 using System.IO;
