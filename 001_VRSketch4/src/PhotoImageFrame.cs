@@ -42,7 +42,11 @@ namespace VRSketch4
         static string Folder(string name)
         {
             string dir = Path.Combine(Application.persistentDataPath, name);
-            Directory.CreateDirectory(dir);
+            try
+            {
+                Directory.CreateDirectory(dir);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }    // writing there fails, and says so
             return dir;
         }
 
