@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using BaroqueUI;
 using TMPro;
 using UnityEngine;
@@ -13,7 +14,8 @@ namespace VRSketch4
     /// in the world (on the headset, or a camera fixed in the model or in the room). A photo is
     /// rendered at the photo resolution and written as a PNG file in the data folder's "Photos".
     /// A video follows one controller's camera with a GlobalCameraFollowsPosition, writing a PNG
-    /// image per frame at the video frame rate in a folder of the data folder's "Videos".
+    /// image per frame at the video frame rate in a folder of the data folder's "Videos", and its
+    /// sound (VideoSound) beside them unless the settings say "no audio".
     /// </summary>
     public class PhotoImageFrame : MonoBehaviour
     {
@@ -170,6 +172,12 @@ namespace VRSketch4
             follow.mode = mode;
             follow.resolution = res;
             follow.folder = folder;
+            if (res.no_audio != 2)
+            {
+                follow.sound = FindObjectOfType<AudioListener>().gameObject.AddComponent<VideoSound>();
+                follow.sound.folder = folder;
+                follow.sound.separate = res.no_audio == 1;
+            }
         }
 
         public static void StopVideoRecording()
@@ -237,6 +245,7 @@ namespace VRSketch4
             internal T_Photo.Mode mode;
             internal T_Photo.ImageResolutionSettings resolution;
             internal string folder;
+            internal VideoSound sound;
 
             Camera cam;
             float next_capture;
@@ -271,6 +280,84 @@ namespace VRSketch4
                 string path = Path.Combine(folder, string.Format("frame {0:D6}.png", ++frame_number));
                 if (!Capture(cam, resolution.width, resolution.height, path))
                     StopVideoRecording(got_error: true);
+            }
+
+            void OnDestroy()
+            {
+                if (sound != null)
+                    Destroy(sound);
+            }
+        }
+
+        /// <summary>
+        /// The sound of a video, on the audio listener's object: the microphone (through
+        /// AudioMicrophoneCapture) and what the listener hears (OnAudioFilterRead). When the
+        /// recording ends it is written beside the frames, 16-bit at the output rate: "audio.wav"
+        /// with both mixed, or separately "microphone.wav" (mono) and "played.wav".
+        /// </summary>
+        public class VideoSound : MonoBehaviour
+        {
+            internal string folder;
+            internal bool separate;
+            AudioMicrophoneCapture mic;
+            readonly List<float> mic_samples = new List<float>(), played = new List<float>();
+            int mic_rate = AudioSettings.outputSampleRate, channels = 2;
+
+            void Start()
+            {
+                mic = new AudioMicrophoneCapture();
+                mic.OnReceiveData = (buffer, rate) => { mic_rate = rate; mic_samples.AddRange(buffer); };
+                mic.StartCapture();
+            }
+
+            void Update()
+            {
+                mic.UpdateSubscribers();
+            }
+
+            void OnAudioFilterRead(float[] data, int channels)   // on the audio thread
+            {
+                lock (played)
+                {
+                    this.channels = channels;
+                    played.AddRange(data);
+                }
+            }
+
+            void OnDestroy()
+            {
+                mic?.StopCapture();
+                int rate = AudioSettings.outputSampleRate;
+                var voice = new float[(long)mic_samples.Count * rate / mic_rate];
+                for (int i = 0; i < voice.Length; i++)
+                    voice[i] = mic_samples[(int)((long)i * mic_rate / rate)];
+                float[] heard;
+                lock (played)
+                    heard = played.ToArray();
+                if (separate)
+                {
+                    WriteWav(Path.Combine(folder, "microphone.wav"), voice, 1, rate);
+                    WriteWav(Path.Combine(folder, "played.wav"), heard, channels, rate);
+                    return;
+                }
+                var both = new float[Math.Max(heard.Length, voice.Length * channels)];
+                for (int i = 0; i < both.Length; i++)
+                    both[i] = (i < heard.Length ? heard[i] : 0f) + (i / channels < voice.Length ? voice[i / channels] : 0f);
+                WriteWav(Path.Combine(folder, "audio.wav"), both, channels, rate);
+            }
+        }
+
+        /// <summary>Interleaved samples, -1 to 1, as a 16-bit PCM WAV file.</summary>
+        static void WriteWav(string path, float[] data, int channels, int rate)
+        {
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + data.Length * 2);
+                w.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16); w.Write((short)1); w.Write((short)channels);
+                w.Write(rate); w.Write(rate * channels * 2); w.Write((short)(channels * 2)); w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data.Length * 2);
+                foreach (var x in data)
+                    w.Write((short)(Mathf.Clamp(x, -1f, 1f) * 32767));
             }
         }
     }

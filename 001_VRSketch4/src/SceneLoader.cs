@@ -97,12 +97,13 @@ public partial class SceneLoader : MonoBehaviour
             light.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
         });
 
-        /* The VR camera rig: the tracking space, with the head (the main camera) and the two hands,
+        /* The VR camera rig: the tracking space, with the head (the main camera, which hears) and the two hands,
          * whose BaroqueUI.Controller follows the SteamVR actions each frame. */
         Add<CameraDefaultKeys>("Camera Rig/Main Camera", keys =>
         {
             keys.gameObject.tag = "MainCamera";
             keys.gameObject.AddComponent<Camera>();
+            keys.gameObject.AddComponent<AudioListener>();
             keys.transform.parent.position = new Vector3(0f, 0f, -2f);
             keys.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         });

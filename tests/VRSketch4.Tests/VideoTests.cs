@@ -27,6 +27,28 @@ public class VideoTests
         }
     }
 
+    static float[] Tone(double frequency, int rate) =>
+        Enumerable.Range(0, rate).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * frequency * i / rate))).ToArray();
+
+    /// <summary>The frequency from 380 to 720 Hz with the most power in the first channel of a 48 kHz WAV file.</summary>
+    static int DominantFrequency(string wav, int channels)
+    {
+        var bytes = File.ReadAllBytes(wav);
+        var x = Enumerable.Range(0, (bytes.Length - 44) / (2 * channels)).Select(i => BitConverter.ToInt16(bytes, 44 + 2 * channels * i) / 32767.0).ToArray();
+        Assert.InRange(x.Count(v => Math.Abs(v) > 0.4) / 48000.0, 0.3, 1.5);
+        double Power(int f)
+        {
+            double re = 0, im = 0;
+            for (int i = 0; i < x.Length; i++)
+            {
+                re += x[i] * Math.Cos(2 * Math.PI * f * i / 48000);
+                im += x[i] * Math.Sin(2 * Math.PI * f * i / 48000);
+            }
+            return re * re + im * im;
+        }
+        return Enumerable.Range(380, 341).OrderByDescending(Power).First();
+    }
+
     [Fact]
     public void PhotoAndVideoFoldersThatCannotBeMadeShowTheErrors()
     {
@@ -45,6 +67,59 @@ public class VideoTests
             Scene.Do(Menu + "click Popup Menu/Items/Item 5\nframes 10");
             Scene.Click(new Vector3(0.2f, 1.2f, 0.3f));
             Assert.Equal("the photo could not be saved", frame.label.text);
+        });
+        Assert.Empty(Scene.Exceptions());
+    }
+
+    [Fact]
+    public void AVideoWritesWhatTheMicrophoneHeardAndWhatWasPlayedInSeparateWavFiles()
+    {
+        Scene.LoadModel();
+        WithDataFolder(data =>
+        {
+            // The microphone hears 440 Hz (44.1 kHz mono); a source plays 660 Hz.
+            var mic = Path.Combine(data, "tone.wav");
+            using (var w = new BinaryWriter(File.Create(mic)))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(36 + 44100 * 2); w.Write("WAVEfmt ".ToCharArray()); w.Write(16); w.Write((short)1);
+                w.Write((short)1); w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(44100 * 2);
+                foreach (var v in Tone(440, 44100))
+                    w.Write((short)(v * 32767));
+            }
+            var clip = AudioClip.Create("tone", 48000, 1, 48000, false);
+            clip.SetData(Tone(660, 48000), 0);
+            var source = new GameObject("Tone").AddComponent<AudioSource>();
+            source.clip = clip;
+            source.loop = true;
+            source.Play();
+            // The Photo tool in video mode, audio "separate .wav files", 240p at 4 FPS.
+            Scene.ChooseTool(1f, 0f);
+            Scene.Do($"mic {mic}\n" + Menu + "click Popup Menu/Items/Item 6\nframes 10\n" + Menu + "click Popup Menu/Items/Item 7\nframes 20\n" +
+                     "click Popup Menu/Items/Item 7/Choice 1\nframes 10\n" + Menu + "click Popup Menu/Items/Item 7\nframes 20\n" +
+                     "click Popup Menu/Items/Item 4/Choice 6\nframes 10\n" + Menu + "click Popup Menu/Items/Item 7\nframes 20\n" +
+                     "click Popup Menu/Items/Item 5/Choice 1\nframes 10");
+            // About 1 s recorded in real time (the microphone's pace).
+            EngineLoop.realTime = true;
+            try
+            {
+                Scene.Click(new Vector3(0.2f, 1.2f, 0.3f));
+                Assert.NotNull(PhotoImageFrame.video_recording);
+                Scene.Do("frames 50");
+                Scene.Click(new Vector3(0.2f, 1.2f, 0.3f));
+            }
+            finally
+            {
+                EngineLoop.realTime = false;
+                Microphone.inputWavFile = null;
+                UnityEngine.Object.Destroy(source.gameObject);
+                Scene.Do(Menu + "click Popup Menu/Items/Item 5\nframes 10");   // back to photos
+            }
+            var video = Directory.GetDirectories(Path.Combine(data, "Videos")).Single();
+            Assert.InRange(Directory.GetFiles(video, "frame *.png").Length, 3, 6);
+            Assert.InRange(DominantFrequency(Path.Combine(video, "microphone.wav"), 1), 437, 443);
+            // (the stand-in's source pieces its blocks at frame positions, which blurs its pitch a little)
+            Assert.InRange(DominantFrequency(Path.Combine(video, "played.wav"), 2), 650, 670);
+            Assert.False(File.Exists(Path.Combine(video, "audio.wav")));
         });
         Assert.Empty(Scene.Exceptions());
     }

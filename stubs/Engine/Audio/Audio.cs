@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine.AudioClip, AudioSource, AudioSettings, Microphone): real sample storage, silent playback, microphone read from a WAV file.
+// Stand-in for the Unity engine (UnityEngine.AudioClip, AudioSource, AudioListener, AudioSettings, Microphone): real sample storage,
+// silent playback heard by the listener's filters, microphone read from a WAV file.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -77,7 +78,7 @@ namespace UnityEngine
     // in blocks of 1024 stereo frames at the output rate, as the engine's audio thread would give.
     public sealed class AudioSource : Behaviour
     {
-        const int BLOCK = 1024;
+        internal const int BLOCK = 1024;
         double pos;         // in seconds
         double owed;        // output frames not yet given to filters
         bool playing, paused;
@@ -143,7 +144,24 @@ namespace UnityEngine
                 for (int i = 0; i < BLOCK; i++)
                     buf[2 * i] = buf[2 * i + 1] = src[i * clip.channels] * volume;
             }
-            foreach (var mb in GetComponents<MonoBehaviour>())
+            RunFilters(this, buf);
+            foreach (var listener in AudioListener.hearing)
+                listener.Hear(out_frame, buf);
+            if (outputWavFile != null)
+                lock (output_mix)
+                {
+                    while (output_mix.Count < (out_frame + BLOCK) * 2)
+                        output_mix.Add(0f);
+                    for (int i = 0; i < buf.Length; i++)
+                        output_mix[(int)(out_frame * 2) + i] += buf[i];
+                }
+            out_frame += BLOCK;
+        }
+
+        // The OnAudioFilterRead(float[], int) methods of the object's scripts, on stereo samples.
+        internal static void RunFilters(Component c, float[] buf)
+        {
+            foreach (var mb in c.GetComponents<MonoBehaviour>())
             {
                 var t = mb.GetType();
                 MethodInfo m;
@@ -154,15 +172,6 @@ namespace UnityEngine
                 if (m != null && mb.enabled)
                     m.Invoke(mb, new object[] { buf, 2 });
             }
-            if (outputWavFile != null)
-                lock (output_mix)
-                {
-                    while (output_mix.Count < (out_frame + BLOCK) * 2)
-                        output_mix.Add(0f);
-                    for (int i = 0; i < buf.Length; i++)
-                        output_mix[(int)(out_frame * 2) + i] += buf[i];
-                }
-            out_frame += BLOCK;
         }
 
         public static void WriteOutputWav()
@@ -184,6 +193,55 @@ namespace UnityEngine
                 w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data.Length * 2);
                 foreach (var x in data)
                     w.Write((short)(Mathf.Clamp(x, -1f, 1f) * 32767));
+            }
+        }
+    }
+
+    // The scene's ears: what the sources play, mixed (stereo, output rate, from when the listener is
+    // enabled), goes through the OnAudioFilterRead(float[], int) methods of its object's scripts in
+    // blocks of 1024 frames, each LateUpdate up to one block before the present (by then every
+    // source has played its part of them), as the engine's audio thread gives the listener's output.
+    public sealed class AudioListener : Behaviour
+    {
+        internal static readonly List<AudioListener> hearing = new List<AudioListener>();
+        readonly List<float> mix = new List<float>();
+        long start;         // the output frame of mix[0]
+
+        void OnEnable()
+        {
+            hearing.Add(this);
+            start = (long)(Time.time * AudioSettings.outputSampleRate);
+        }
+
+        void OnDisable()
+        {
+            hearing.Remove(this);
+            mix.Clear();
+        }
+
+        internal void Hear(long frame, float[] buf)
+        {
+            for (int i = 0; i < buf.Length; i++)
+            {
+                long k = (frame - start) * 2 + i;
+                if (k < 0)
+                    continue;
+                while (mix.Count <= k)
+                    mix.Add(0f);
+                mix[(int)k] += buf[i];
+            }
+        }
+
+        void LateUpdate()
+        {
+            while (start + 2 * AudioSource.BLOCK <= Time.time * AudioSettings.outputSampleRate)
+            {
+                var block = new float[AudioSource.BLOCK * 2];
+                int n = Math.Min(block.Length, mix.Count);
+                mix.CopyTo(0, block, 0, n);
+                mix.RemoveRange(0, n);
+                start += AudioSource.BLOCK;
+                AudioSource.RunFilters(this, block);
             }
         }
     }
