@@ -54,7 +54,7 @@ public class MicrophoneTests
         Assert.InRange(DominantFrequency(tone), 437, 443);
     }
 
-    /// <summary>The dominant frequency of a sound at 48 kHz, from 380 to 500 Hz.</summary>
+    /// <summary>The dominant frequency of a sound at 48 kHz, from 380 to 720 Hz.</summary>
     internal static int DominantFrequency(double[] tone)
     {
         double Power(int f)
@@ -67,6 +67,6 @@ public class MicrophoneTests
             }
             return re * re + im * im;
         }
-        return Enumerable.Range(380, 121).OrderByDescending(Power).First();
+        return Enumerable.Range(380, 341).OrderByDescending(Power).First();
     }
 }

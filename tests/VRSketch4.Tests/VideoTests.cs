@@ -30,23 +30,13 @@ public class VideoTests
     static float[] Tone(double frequency, int rate) =>
         Enumerable.Range(0, rate).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * frequency * i / rate))).ToArray();
 
-    /// <summary>The frequency from 380 to 720 Hz with the most power in the first channel of a 48 kHz WAV file.</summary>
+    /// <summary>The frequency with the most power in the first channel of a 48 kHz 16-bit WAV file, mostly a tone.</summary>
     static int DominantFrequency(string wav, int channels)
     {
         var bytes = File.ReadAllBytes(wav);
         var x = Enumerable.Range(0, (bytes.Length - 44) / (2 * channels)).Select(i => BitConverter.ToInt16(bytes, 44 + 2 * channels * i) / 32767.0).ToArray();
         Assert.InRange(x.Count(v => Math.Abs(v) > 0.4) / 48000.0, 0.3, 1.5);
-        double Power(int f)
-        {
-            double re = 0, im = 0;
-            for (int i = 0; i < x.Length; i++)
-            {
-                re += x[i] * Math.Cos(2 * Math.PI * f * i / 48000);
-                im += x[i] * Math.Sin(2 * Math.PI * f * i / 48000);
-            }
-            return re * re + im * im;
-        }
-        return Enumerable.Range(380, 341).OrderByDescending(Power).First();
+        return MicrophoneTests.DominantFrequency(x);
     }
 
     [Fact]
@@ -79,13 +69,7 @@ public class VideoTests
         {
             // The microphone hears 440 Hz (44.1 kHz mono); a source plays 660 Hz.
             var mic = Path.Combine(data, "tone.wav");
-            using (var w = new BinaryWriter(File.Create(mic)))
-            {
-                w.Write("RIFF".ToCharArray()); w.Write(36 + 44100 * 2); w.Write("WAVEfmt ".ToCharArray()); w.Write(16); w.Write((short)1);
-                w.Write((short)1); w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(44100 * 2);
-                foreach (var v in Tone(440, 44100))
-                    w.Write((short)(v * 32767));
-            }
+            MicrophoneTests.WriteWav(mic, Tone(440, 44100).Select(v => (short)(v * 32767)).ToArray(), 1, 44100);
             var clip = AudioClip.Create("tone", 48000, 1, 48000, false);
             clip.SetData(Tone(660, 48000), 0);
             var source = new GameObject("Tone").AddComponent<AudioSource>();
