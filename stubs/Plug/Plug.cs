@@ -3,7 +3,8 @@
 // every command it receives as one line (and what it sends, prefixed ">>"), and answers each
 // batch's "feedback" with "cancelwait" and "component_image" with a thumbnail; it keeps the undo
 // history (apply, undo, redo) and the open groups' path, and answers save (HostJobs.cs: voice
-// notes, point clouds, the tutorial). It applies no edit to its model.
+// notes, point clouds, the tutorial, tags, scenes, 3D notes, material copies, private models).
+// It applies no edit to its model.
 //   dotnet run --project stubs/Plug -- MODEL.json [--host ADDRESS] [--port N] [--tutorial N] [--tutorial-video FILE]
 // The address may also come from the environment variable VRSKETCH_HOST (default 127.0.0.1).
 // Messages are a JSON object, a NUL byte, then `rawlength` raw bytes. Model files: see
@@ -163,9 +164,12 @@ namespace Plug
             }
             else if (cmd != "undo" && cmd != "redo")
                 return;
+            var patch = cmd == "apply" ? HostPatch() : new List<(JObject json, byte[] raw)>();
             Send(new JObject { ["cmd"] = "start_update", ["transform"] = new JArray(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1),
-                               ["id_list"] = new JArray(), ["v"] = new JArray(group_path), ["history"] = new JArray(history),
-                               ["undone_ops"] = undone_ops });
+                               ["id_list"] = new JArray(patch.Select(p => p.json["id"])), ["v"] = new JArray(group_path),
+                               ["history"] = new JArray(history), ["undone_ops"] = undone_ops });
+            foreach (var (json, raw) in patch)
+                Send(json, raw);
             Send(new JObject { ["cmd"] = "updatecomplete" });
         }
     }
@@ -173,7 +177,7 @@ namespace Plug
     /// <summary>
     /// Turns the JSON model into the load sequence: clearmodel, setconfig allowed_actions,
     /// materials, material..., layers, start_update, setentities per definition, modelcomplete,
-    /// scenes, set_scene..., texture..., texturescomplete, components, shadow_info.
+    /// scenes, set_scene..., texture..., texturescomplete, components, shadow_info, notes.
     /// </summary>
     public partial class ModelEncoder
     {
@@ -231,7 +235,7 @@ namespace Plug
             // geometry of the model it shows instead of loading a new one.
             msgs.Add((Cmd("clearmodel", new {
                 id = 230000, history = new string[0], transform = world,
-                v = new double[] { definitions.Count, 0, 23, 0, 3 } }), null));
+                v = new double[] { definitions.Count, 0, 23, (double?)model["initial_scale"] ?? 0, 3 } }), null));
             // What the user may do (Model.AA_* indices): teleporting (0), moving and rotating the
             // model (1), editing (2) and saving (11); no names: every tool of the tool box.
             var allowed = new double[14];
@@ -241,10 +245,7 @@ namespace Plug
             msgs.Add((Cmd("materials", new { names = materials.Select(m => (string)m["name"]).ToArray(), transform = IDENTITY }), null));
             foreach (var m in materials)
                 msgs.Add((Cmd("material", new { name = (string)m["name"], material_def = MaterialDef(m) }), null));
-            msgs.Add((Cmd("layers", new {
-                names = layers.Select(l => (string)l["name"]).ToArray(),
-                id_list = layers.Select(l => (bool?)l["visible"] ?? true ? 1 : 0).ToArray(),
-                v = new double[] { 0 } }), null));   // 0: the host's own layers (1 would be a cloud session's)
+            msgs.Add((Layers(), null));
             msgs.Add((Cmd("start_update", new {
                 transform = IDENTITY, id_list = definitions.Select(d => (int)d["id"]).ToArray(),
                 v = new double[0], history = new string[0], undone_ops = 0 }), null));
@@ -258,14 +259,16 @@ namespace Plug
             for (int i = 0; i < scenes.Count; i++)
             {
                 var s = scenes[i];
-                var v = P(s["eye"]).Concat(s["direction"].Select(x => (double)x)).Concat(new double[5]).ToArray();
+                var v = SceneLocation(i);
                 var hidden = (s["hidden_layers"] ?? new JArray()).Select(n => layers.FindIndex(l => (string)l["name"] == (string)n)).ToArray();
                 msgs.Add((Cmd("set_scene", new { id = i, v, id_list = hidden }), null));
             }
             foreach (var m in textured)
                 msgs.Add((Cmd("texture", new { name = (string)m["name"], material_def = MaterialDef(m) }), TextureBytes(m["texture"])));
-            msgs.Add((Cmd("texturescomplete", new { names = new string[0] }), null));
+            var library = (string)model["material_library"];
+            msgs.Add((Cmd("texturescomplete", new { names = library == null ? new string[0] : new[] { Path.GetFullPath(Path.Combine(dir, library)) } }), null));
             msgs.AddRange(ComponentsAndShadowInfo());
+            msgs.Add(LoadNotes());
             return msgs;
         }
 
@@ -425,18 +428,8 @@ namespace Plug
                 Entity(w, T_POLYLINE, 0, next_id++, new List<double> { -pts.Count }.Concat(pts.SelectMany(p => p)).ToList());
             }
             foreach (JObject inst in def["instances"] ?? new JArray())
-            {
-                var entries = new List<double> { (int)inst["definition"], MaterialIndex(inst["material"]) };
-                entries.AddRange(InstanceMatrix(inst));
-                int flags = ((bool?)inst["component"] ?? false ? 32 : 0) | ((bool?)inst["locked"] ?? false ? 256 : 0);
-                if (inst["animation"] is JObject animation) { flags |= 64; entries.AddRange(Animation(animation)); }
-                if (inst["layer"] != null)
-                {
-                    flags |= 128;
-                    entries.Add(layers.FindIndex(l => (string)l["name"] == (string)inst["layer"]));
-                }
-                Entity(w, T_INSTANCE, flags, (int?)inst["id"] ?? next_id++, entries);
-            }
+                if (LayerVisible(inst))
+                    Instance(w, inst);
             foreach (JObject text in def["texts"] ?? new JArray())
             {
                 var p = P(text["point"]);
@@ -459,6 +452,24 @@ namespace Plug
             }
             bounds = min.Concat(max).ToArray();
             return ms.ToArray();
+        }
+
+        /// <summary>
+        /// An instance (group or component) of the model file, with its id (given one if it has none).
+        /// </summary>
+        void Instance(BinaryWriter w, JObject inst)
+        {
+            inst["id"] = inst["id"] ?? next_id++;
+            var entries = new List<double> { (int)inst["definition"], MaterialIndex(inst["material"]) };
+            entries.AddRange(InstanceMatrix(inst));
+            int flags = ((bool?)inst["component"] ?? false ? 32 : 0) | ((bool?)inst["locked"] ?? false ? 256 : 0);
+            if (inst["animation"] is JObject animation) { flags |= 64; entries.AddRange(Animation(animation)); }
+            if (inst["layer"] != null)
+            {
+                flags |= 128;
+                entries.Add(layers.FindIndex(l => (string)l["name"] == (string)inst["layer"]));
+            }
+            Entity(w, T_INSTANCE, flags, (int)inst["id"], entries);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ public class SaveTests
         Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["cmd"] == "save") == 2, 300));
         string file = Path.Combine(Path.GetDirectoryName(new System.Uri(typeof(Scene).Assembly.CodeBase).LocalPath), "sample_model.json");
         Assert.Equal(file, (string)Scene.Received().Last(m => (string)m["cmd"] == "save")["name"]);
-        Assert.True(Scene.FramesUntil(() => SceneLoader.Get<Model>().filename == file, 300));
-        Assert.Equal("saved", SceneLoader.Get<TextOnController>().GetComponentInChildren<Text>(true).text);
+        Assert.True(Scene.FramesUntil(() => SceneLoader.Get<TextOnController>().GetComponentInChildren<Text>(true).text == "saved", 300));
+        Assert.Equal(file, SceneLoader.Get<Model>().filename);
     }
 }

@@ -87,7 +87,7 @@ public class SettingsDialogTests
     }
 
     /// <summary>Runs with the settings file in a new data folder; the usual one is back after.</summary>
-    static void WithNewDataFolder(Action<string> run)
+    internal static void WithNewDataFolder(Action<string> run)
     {
         var old = Environment.GetEnvironmentVariable("VRSKETCH4_DATA");
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vrsketch4-" + Guid.NewGuid())).FullName;

@@ -1,0 +1,152 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using VRSketch4;
+using VRSketch4.Dialog;
+using Xunit;
+
+/// <summary>The host's answers that jobs wait for (stubs/Plug/HostJobs.cs), each job from the start.</summary>
+[Collection("Engine")]
+public class HostAnswerTests
+{
+    const string Tags = "SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/";
+
+    /// <summary>host_model.json, and the settings dialog opened from the tool box.</summary>
+    static void OpenSettings(string model)
+    {
+        Scene.LoadModel(model);
+        Scene.ChooseTool(-1f, -0.65f);
+        Scene.Do("frames 30");
+    }
+
+    static bool Shown(int def_id, int instance_id)
+    {
+        var geometry = SceneLoader.Get<Model>().geometry;
+        using (geometry.WaitReadAccess())
+            return geometry.Th_FindComponentDefinitionFromId(def_id, default(ComponentDefinitionReadyFlag)).subgroups.ContainsKey(instance_id);
+    }
+
+    [Fact]
+    public void AHiddenTagsPlantIsNotShownThenShownWithItsTag()
+    {
+        OpenSettings("host_model.json");
+        Assert.False(Shown(0, 600));
+        Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 20\nclick {Tags}Plants/Visible");
+        Assert.True(Scene.FramesUntilReceived("apply", "Show tag"));
+        Assert.True(Scene.FramesUntil(() => Shown(0, 600), 300), "the plant was not shown");
+        Assert.True(SceneLoader.Get<Model>().all_layers.Single(l => l.name == "Plants").self_visible);
+    }
+
+    /// <summary>Runs frames until the Plug's teleport is done.</summary>
+    static void Teleported()
+    {
+        Assert.True(Scene.FramesUntil(() => Scene.Output.ToString().Contains(">> {\"cmd\":\"teleport\""), 300), "no teleport");
+        Scene.Do("frames 10");
+        Assert.True(Scene.FramesUntil(() => Model.TeleportingBase.IsQueueEmpty, 600));
+    }
+
+    [Fact]
+    public void ClickingASceneTeleportsToItsEye()
+    {
+        SettingsDialogTests.OpenSettings();
+        Scene.Do("click SettingsDialog/Canvas/Scenes\nframes 30\nclick SettingsDialog/Canvas/SettingsScenes/ScrollView/Viewport/Content/Without furniture");
+        Teleported();
+        // The scene's eye: (-4, -4) m.
+        var head = TeleportTests.Head();
+        Assert.Equal(-4f / 0.0254f, head.pos.x, 0);
+        Assert.Equal(-4f / 0.0254f, head.pos.y, 0);
+    }
+
+    [Fact]
+    public void TheModelsLocationIsRestoredOnReload()
+    {
+        SettingsDialogTests.WithNewDataFolder(file =>
+        {
+            // host_model.json: entered at real size (initial_scale 1), so its location is remembered.
+            OpenSettings("host_model.json");
+            Scene.Do("click SettingsDialog/Canvas/Options\nframes 20\nclick SettingsDialog/Canvas/SettingsOptions/RememberLocation\nframes 10\n" +
+                     "right press ToolSelection\nframes 3\nright release ToolSelection\nframes 10");
+            Scene.ChooseTool(-0.778f, -0.5f);   // Teleport
+            Scene.Do("right pose 0.2 1.1 0.3 20 0 0\nframes 5\nright press Main\nframes 30\nright release Main\nframes 60");
+            var model = SceneLoader.Get<Model>();
+            Assert.True(Scene.FramesUntil(() => Model.TeleportingBase.IsQueueEmpty));
+            var at = model.transform.position;
+            var geometry = model.geometry;
+            Scene.StartPlug("host_model.json");
+            Assert.True(Scene.FramesUntil(() => model.geometry != geometry && SceneLoader.Get<ToolSelectionUI>().tools_activated));
+            Assert.True(Scene.FramesUntil(() => (model.transform.position - at).magnitude < 1e-3f, 600), $"at {model.transform.position}, not {at}");
+            Assert.Equal(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "host_model.json"), model.filename);
+        });
+    }
+
+    [Fact]
+    public void StoredNotesAreShownAndMovedToAnotherTag()
+    {
+        OpenSettings("host_model.json");
+        var notes = SceneLoader.Get<NoteLines>();
+        WaitForNote(notes, 7, out var red);
+        Assert.Equal("Sketch", red.newlayer);
+        // Its second point: [1, 0, 1] m, in inches.
+        var pts = NoteLines.Vec3aFloat(red);
+        Assert.Equal(9, pts.Length);
+        Assert.True(new Vector3(pts[3] - 1 / 0.0254f, pts[4], pts[5] - 1 / 0.0254f).magnitude < 1e-3f, string.Join(" ", pts));
+        // Untagged becomes the notes' tag, then Sketch's menu moves its notes there.
+        Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 20\nclick {Tags}Untagged/Notes\nframes 20\n" +
+                 $"click {Tags}Sketch\nclick {Tags}Sketch/Knob\nframes 20\nclick Popup Menu/Items/Item 4\nframes 20");
+        Assert.True(Scene.FramesUntil(() => notes.FetchQNoteLine(7, out var moved) && moved.newlayer == "Layer0", 300), "the note was not moved");
+        Assert.True(notes.FetchQNoteLine(8, out var blue) && blue.newlayer == "Layer0");
+    }
+
+    static void WaitForNote(NoteLines notes, int key, out QNoteLine note)
+    {
+        QNoteLine found = null;
+        Assert.True(Scene.FramesUntil(() => notes.FetchQNoteLine(key, out found), 300), $"note {key} not shown");
+        note = found;
+    }
+
+    /// <summary>The paint bucket's menu: "materials...".</summary>
+    static void OpenMaterials()
+    {
+        Scene.ChooseTool(-0.333f, 0f);
+        Scene.Do("right press Menu\nframes 3\nright release Menu\nframes 20\nclick Popup Menu/Items/Item 4\nframes 30");
+    }
+
+    [Fact]
+    public void ACopiedMaterialIsSelected()
+    {
+        const string Content = "MaterialsDialog/Canvas/ModelPage/Viewport/Content/";
+        Scene.LoadModel();
+        OpenMaterials();
+        Scene.Do($"click {Content}Brick\nframes 10\nclick {Content}Brick/Highlight(Clone)/Knob\nframes 20\nclick Popup Menu/Items/Item 0\nframes 20");
+        Assert.True(Scene.FramesUntil(() => SceneLoader.Get<Materials>().GetSelectedMaterial().name == "Brick1", 300), "no copy taken");
+        // The copy has Brick's colour.
+        Assert.Equal((Color)new Color32(170, 74, 58, 255), SceneLoader.Get<Materials>().GetSelectedMaterial().color);
+    }
+
+    [Fact]
+    public void PrivateModelsAreListedAndPlaced()
+    {
+        const string Page = "SettingsDialog/Canvas/SettingsWarehouse/";
+        SettingsDialogTests.OpenSettings();
+        Scene.Do($"click SettingsDialog/Canvas/Warehouse\nframes 30\nclick {Page}Search/SearchField\nframes 5\nclick {Page}Search/SearchField\n" +
+                 $"type private models ⌂\nframes 10\nclick {Page}Keyboard/Enter");
+        // The model files next to sample_model.json, by file name: door, host, sample, voice.
+        Assert.True(Scene.FramesUntil(() => GameObject.Find($"{Page}Results/Viewport/Content/host-model") != null));
+        var names = GameObject.Find($"{Page}Results/Viewport/Content").transform.Cast<Transform>().Select(t => t.name).ToList();
+        Assert.Equal(4, names.Count(n => n.EndsWith("model")));
+        Scene.Do($"click {Page}Results/Viewport/Content/host-model\nframes 10\nright pose 0 0.7 1.7 90 0 0\nframes 10\nright press Main\nframes 3\nright release Main");
+        Assert.True(Scene.FramesUntilReceived("apply", "Place model"));
+        Assert.Equal(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "host_model.json"),
+                     (string)Scene.Received().Single(m => (string)m["cmd"] == "edit_download_model")["model_url"]);
+    }
+
+    [Fact]
+    public void TheLibrarysMaterialsAreShown()
+    {
+        Scene.LoadModel("host_model.json");
+        OpenMaterials();
+        Scene.Do("click MaterialsDialog/Canvas/Library\nframes 30");
+        Assert.NotNull(GameObject.Find("MaterialsDialog/Canvas/LibraryPage/Viewport/Content/Oak"));
+        Assert.NotNull(GameObject.Find("MaterialsDialog/Canvas/LibraryPage/Viewport/Content/Marble"));
+    }
+}
