@@ -54,7 +54,13 @@ public partial class SceneLoader
             splash.progressBar = Child(splash.splashRoot, "Bar").AddComponent<Image>();
             splash.progressBar.type = Image.Type.Filled;
         });
-        Add<TutorialStand>("Tutorial/Stand", stand => stand.gameObject.SetActive(false));
+        Add<TutorialStand>("Tutorial/Stand", stand =>
+        {
+            // One page per lesson; their art is missing: blank placeholder pages.
+            for (int lesson = 1; lesson <= 3; lesson++)
+                Child(stand.gameObject, "Lesson " + lesson);
+            stand.gameObject.SetActive(false);
+        });
         Add<LessonManager1>("Tutorial/Lesson Manager", lessons => lessons.tutorialStand = Get<TutorialStand>());
         Add<NetworkConn>("NetworkConn", null);
         Add<TextOnController>("Text On Controller", toc =>

@@ -14,7 +14,7 @@ namespace Plug
 {
     static partial class Program
     {
-        static int tutorial_lesson = -1;
+        internal static int tutorial_lesson = -1;
         static string tutorial_video;
         static readonly Dictionary<int, (double date, List<byte[]> pages)> voice_notes = new Dictionary<int, (double, List<byte[]>)>();
         static List<byte[]> recording = new List<byte[]>(), playing = new List<byte[]>();
@@ -46,6 +46,8 @@ namespace Plug
                 Send(new JObject { ["cmd"] = "start_tutorial", ["id"] = tutorial_lesson });
             if (tutorial_video != null)
                 Send(new JObject { ["cmd"] = "start_tutorial_video" }, File.ReadAllBytes(tutorial_video));
+            tutorial_lesson = -1;     // once: a Plug run again in this process starts no lesson
+            tutorial_video = null;
             // The model file's full path and guid (the model file's, or one made from its path).
             string guid = (string)model.model["guid"] ??
                 new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(model_file))).ToString();

@@ -235,7 +235,7 @@ namespace Plug
             // geometry of the model it shows instead of loading a new one.
             msgs.Add((Cmd("clearmodel", new {
                 id = 230000, history = new string[0], transform = world,
-                v = new double[] { definitions.Count, 0, 23, (double?)model["initial_scale"] ?? 0, 3 } }), null));
+                v = new double[] { definitions.Count, Program.tutorial_lesson >= 0 ? 1 : 0, 23, (double?)model["initial_scale"] ?? 0, 3 } }), null));
             // What the user may do (Model.AA_* indices): teleporting (0), moving and rotating the
             // model (1), editing (2) and saving (11); no names: every tool of the tool box.
             var allowed = new double[14];

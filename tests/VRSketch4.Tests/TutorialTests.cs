@@ -25,4 +25,17 @@ public class TutorialTests
             Assert.True(Scene.FramesUntil(() => (object)(ghost = ghost ?? SceneLoader.Get<Model>().transform.Cast<Transform>().FirstOrDefault(t => t.name.StartsWith("ghostHeadset"))) != null
                                                 && (ghost.localPosition - new Vector3(0.5f * k, 1.6f, 0)).magnitude < 1e-4f, 120), "frame " + k);
     }
+
+    [Fact]
+    public void TheLessonsPageIsShownAndTheStandHiddenAfterATeleport()
+    {
+        Scene.LoadModel("sample_model.json", "--tutorial", "2");
+        var stand = SceneLoader.Get<TutorialStand>();
+        Assert.True(Scene.FramesUntil(() => stand.gameObject.activeSelf, 300), "no lesson shown");
+        Assert.True(SceneLoader.Get<Model>().tutorial);
+        Assert.Equal(new[] { "Lesson 2" }, stand.transform.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name));
+        Scene.ChooseTool(-0.778f, -0.5f);   // Teleport
+        Scene.Do("right pose 0.2 1.1 0.3 20 0 0\nframes 5\nright press Main\nframes 30\nright release Main\nframes 60");
+        Assert.True(Scene.FramesUntil(() => !stand.gameObject.activeSelf, 300), "the stand stays");
+    }
 }
