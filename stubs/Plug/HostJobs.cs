@@ -210,7 +210,7 @@ namespace Plug
                     continue;
                 var ms = new MemoryStream();
                 var w = new BinaryWriter(ms);
-                var removed = insts.Where(i => !LayerVisible(i)).ToList();
+                var removed = insts.Where(i => !LayerVisible(i) && i["id"] != null).ToList();   // those sent before
                 w.Write((double)removed.Count);
                 foreach (var i in removed)
                     w.Write((double)(int)i["id"]);
