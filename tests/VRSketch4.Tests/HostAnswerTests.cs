@@ -11,14 +11,6 @@ public class HostAnswerTests
 {
     const string Tags = "SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/";
 
-    /// <summary>host_model.json, and the settings dialog opened from the tool box.</summary>
-    static void OpenSettings(string model)
-    {
-        Scene.LoadModel(model);
-        Scene.ChooseTool(-1f, -0.65f);
-        Scene.Do("frames 30");
-    }
-
     static bool Shown(int def_id, int instance_id)
     {
         var geometry = SceneLoader.Get<Model>().geometry;
@@ -29,7 +21,7 @@ public class HostAnswerTests
     [Fact]
     public void AHiddenTagsPlantIsNotShownThenShownWithItsTag()
     {
-        OpenSettings("host_model.json");
+        SettingsDialogTests.OpenSettings("host_model.json");
         Assert.False(Shown(0, 600));
         Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 20\nclick {Tags}Plants/Visible");
         Assert.True(Scene.FramesUntilReceived("apply", "Show tag"));
@@ -63,7 +55,7 @@ public class HostAnswerTests
         SettingsDialogTests.WithNewDataFolder(file =>
         {
             // host_model.json: entered at real size (initial_scale 1), so its location is remembered.
-            OpenSettings("host_model.json");
+            SettingsDialogTests.OpenSettings("host_model.json");
             Scene.Do("click SettingsDialog/Canvas/Options\nframes 20\nclick SettingsDialog/Canvas/SettingsOptions/RememberLocation\nframes 10\n" +
                      "right press ToolSelection\nframes 3\nright release ToolSelection\nframes 10");
             Scene.ChooseTool(-0.778f, -0.5f);   // Teleport
@@ -82,7 +74,7 @@ public class HostAnswerTests
     [Fact]
     public void StoredNotesAreShownAndMovedToAnotherTag()
     {
-        OpenSettings("host_model.json");
+        SettingsDialogTests.OpenSettings("host_model.json");
         var notes = SceneLoader.Get<NoteLines>();
         WaitForNote(notes, 7, out var red);
         Assert.Equal("Sketch", red.newlayer);

@@ -15,12 +15,12 @@ public class SettingsDialogTests
     const string Tags = "SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/";
 
     /// <summary>
-    /// The model, once the tools work (after its arrival teleport), and the settings dialog,
+    /// The model (the Plug's arguments, the sample model by default), once the tools work (after its arrival teleport), and the settings dialog,
     /// opened from the tool box's configuration entry.
     /// </summary>
-    internal static void OpenSettings()
+    internal static void OpenSettings(params string[] plug_args)
     {
-        Scene.LoadModel();
+        Scene.LoadModel(plug_args);
         Scene.ChooseTool(-1f, -0.65f);
         Scene.Do("frames 30");
     }
