@@ -6,6 +6,8 @@
 // notes, point clouds, the tutorial). It applies no edit to its model.
 //   dotnet run --project stubs/Plug -- MODEL.json [--host ADDRESS] [--port N] [--tutorial N] [--tutorial-video FILE]
 // The address may also come from the environment variable VRSKETCH_HOST (default 127.0.0.1).
+// With --serve HOST:PORT it is the session server instead, and --remote NAME asks the front-end to
+// load a session's or cloud model (Session.cs).
 // Messages are a JSON object, a NUL byte, then `rawlength` raw bytes. Model files: see
 // sample_model.json (metres, z up); the entity stream they are encoded in: README, "Entity stream".
 using System;
@@ -23,9 +25,9 @@ namespace Plug
 {
     static partial class Program
     {
-        static NetworkStream stream;
+        [ThreadStatic] static NetworkStream stream;    // this thread's connection and model (Session.cs: one per client)
         static readonly object send_lock = new object();
-        static ModelEncoder encoder;
+        [ThreadStatic] static ModelEncoder encoder;
 
         static int Main(string[] args)
         {
@@ -35,17 +37,20 @@ namespace Plug
             {
                 if (args[i] == "--host" && i + 1 < args.Length) host = args[++i];
                 else if (args[i] == "--port" && i + 1 < args.Length) port = int.Parse(args[++i]);
-                else if (!HostOption(args, ref i)) path = args[i];
+                else if (!HostOption(args, ref i) && !SessionOption(args, ref i)) path = args[i];
             }
             if (path == null)
             {
                 Console.Error.WriteLine("usage: Plug MODEL.json [--host ADDRESS] [--port N] [--tutorial N] [--tutorial-video FILE]");
+                Console.Error.WriteLine("       Plug MODEL.json --serve HOST:PORT | --remote multiedit:CODE|URL");
                 return 2;
             }
             model_file = Path.GetFullPath(path);
             encoder = new ModelEncoder(JObject.Parse(File.ReadAllText(path)),
                                        Path.GetDirectoryName(model_file));
             var messages = encoder.LoadSequence();
+            if (serve != null)
+                return Serve(messages);
             TcpClient client;
             while (true)
             {
@@ -55,13 +60,15 @@ namespace Plug
             Console.WriteLine($"connected to {host}:{port}");
             stream = client.GetStream();
             var got_window = new ManualResetEvent(false);
-            var reader = new Thread(() => ReadLoop(got_window)) { IsBackground = true };
+            var (own, model) = (stream, encoder);
+            var reader = new Thread(() => { (stream, encoder) = (own, model); ReadLoop(got_window); }) { IsBackground = true };
             reader.Start();
             if (!got_window.WaitOne(30000))
                 Console.WriteLine("no my_window received; sending the model anyway");
             foreach (var (json, raw) in messages)
                 Send(json, raw);
             HostAfterLoad();
+            SendRemoteModel();
             reader.Join();
             return 0;
         }
@@ -112,6 +119,7 @@ namespace Plug
                 else if (cmd == "component_image" && encoder.Thumbnail((int)msg["cdef_id"]) is byte[] png)
                     Send(new JObject { ["cmd"] = "component_thumbnail", ["id"] = (int)msg["cdef_id"] }, png);
                 HostAnswer(msg, raw);
+                SessionAnswer(cmd, msg, raw);
                 AnswerHistory(cmd, msg);
             }
             Console.WriteLine("disconnected");
