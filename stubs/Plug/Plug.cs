@@ -25,9 +25,9 @@ namespace Plug
 {
     static partial class Program
     {
-        [ThreadStatic] static NetworkStream stream;    // this thread's connection and model (Session.cs: one per client)
+        static NetworkStream stream;
         static readonly object send_lock = new object();
-        [ThreadStatic] static ModelEncoder encoder;
+        [ThreadStatic] static ModelEncoder encoder;     // per thread: the Plug's, or the session server's (Session.cs)
 
         static int Main(string[] args)
         {
@@ -60,8 +60,8 @@ namespace Plug
             Console.WriteLine($"connected to {host}:{port}");
             stream = client.GetStream();
             var got_window = new ManualResetEvent(false);
-            var (own, model) = (stream, encoder);
-            var reader = new Thread(() => { (stream, encoder) = (own, model); ReadLoop(got_window); }) { IsBackground = true };
+            var model = encoder;
+            var reader = new Thread(() => { encoder = model; ReadLoop(got_window); }) { IsBackground = true };
             reader.Start();
             if (!got_window.WaitOne(30000))
                 Console.WriteLine("no my_window received; sending the model anyway");
@@ -83,14 +83,14 @@ namespace Plug
                 bytes.AddRange(raw);
             lock (send_lock)
             {
-                stream.Write(bytes.ToArray(), 0, bytes.Count);
+                (session_client ?? stream).Write(bytes.ToArray(), 0, bytes.Count);
                 Console.WriteLine(">> " + text);
             }
         }
 
         static void ReadLoop(ManualResetEvent got_window)
         {
-            var input = new BufferedStream(stream);
+            var input = new BufferedStream(session_client ?? stream);
             var text = new MemoryStream();
             while (true)
             {

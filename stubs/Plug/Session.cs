@@ -25,6 +25,7 @@ namespace Plug
     static partial class Program
     {
         [ThreadStatic] static string serve, remote;
+        [ThreadStatic] static NetworkStream session_client;    // the connection of a session server's thread
         static List<(JObject, byte[])> load;
         static ModelEncoder served;
         static readonly Dictionary<string, List<NetworkStream>> sessions = new Dictionary<string, List<NetworkStream>>();
@@ -52,12 +53,12 @@ namespace Plug
                 var client = listener.AcceptTcpClient();
                 new Thread(() =>
                 {
-                    (stream, encoder) = (client.GetStream(), served);
+                    (session_client, encoder) = (client.GetStream(), served);
                     try { ReadLoop(new ManualResetEvent(false)); }
                     catch (IOException) { Console.WriteLine("disconnected"); }
                     lock (sessions)
                         foreach (var members in sessions.Values)
-                            members.Remove(stream);
+                            members.Remove(session_client);
                     client.Close();
                 }) { IsBackground = true }.Start();
             }
@@ -72,7 +73,7 @@ namespace Plug
                 {
                     if (!sessions.TryGetValue((string)msg["name"], out var members))
                         sessions[(string)msg["name"]] = members = new List<NetworkStream>();
-                    members.Add(stream);
+                    members.Add(session_client);
                 }
                 Send(new JObject { ["cmd"] = "client_id", ["id"] = Interlocked.Increment(ref clients) });
             }
@@ -84,17 +85,17 @@ namespace Plug
             }
             else if (cmd == "session")
             {
-                var own = stream;
+                var own = session_client;
                 List<NetworkStream> others;
                 lock (sessions)
                     others = sessions.Values.Where(m => m.Contains(own)).SelectMany(m => m).Where(s => s != own).ToList();
                 foreach (var other in others)
                 {
-                    stream = other;
+                    session_client = other;
                     try { Send(new JObject { ["cmd"] = "" }, raw); }
                     catch (IOException) { }     // that client has gone
                 }
-                stream = own;
+                session_client = own;
             }
             else if (cmd == "point_cloud_read")
             {
