@@ -126,7 +126,8 @@ public class SessionTests
         }
         Assert.True(Scene.FramesUntil(() => (Feet() - new Vector3(3, 0, -2)).magnitude < 1e-3f && Model.TeleportingBase.IsQueueEmpty, 300), $"not rallied: {Feet()}");
 
-        // The Teleport tool's menu: "rally everybody here" sends our feet's point to the other player.
+        // The Teleport tool's menu (it takes no pointer input for its first 0.2 s): "rally everybody
+        // here", a row of choices only while in a session, sends our feet's point to the other player.
         Scene.ChooseTool(-0.778f, -0.5f);
         Scene.Do("right pose 0.32 2.5 1.5\nframes 10\nright press Menu\nframes 3\nright release Menu\nframes 20");
         var item = GameObject.Find("Popup Menu/Items").transform.Cast<Transform>().Single(t => t.GetComponentsInChildren<UnityEngine.UI.Text>().Any(x => x.text.Contains("rally")));
