@@ -23,11 +23,12 @@ public class WarehouseTests
         foreach (var (search, name, pose) in places)
         {
             Scene.Do($"click {Page}Search/SearchField\nframes 5\nclick {Page}Search/SearchField\ntype {search}\nframes 10\nclick {Page}Keyboard/Enter");
-            Assert.True(Scene.FramesUntil(() => GameObject.Find($"{Page}Results/Viewport/Content/{name}") != null));
+            // (the process's first web requests, started together, wait for the runtime's set-up: seconds)
+            Assert.True(Scene.FramesUntil(() => GameObject.Find($"{Page}Results/Viewport/Content/{name}") != null, 4000), name + " not listed");
             Scene.Do($"click {Page}Results/Viewport/Content/{name}\nframes 10\n" +
                      System.FormattableString.Invariant($"right pose {pose.x} {pose.y} {pose.z} 90 0 0\nframes 10\nright press Main\nframes 3\nright release Main"));
         }
-        Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["op_name"] == "Place model") == 2));
+        Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["op_name"] == "Place model") == 2), "not both placed");
         var placed = Scene.Received().Where(m => (string)m["cmd"] == "edit_download_model").ToList();
         Assert.Equal(new[] { "http://127.0.0.1:17353/model/chair", "http://127.0.0.1:17353/model/table" }, placed.Select(m => (string)m["model_url"]));
         for (int i = 0; i < 2; i++)
