@@ -29,7 +29,7 @@ public class CopyAlongTests
         // from the path start): a copy at the start, at 0.5, 1.0 and 1.5 m.
         Scene.ChooseTool(0.56f, -0.5f);
         Click("-0.37333 0.40213 1.552", "-0.384 0.56 2.34133", "-0.42667 0.40213 1.68");
-        Assert.True(Scene.FramesUntilReceived("apply", "Copy Along"));
+        Assert.True(Scene.FramesUntilReceived("apply", "Copy Along"), string.Join(" ", Scene.Received().Select(m => (string)m["op_name"] ?? (string)m["cmd"])));
         var moves = Scene.Received().Where(m => (string)m["cmd"] == "edit_move" && (int)m["copy"] == 1)
                          .Select(m => m["delta"]).ToList();
         Assert.Equal(4, moves.Count);
