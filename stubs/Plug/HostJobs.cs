@@ -135,10 +135,10 @@ namespace Plug
         {
             var names = new JArray();
             var sizes = new JArray();
-            foreach (var file in Directory.GetFiles(encoder.dir, "*.json").OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
-                                          .Where(f => JObject.Parse(File.ReadAllText(f))["definitions"] != null).Skip(page * 12).Take(12))
+            var models = Directory.GetFiles(encoder.dir, "*.json").OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
+                                  .Select(f => (file: f, m: JObject.Parse(File.ReadAllText(f)))).Where(x => x.m["definitions"] != null);
+            foreach (var (file, m) in models.Skip(page * 12).Take(12))
             {
-                var m = JObject.Parse(File.ReadAllText(file));
                 names.Add((string)m["name"] ?? Path.GetFileNameWithoutExtension(file));
                 names.Add((string)m["author"] ?? "");
                 names.Add(file);
