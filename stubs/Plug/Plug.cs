@@ -61,15 +61,14 @@ namespace Plug
             Console.WriteLine($"connected to {host}:{port}");
             stream = client.GetStream();
             var got_window = new ManualResetEvent(false);
-            var model = encoder;
-            var reader = new Thread(() => { encoder = model; ReadLoop(got_window); }) { IsBackground = true };
+            var (model, session) = (encoder, remote);
+            var reader = new Thread(() => { (encoder, remote) = (model, session); ReadLoop(got_window); }) { IsBackground = true };
             reader.Start();
             if (!got_window.WaitOne(30000))
                 Console.WriteLine("no my_window received; sending the model anyway");
             foreach (var (json, raw) in messages)
                 Send(json, raw);
             HostAfterLoad();
-            SendRemoteModel();
             reader.Join();
             return 0;
         }
@@ -119,6 +118,8 @@ namespace Plug
                     Send(new JObject { ["cmd"] = "cancelwait", ["id"] = (int?)msg["id"] ?? 0 });
                 else if (cmd == "component_image" && encoder.Thumbnail((int)msg["cdef_id"]) is byte[] png)
                     Send(new JObject { ["cmd"] = "component_thumbnail", ["id"] = (int)msg["cdef_id"] }, png);
+                else if (cmd == "pos")
+                    SendRemoteModel();
                 HostAnswer(msg, raw);
                 SessionAnswer(cmd, msg, raw);
                 AnswerHistory(cmd, msg);

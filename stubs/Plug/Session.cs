@@ -9,8 +9,9 @@
 // The raw data of each `session` command is relayed to the other clients of the same NAME/CODE as
 // a command with an empty cmd; `point_cloud_read {basepath, relname}` is answered with
 // `point_cloud_data` (names = [basepath, relname], raw = the file of the model's point-cloud folder).
-// The host's part: `--remote NAME` makes the Plug send `load_remote_model {name}` after the load
-// (for a URL, first `setconfig cloud_server` with the URL's folder as the cloud's base URL).
+// The host's part: `--remote NAME` makes the Plug send `load_remote_model {name}` once the front-end
+// has loaded the Plug's model, at its first `pos` (for a URL, first `setconfig cloud_server` with the
+// URL's folder as the cloud's base URL).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -105,14 +106,16 @@ namespace Plug
             }
         }
 
-        /// <summary>The host's part (--remote): asks the front-end to load the session's or the cloud's model.</summary>
+        /// <summary>The host's part (--remote): asks the front-end, once, to load the session's or the cloud's model.</summary>
         static void SendRemoteModel()
         {
             if (remote == null)
                 return;
-            if (!remote.StartsWith("multiedit:"))
-                Send(new JObject { ["cmd"] = "setconfig", ["name"] = "cloud_server", ["names"] = new JArray(remote.Substring(0, remote.LastIndexOf('/'))) });
-            Send(new JObject { ["cmd"] = "load_remote_model", ["name"] = remote });
+            string name = remote;
+            remote = null;
+            if (!name.StartsWith("multiedit:"))
+                Send(new JObject { ["cmd"] = "setconfig", ["name"] = "cloud_server", ["names"] = new JArray(name.Substring(0, name.LastIndexOf('/'))) });
+            Send(new JObject { ["cmd"] = "load_remote_model", ["name"] = name });
         }
     }
 }

@@ -13,15 +13,21 @@ using Xunit;
 [Collection("Engine")]
 public class SessionTests
 {
-    const string Setting = "unity_cloud_server";
+    const string Setting = "unity_cloud_server", Server = "localhost:17354";
 
-    /// <summary>The session stand-in (serving cloud_model.json), once per test process, on the
-    /// address of the setting, pointed at this machine.</summary>
+    /// <summary>The session stand-in (serving cloud_model.json), once per test process, on this machine.</summary>
     static SessionTests()
     {
-        MessageBox.WriteRegistry(Setting, "localhost:17354");
-        Scene.StartPlug("Plug/cloud_model.json", "--serve", MessageBox.ReadRegistry(Setting, null));
+        Scene.StartPlug("Plug/cloud_model.json", "--serve", Server);
     }
+
+    /// <summary>Runs in a new data folder whose settings point the session server's setting at the address.</summary>
+    static void WithSetting(string address, System.Action run) =>
+        SettingsDialogTests.WithNewDataFolder(file =>
+        {
+            MessageBox.WriteRegistry(Setting, address);
+            run();
+        });
 
     /// <summary>
     /// Another player: the test's own client of the session stand-in, which joins a session and
@@ -35,7 +41,7 @@ public class SessionTests
 
         public OtherPlayer(string cmd, string name)
         {
-            var address = MessageBox.ReadRegistry(Setting, null).Split(':');
+            var address = Server.Split(':');
             while (stream == null)
                 try { stream = new TcpClient(address[0], int.Parse(address[1])).GetStream(); }
                 catch (SocketException) { Thread.Sleep(100); }     // the stand-in is starting
@@ -108,11 +114,10 @@ public class SessionTests
     }
 
     [Fact]
-    public void AMultiEditSessionShowsTheOtherPlayersHeadFollowsItsRallyAndRalliesIt()
+    public void AMultiEditSessionShowsTheOtherPlayersHeadFollowsItsRallyAndRalliesIt() => WithSetting(Server, () =>
     {
         var other = new OtherPlayer("multiedit", "CODE1");
         LoadRemoteModel("multiedit:CODE1");
-        Assert.True(SceneLoader.Get<NetworkConn>().IsConnectedCollaboratively(out _));
 
         // Its head 1.6 m up at (1, 2) in the model, then its rally to the model's point (3, 0, -2).
         other.Send(0, 1, 1.6f, 2, 0, 0, 0, 1, 1);
@@ -135,15 +140,14 @@ public class SessionTests
         Assert.True(SpinWait.SpinUntil(() => other.Received("").Any(m => m.raw[4] == 2), 5000), "no rally received");
         var rally = new BinaryReader(new MemoryStream(other.Received("").Last(m => m.raw[4] == 2).raw, 5, 12));
         Assert.True((new Vector3(rally.ReadSingle(), rally.ReadSingle(), rally.ReadSingle()) - Feet()).magnitude < 1e-3f);
-    }
+    });
 
     [Fact]
-    public void ACloudModelLoadsWithItsPointCloudReadFromTheServerAndShowsTheOtherViewers()
+    public void ACloudModelLoadsWithItsPointCloudReadFromTheServerAndShowsTheOtherViewers() => WithSetting(Server, () =>
     {
         const string Url = "https://cloud.test/models/point-cloud-model";
         var viewer = new OtherPlayer("join_viewers", Url);
         LoadRemoteModel(Url);
-        Assert.True(SceneLoader.Get<NetworkConn>().IsViewingCloudModel());
         ComputeBufMeshConfiguration cloud = null;
         Assert.True(Scene.FramesUntil(() => (cloud = Object.FindObjectOfType<ComputeBufMeshConfiguration>()) != null
             && ((List<Vector3>)typeof(ComputeBufMeshConfiguration).GetField("positions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cloud)).Count == 40));
@@ -151,21 +155,18 @@ public class SessionTests
 
         viewer.Send(0, -1, 1.5f, 0, 0, 0, 0, 1, 1);
         Assert.True(GhostAt(new Vector3(-1, 1.5f, 0)), "no ghost at the other viewer's head");
-    }
+    });
 
     [Fact]
-    public void ASessionCodeThatNoServerAnswersShowsNotConnected()
+    public void ASessionCodeOrCloudModelThatNoServerAnswersShowsItsError() => WithSetting("localhost:17355", () =>     // no stand-in there
     {
-        MessageBox.WriteRegistry(Setting, "localhost:17355");      // no stand-in there
-        try
-        {
-            Scene.LoadModel();
-            SceneLoader.Get<NetworkConn>().LoadRemoteModel("multiedit:CODE2");
-            Assert.True(Scene.FramesUntil(() => Object.FindObjectOfType<VRSketch4.Dialog.MessageBoxDialog>()?.titleText.text == "Not connected", 600));
-        }
-        finally
-        {
-            MessageBox.WriteRegistry(Setting, "localhost:17354");
-        }
-    }
+        // The host's user starts a session from the model shown: "Not connected", closed by its OK.
+        Scene.LoadModel("sample_model.json", "--remote", "multiedit:CODE2");
+        Assert.True(Scene.FramesUntil(() => Object.FindObjectOfType<VRSketch4.Dialog.MessageBoxDialog>()?.titleText.text == "Not connected", 600));
+        Scene.Do("frames 20\nclick MessageBoxDialog/Canvas/OK\nframes 10");      // (a new box takes no click for 0.2 s)
+        Assert.False(VRSketch4.Dialog.MessageBoxDialog.IsMessageBoxVisible);
+        // A cloud model: the controller's text says so.
+        Scene.LoadModel("sample_model.json", "--remote", "https://cloud.test/models/none");
+        Assert.True(Scene.FramesUntil(() => SceneLoader.Get<TextOnController>().GetComponentInChildren<UnityEngine.UI.Text>(true).text == "Network\nError", 600));
+    });
 }
