@@ -110,6 +110,7 @@ public class Materials : MonoBehaviour
             return;
         foreach (var name in names)
             model_materials.Add(GetOrAdd(name));
+        PageMatList();
     }
 
     SourceMaterial GetOrAdd(string name)
@@ -158,6 +159,7 @@ public class Materials : MonoBehaviour
             }
         }
         Changed(srcmat);
+        PageMatList();
     }
 
     /// <summary>
@@ -205,8 +207,27 @@ public class Materials : MonoBehaviour
         var srcmat = GetSourceMaterialByName(name);
         if (srcmat == null)
             return false;
-        selected_material = srcmat;
+        SelectMaterial(srcmat);
         return true;
+    }
+
+    /// <summary>
+    /// The paint bucket's material: one of the model's, or one of the library's (a material file).
+    /// </summary>
+    public void SelectMaterial(SourceMaterial srcmat)
+    {
+        selected_material = srcmat;
+        if (VRSketch4.Dialog.MaterialsDialog.TryGetMaterialBaseContent(out var page))
+            page.UpdateCurrentMaterial();
+    }
+
+    /// <summary>
+    /// The open materials dialog's page of the model's materials follows their list.
+    /// </summary>
+    static void PageMatList()
+    {
+        if (VRSketch4.Dialog.MaterialsDialog.TryGetMaterialBaseContent(out var page) && page is VRSketch4.Dialog.MaterialModelContent)
+            page.UpdateMatList();
     }
 
     /// <summary>
@@ -218,7 +239,7 @@ public class Materials : MonoBehaviour
         quick_access.Insert(0, srcmat);
         if (quick_access.Count > QUICK_ACCESS_MAX)
             quick_access.RemoveRange(QUICK_ACCESS_MAX, quick_access.Count - QUICK_ACCESS_MAX);
-        selected_material = srcmat;
+        SelectMaterial(srcmat);
     }
 
     /// <summary>

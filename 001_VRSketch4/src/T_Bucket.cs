@@ -34,6 +34,7 @@ namespace VRSketch4
             public string cmd = "edit_paint";
             public string name;       // material name, "" for the default material
             public int front;         // faces: 1 paints the front side, 0 the back side
+            public string external_file_name;   // a library material's file, for the host to bring in; "" for the model's
         }
 
         protected override void InitializeTool()
@@ -48,7 +49,7 @@ namespace VRSketch4
 
         public void ActionTakeMaterial(SourceMaterial srcmat)
         {
-            model.materials.TryReplaceMaterialByName(srcmat.name);
+            model.materials.SelectMaterial(srcmat);
             UpdateMaterialInPaintBucket();
         }
 
@@ -115,7 +116,8 @@ namespace VRSketch4
                 T_Select.AddPickMsg(nat, ops, target, false);
             if (ops.Count == 0)
                 return;
-            ops.Add(new KPaint { name = model.materials.GetSelectedMaterial().name ?? "", front = on_front ? 1 : 0 });
+            var srcmat = model.materials.GetSelectedMaterial();
+            ops.Add(new KPaint { name = srcmat.name ?? "", front = on_front ? 1 : 0, external_file_name = srcmat.external_file_name });
             ops.Add(apply_paint);
             ExecuteOp.ExecuteOperations(nat, ops, ExecuteOp.BlinkSelected.Ignore, bucket_color);
         }

@@ -24,8 +24,8 @@ public class BucketTests
         var edits = Scene.Received().Where(m => new[] { "edit_pick_face", "edit_paint", "apply" }.Contains((string)m["cmd"]))
                          .Select(m => m.ToString(Newtonsoft.Json.Formatting.None)).ToArray();
         Assert.Equal(new[] {
-            "{\"id\":1012,\"cmd\":\"edit_pick_face\"}", "{\"cmd\":\"edit_paint\",\"name\":\"Wood\",\"front\":1}", "{\"cmd\":\"apply\",\"op_name\":\"Paint\",\"selected\":0}",
-            "{\"id\":1008,\"cmd\":\"edit_pick_face\"}", "{\"cmd\":\"edit_paint\",\"name\":\"Wood\",\"front\":1}", "{\"cmd\":\"apply\",\"op_name\":\"Paint\",\"selected\":0}",
+            "{\"id\":1012,\"cmd\":\"edit_pick_face\"}", "{\"cmd\":\"edit_paint\",\"name\":\"Wood\",\"front\":1,\"external_file_name\":\"\"}", "{\"cmd\":\"apply\",\"op_name\":\"Paint\",\"selected\":0}",
+            "{\"id\":1008,\"cmd\":\"edit_pick_face\"}", "{\"cmd\":\"edit_paint\",\"name\":\"Wood\",\"front\":1,\"external_file_name\":\"\"}", "{\"cmd\":\"apply\",\"op_name\":\"Paint\",\"selected\":0}",
         }, edits);
     }
 }

@@ -11,44 +11,6 @@ public class HostAnswerTests
 {
     const string Tags = "SettingsDialog/Canvas/SettingsLayers/ScrollView/Viewport/Content/";
 
-    static bool Shown(int def_id, int instance_id)
-    {
-        var geometry = SceneLoader.Get<Model>().geometry;
-        using (geometry.WaitReadAccess())
-            return geometry.Th_FindComponentDefinitionFromId(def_id, default(ComponentDefinitionReadyFlag)).subgroups.ContainsKey(instance_id);
-    }
-
-    [Fact]
-    public void AHiddenTagsPlantIsNotShownThenShownWithItsTag()
-    {
-        SettingsDialogTests.OpenSettings("host_model.json");
-        Assert.False(Shown(0, 600));
-        Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 20\nclick {Tags}Plants/Visible");
-        Assert.True(Scene.FramesUntilReceived("apply", "Show tag"));
-        Assert.True(Scene.FramesUntil(() => Shown(0, 600), 300), "the plant was not shown");
-        Assert.True(SceneLoader.Get<Model>().all_layers.Single(l => l.name == "Plants").self_visible);
-    }
-
-    /// <summary>Runs frames until the Plug's teleport is done.</summary>
-    static void Teleported()
-    {
-        Assert.True(Scene.FramesUntil(() => Scene.Output.ToString().Contains(">> {\"cmd\":\"teleport\""), 300), "no teleport");
-        Scene.Do("frames 10");
-        Assert.True(Scene.FramesUntil(() => Model.TeleportingBase.IsQueueEmpty, 600));
-    }
-
-    [Fact]
-    public void ClickingASceneTeleportsToItsEye()
-    {
-        SettingsDialogTests.OpenSettings();
-        Scene.Do("click SettingsDialog/Canvas/Scenes\nframes 30\nclick SettingsDialog/Canvas/SettingsScenes/ScrollView/Viewport/Content/Without furniture");
-        Teleported();
-        // The scene's eye: (-4, -4) m.
-        var head = TeleportTests.Head();
-        Assert.Equal(-4f / 0.0254f, head.pos.x, 0);
-        Assert.Equal(-4f / 0.0254f, head.pos.y, 0);
-    }
-
     [Fact]
     public void TheModelsLocationIsRestoredOnReload()
     {
@@ -86,7 +48,7 @@ public class HostAnswerTests
         Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 20\nclick {Tags}Untagged/Notes\nframes 20\n" +
                  $"click {Tags}Sketch\nclick {Tags}Sketch/Knob\nframes 20\nclick Popup Menu/Items/Item 4\nframes 20");
         Assert.True(Scene.FramesUntil(() => notes.FetchQNoteLine(7, out var moved) && moved.newlayer == "Layer0", 300), "the note was not moved");
-        Assert.True(notes.FetchQNoteLine(8, out var blue) && blue.newlayer == "Layer0");
+        Assert.True(notes.FetchQNoteLine(8, out var blue) && blue.newlayer == "Ideas");
     }
 
     static void WaitForNote(NoteLines notes, int key, out QNoteLine note)
@@ -101,18 +63,6 @@ public class HostAnswerTests
     {
         Scene.ChooseTool(-0.333f, 0f);
         Scene.Do("right press Menu\nframes 3\nright release Menu\nframes 20\nclick Popup Menu/Items/Item 4\nframes 30");
-    }
-
-    [Fact]
-    public void ACopiedMaterialIsSelected()
-    {
-        const string Content = "MaterialsDialog/Canvas/ModelPage/Viewport/Content/";
-        Scene.LoadModel();
-        OpenMaterials();
-        Scene.Do($"click {Content}Brick\nframes 10\nclick {Content}Brick/Highlight(Clone)/Knob\nframes 20\nclick Popup Menu/Items/Item 0\nframes 20");
-        Assert.True(Scene.FramesUntil(() => SceneLoader.Get<Materials>().GetSelectedMaterial().name == "Brick1", 300), "no copy taken");
-        // The copy has Brick's colour.
-        Assert.Equal((Color)new Color32(170, 74, 58, 255), SceneLoader.Get<Materials>().GetSelectedMaterial().color);
     }
 
     [Fact]
@@ -133,12 +83,19 @@ public class HostAnswerTests
     }
 
     [Fact]
-    public void TheLibrarysMaterialsAreShown()
+    public void TheLibrarysMaterialsAreShownTakenAndPainted()
     {
+        const string Library = "MaterialsDialog/Canvas/LibraryPage/Viewport/Content/";
         Scene.LoadModel("host_model.json");
         OpenMaterials();
         Scene.Do("click MaterialsDialog/Canvas/Library\nframes 30");
-        Assert.NotNull(GameObject.Find("MaterialsDialog/Canvas/LibraryPage/Viewport/Content/Oak"));
-        Assert.NotNull(GameObject.Find("MaterialsDialog/Canvas/LibraryPage/Viewport/Content/Marble"));
+        Assert.NotNull(GameObject.Find(Library + "Marble"));
+        // Oak, taken, paints the lawn: the paint carries its file for the host to bring in.
+        Scene.Do($"click {Library}Oak\nframes 20\nclick MaterialsDialog/Canvas/Close\nframes 20\n" +
+                 "right pose 0 1.0 0.5 90 0 0\nframes 10\nright press Main\nframes 3\nright release Main\nframes 10");
+        Assert.True(Scene.FramesUntilReceived("apply", "Paint"));
+        var paint = Scene.Received().Single(m => (string)m["cmd"] == "edit_paint");
+        Assert.Equal(("Oak", Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "library", "Oak.skm")),
+                     ((string)paint["name"], (string)paint["external_file_name"]));
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using VRSketch4;
 using Xunit;
 
 [Collection("Engine")]
@@ -23,9 +24,17 @@ public class MaterialsTests
             // The paint bucket (tool box, third row, second column), its menu: "materials...".
             Scene.ChooseTool(-0.333f, 0f);
             Scene.Do("right press Menu\nframes 3\nright release Menu\nframes 20\nclick Popup Menu/Items/Item 4\nframes 30\n" +
-                     $"click {Content}Default/Highlight(Clone)/ButtonPlus\nframes 20\n" + Knob("Brick", 0) +
-                     Knob("Brick", 3) + "click TextKeypad/Canvas/InputField\ntype Red brick\nclick TextKeypad/Canvas/Enter\nframes 20\n" +
-                     Knob("Wood", 4) + "click ColorDialog/Canvas/Hex\ntype zz\\n\nframes 5");
+                     $"click {Content}Default/Highlight(Clone)/ButtonPlus\nframes 20\n" + Knob("Brick", 0));
+            // The copy, with Brick's colour, is taken, and the open page shows it as the current material.
+            var materials = SceneLoader.Get<Materials>();
+            Assert.True(Scene.FramesUntil(() => materials.GetSelectedMaterial().name == "Brick1" && GameObject.Find(Content + "Brick1/Current(Clone)") != null, 300), "no copy taken");
+            Assert.Equal((Color)new Color32(170, 74, 58, 255), materials.GetSelectedMaterial().color);
+            // Renaming Brick takes it; a click on the copy takes the copy again.
+            Scene.Do(Knob("Brick", 3) + "click TextKeypad/Canvas/InputField\ntype Red brick\nclick TextKeypad/Canvas/Enter\nframes 20");
+            Assert.Equal("Brick", materials.GetSelectedMaterial().name);
+            Scene.Do($"click {Content}Brick1\nframes 20");
+            Assert.Equal("Brick1", materials.GetSelectedMaterial().name);
+            Scene.Do(Knob("Wood", 4) + "click ColorDialog/Canvas/Hex\ntype zz\\n\nframes 5");
             // A malformed hex colour is refused: the field shows Wood's colour again; #3366CC is taken.
             Assert.Equal("#96693C", GameObject.Find("ColorDialog/Canvas/Hex").GetComponent<UnityEngine.UI.InputField>().text);
             Scene.Do("click ColorDialog/Canvas/Hex\ntype 3366CC\\n\nframes 5\nclick ColorDialog/Canvas/OK\nframes 20\n" +

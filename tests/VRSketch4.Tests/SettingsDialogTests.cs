@@ -35,8 +35,15 @@ public class SettingsDialogTests
     {
         OpenSettings();
         Scene.Do("click SettingsDialog/Canvas/Scenes\nframes 30\n" +
-                 $"click {Scenes}Overview\nframes 30\nclick {Scenes}Without furniture\nframes 30\n" +
-                 $"click {Scenes}Overview/Knob\nframes 20\nclick Popup Menu/Items/Item 0\nframes 20\n" +
+                 $"click {Scenes}Overview\nframes 30\nclick {Scenes}Without furniture\nframes 30");
+        // The Plug's teleport to the second scene's eye, (-4, -4) m.
+        Assert.True(Scene.FramesUntil(() => Scene.Output.ToString().Split('\n').Count(l => l.StartsWith(">> {\"cmd\":\"teleport\"")) == 2, 300), "no teleport");
+        Scene.Do("frames 10");
+        Assert.True(Scene.FramesUntil(() => Model.TeleportingBase.IsQueueEmpty, 600));
+        var head = TeleportTests.Head();
+        Assert.Equal(-4f / 0.0254f, head.pos.x, 0);
+        Assert.Equal(-4f / 0.0254f, head.pos.y, 0);
+        Scene.Do($"click {Scenes}Overview/Knob\nframes 20\nclick Popup Menu/Items/Item 0\nframes 20\n" +
                  "click TextKeypad/Canvas/InputField\ntype Front\nclick TextKeypad/Canvas/Enter\nframes 30\n" +
                  $"click {Scenes}Overview\nclick SettingsDialog/Canvas/SettingsScenes/ScrollView/Scrollbar\n" +
                  $"click {Scenes}Overview/Knob\nframes 20\nclick Popup Menu/Items/Item 3\nframes 30");
@@ -132,14 +139,27 @@ public class SettingsDialogTests
         });
     }
 
+    static bool Shown(int def_id, int instance_id)
+    {
+        var geometry = SceneLoader.Get<Model>().geometry;
+        using (geometry.WaitReadAccess())
+            return geometry.Th_FindComponentDefinitionFromId(def_id, default(ComponentDefinitionReadyFlag)).subgroups.ContainsKey(instance_id);
+    }
+
     [Fact]
     public void TagsHiddenShownAddedRenamedAndDeleted()
     {
         OpenSettings();
         string Knob(string row, int item) => $"click {Tags}{row}\nclick {Tags}{row}/Knob\nframes 20\nclick Popup Menu/Items/Item {item}\nframes 20\n";
-        // Furniture hidden then shown; the first tag (Untagged) can't be hidden, renamed nor deleted.
-        Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 30\nclick {Tags}Furniture/Visible\nframes 20\nclick {Tags}Furniture/Visible\nframes 20\n" +
-                 $"click {Tags}Untagged/Visible\nframes 20\nclick {Tags}AddTag(Clone)\nframes 20\nclick {Tags}AddTag(Clone)\nframes 20\n" +
+        // Furniture hidden then shown: the Plug's updates remove its table (instance 500) and send it
+        // again; the first tag (Untagged) can't be hidden, renamed nor deleted.
+        Scene.Do($"click SettingsDialog/Canvas/Tags\nframes 30\nclick {Tags}Furniture/Visible");
+        Assert.True(Scene.FramesUntilReceived("apply", "Hide tag"));
+        Assert.True(Scene.FramesUntil(() => !Shown(0, 500), 300), "the table stays");
+        Scene.Do($"click {Tags}Furniture/Visible");
+        Assert.True(Scene.FramesUntilReceived("apply", "Show tag"));
+        Assert.True(Scene.FramesUntil(() => Shown(0, 500), 300), "the table was not shown");
+        Scene.Do($"click {Tags}Untagged/Visible\nframes 20\nclick {Tags}AddTag(Clone)\nframes 20\nclick {Tags}AddTag(Clone)\nframes 20\n" +
                  Knob("Furniture", 0) + "click TextKeypad/Canvas/InputField\ntype Chairs\nclick TextKeypad/Canvas/Enter\nframes 20\n" +
                  Knob("Furniture", 1) + Knob("Furniture", 2) + Knob("Untagged", 0) + "click Popup Menu/Items/Item 1\nframes 20");
         Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["cmd"] == "apply") == 7));
