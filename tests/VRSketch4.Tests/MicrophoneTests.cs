@@ -31,15 +31,12 @@ public class MicrophoneTests
         {
             SettingsDialogTests.OpenSettings();
             Scene.Do($"mic {Path.Combine(dir, "tone.wav")}\nspeaker {output}");
-            // The microphone records in real time: the frames follow it, for 4 s.
-            EngineLoop.realTime = true;
+            // The microphone test page, for 4 s.
             Scene.Do("click SettingsDialog/Canvas/Microphone\nframes 240");
-            EngineLoop.realTime = false;
             AudioSource.WriteOutputWav();
         }
         finally
         {
-            EngineLoop.realTime = false;
             AudioSource.outputWavFile = Microphone.inputWavFile = null;
         }
         // The speakers (48 kHz stereo): the tone, once, about 1 s long at its amplitude and pitch.

@@ -19,9 +19,7 @@ public class VoiceNoteTests
         // The Text tool; the trigger on the loudspeaker of "Door" opens its player, which records 1.5 s.
         Scene.ChooseTool(0.11f, 0);
         const string door = "right pose 0.2507 0.72 1.3067\nframes 20\nright press Main\nframes 3\nright release Main\nframes 2\nright pose 0.2 1.1 0.3\nframes 20\n";
-        Scene.Do(door + "click AudioDlgPlayer/Canvas/Rec");
-        var clock = System.Diagnostics.Stopwatch.StartNew();    // the microphone runs in real time
-        Scene.FramesUntil(() => clock.Elapsed.TotalSeconds > 1.5);
+        Scene.Do(door + "click AudioDlgPlayer/Canvas/Rec\nframes 90");
         Scene.Do("click AudioDlgPlayer/Canvas/Rec\nframes 30\nclick AudioDlgPlayer/Canvas/Close\nframes 10");
         var record = Scene.Received().Single(m => (string)m["cmd"] == "edit_move_text");
         Assert.Equal(1, (int)record["record"]);

@@ -248,7 +248,7 @@ namespace UnityEngine
 
     // One device, "Script microphone". Its samples come from the WAV file named by inputWavFile
     // (16-bit PCM or float, mixed to mono, resampled linearly); no file gives silence. The
-    // recording clip fills at the real rate, from the real time elapsed since Start.
+    // recording clip fills at its rate with the frame time elapsed since Start, as the sources play.
     public static class Microphone
     {
         public static string inputWavFile;
@@ -257,7 +257,7 @@ namespace UnityEngine
         static bool rec_loop;
         static float[] source;
         static long written;
-        static Stopwatch clock;
+        static double start;    // Time.time at Start
 
         public static string[] devices => new[] { "Script microphone" };
 
@@ -272,7 +272,7 @@ namespace UnityEngine
             var clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
             clip.before_read = Fill;
             rec_clip = clip;
-            clock = Stopwatch.StartNew();
+            start = Time.time_d;
             return clip;
         }
 
@@ -281,7 +281,6 @@ namespace UnityEngine
             if (rec_clip != null)
                 rec_clip.before_read = null;
             rec_clip = null;
-            clock = null;
         }
 
         public static bool IsRecording(string deviceName)
@@ -301,9 +300,9 @@ namespace UnityEngine
         static void Fill()
         {
             var clip = rec_clip;
-            if (clip == null || clock == null)
+            if (clip == null)
                 return;
-            long now = (long)(clock.Elapsed.TotalSeconds * clip.frequency);
+            long now = (long)((Time.time_d - start) * clip.frequency);
             if (!rec_loop)
                 now = Math.Min(now, clip.samples);
             if (now <= written)
