@@ -51,8 +51,8 @@ public class MicrophoneTests
         Assert.InRange(DominantFrequency(tone), 437, 443);
     }
 
-    /// <summary>The dominant frequency of a sound at 48 kHz, from 380 to 720 Hz.</summary>
-    internal static int DominantFrequency(double[] tone)
+    /// <summary>The dominant frequency of a sound at 48 kHz, from 380 to 720 Hz (or from..to).</summary>
+    internal static int DominantFrequency(double[] tone, int from = 380, int to = 720)
     {
         double Power(int f)
         {
@@ -64,6 +64,6 @@ public class MicrophoneTests
             }
             return re * re + im * im;
         }
-        return Enumerable.Range(380, 341).OrderByDescending(Power).First();
+        return Enumerable.Range(from, to - from + 1).OrderByDescending(Power).First();
     }
 }

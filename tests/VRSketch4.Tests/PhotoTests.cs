@@ -10,18 +10,20 @@ public class PhotoTests
     [Fact]
     public void APhotoWritesAPngFileInThePhotosFolder()
     {
-        Scene.LoadModel();
-        var folder = Path.Combine(Application.persistentDataPath, "Photos");
-        var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
-        // The Photo entry: third row, last column.
-        Scene.ChooseTool(1f, 0f);
-        Assert.IsType<T_Photo>(SceneLoader.Get<ToolSelectionUI>().GetTool(BaroqueUI.Baroque.GetControllers()[1]));
-        Scene.Click(new Vector3(0.2f, 1.2f, 0.3f));
+        SettingsDialogTests.WithNewDataFolder(_ =>
+        {
+            Scene.LoadModel();
+            var folder = Path.Combine(Application.persistentDataPath, "Photos");
+            // The Photo entry: third row, last column.
+            Scene.ChooseTool(1f, 0f);
+            Assert.IsType<T_Photo>(SceneLoader.Get<ToolSelectionUI>().GetTool(BaroqueUI.Baroque.GetControllers()[1]));
+            Scene.Click(new Vector3(0.2f, 1.2f, 0.3f));
 
-        // A PNG file at the default photo resolution, 1920 x 1080.
-        var header = File.ReadAllBytes(Directory.GetFiles(folder).Except(before).Single()).Take(24).ToArray();
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, header.Take(4));
-        Assert.Equal(new byte[] { 0, 0, 0x07, 0x80, 0, 0, 0x04, 0x38 }, header.Skip(16));
+            // A PNG file at the default photo resolution, 1920 x 1080.
+            var header = File.ReadAllBytes(Directory.GetFiles(folder).Single()).Take(24).ToArray();
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, header.Take(4));
+            Assert.Equal(new byte[] { 0, 0, 0x07, 0x80, 0, 0, 0x04, 0x38 }, header.Skip(16));
+        });
         Assert.Empty(Scene.Exceptions());
     }
 }
