@@ -31,15 +31,12 @@ public class MicrophoneTests
         {
             SettingsDialogTests.OpenSettings();
             Scene.Do($"mic {Path.Combine(dir, "tone.wav")}\nspeaker {output}");
-            // The microphone records in real time: the frames follow it, for 4 s.
-            EngineLoop.realTime = true;
+            // The microphone test page, for 4 s.
             Scene.Do("click SettingsDialog/Canvas/Microphone\nframes 240");
-            EngineLoop.realTime = false;
             AudioSource.WriteOutputWav();
         }
         finally
         {
-            EngineLoop.realTime = false;
             AudioSource.outputWavFile = Microphone.inputWavFile = null;
         }
         // The speakers (48 kHz stereo): the tone, once, about 1 s long at its amplitude and pitch.
@@ -54,8 +51,8 @@ public class MicrophoneTests
         Assert.InRange(DominantFrequency(tone), 437, 443);
     }
 
-    /// <summary>The dominant frequency of a sound at 48 kHz, from 380 to 720 Hz.</summary>
-    internal static int DominantFrequency(double[] tone)
+    /// <summary>The dominant frequency of a sound at 48 kHz, from 380 to 720 Hz (or from..to).</summary>
+    internal static int DominantFrequency(double[] tone, int from = 380, int to = 720)
     {
         double Power(int f)
         {
@@ -67,6 +64,6 @@ public class MicrophoneTests
             }
             return re * re + im * im;
         }
-        return Enumerable.Range(380, 341).OrderByDescending(Power).First();
+        return Enumerable.Range(from, to - from + 1).OrderByDescending(Power).First();
     }
 }
