@@ -15,9 +15,13 @@ namespace VRSketchTutorial
 
         VideoReader video;
 
+        /// <summary>
+        /// The stand shows at the next frame, after the model's first placement (whose teleport
+        /// hides the stand of a tutorial model) that the same load runs.
+        /// </summary>
         public void StartTutorial(int lesson)
         {
-            tutorialStand.Show(lesson);
+            SceneLoader.OneShotEvent(() => tutorialStand.Show(lesson));
         }
 
         public void StartTutorialVideo(byte[] rawdata)
@@ -38,9 +42,11 @@ namespace VRSketchTutorial
         {
             if (video == null)
                 return;
-            video.DoFixedUpdate();
+            // Ends at the update after the last frame, so that its pose is seen.
             if (video.ReplayFinished())
                 StopVideo();
+            else
+                video.DoFixedUpdate();
         }
 
         void StopVideo()

@@ -36,7 +36,11 @@ namespace Plug
             var model = encoder;
             voice_notes.Clear();
             foreach (var t in model.texts.Where(t => t.Value.text["voice_note"] != null))
-                voice_notes[t.Key] = (1, ReadPages(Path.Combine(model.dir, (string)t.Value.text["voice_note"])));
+            {
+                // Recorded when its pages file was last written.
+                var file = Path.Combine(model.dir, (string)t.Value.text["voice_note"]);
+                voice_notes[t.Key] = ((File.GetLastWriteTimeUtc(file) - new DateTime(1970, 1, 1)).TotalSeconds, ReadPages(file));
+            }
             if (model.model["point_cloud"] is JObject cloud)
                 Send(new JObject { ["cmd"] = "point_cloud",
                                    ["name"] = Path.GetFullPath(Path.Combine(model.dir, (string)cloud["folder"])),
