@@ -422,7 +422,7 @@ namespace VRSketch4 {
                 dpy = SceneLoader.Get<TextNotes>().GetTextNoteDisplayById(text_entity_id, text_ggeom);
                 if (dpy == null)    // deleted text; close dialog and dtop audioplayer
                     GetComponent<PopupDialog>().DoCloseDialog();
-                else
+                else if (current_mode != Mode.Recording)
                     ReloadDpy();
             }
 
