@@ -54,6 +54,7 @@ namespace VRSketch4
         public void StopCapture()
 		{
 			Microphone.End(_micName);
+			_started = false;
 
 			if (_clip != null)
 			{
