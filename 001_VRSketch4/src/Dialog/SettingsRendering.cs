@@ -253,7 +253,7 @@ namespace VRSketch4.Dialog
 			if (dir == null) {
 				// default(Quaternion) is all zeros, not identity, so it marks "never set". The
 				// manual direction is then seeded from the computed one.
-				if (option_sun_direction_manual == default(Quaternion))
+				if (option_sun_direction_manual.Equals(default(Quaternion)))
 					option_sun_direction_manual = option_sun_direction;
 			} else
 				option_sun_direction_manual = (Quaternion)dir;
