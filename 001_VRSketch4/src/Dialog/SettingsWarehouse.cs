@@ -322,11 +322,11 @@ namespace VRSketch4.Dialog
 			/* finish with either "Loading more from the Warehouse" or "Load more from the Warehouse" */
 			if (search_result.requested_pages > search_result.got_pages) {
 				wait_tr = Instantiate(waitIconPrefab, contentRtr);
-				wait_tr.localPosition = new Vector3(contentRtr.rect.width * 0.5f, top, 0f);
+				wait_tr.localPosition = new Vector3(contentRtr.rect.width * 0.5f, -top, 0f);
 			}
 			else {
 				var load = Instantiate(loadMoreBtnPrefab, contentRtr);
-				load.localPosition = new Vector3(contentRtr.rect.width * 0.5f, top, 0f);
+				load.localPosition = new Vector3(contentRtr.rect.width * 0.5f, -top, 0f);
 				load.GetComponentInChildren<Button>().onClick.AddListener(() => {
 					search_result.QueryNextPage(ShowResultPage, CancelWaitIcon);
 					ShowResultPage();
