@@ -49,9 +49,11 @@ namespace VRSketch4 {
                 far_clip_plane = 1000;
             far_clip_plane_valid_frame = Time.frameCount;
 
-            // All cameras get the near plane reset here, whatever their own flag.
-            foreach (var cam in Baroque.GetAllCameras())
-                FixClipPlanes(cam, false);
+            // All cameras get their clip planes updated here, honouring their own flag.
+            foreach (var cam in Baroque.GetAllCameras()) {
+                var dmc = cam.GetComponent<DrawMeshCamera>();
+                FixClipPlanes(cam, dmc != null && dmc.dontChangeNearClipPlane);
+            }
         }
 
         static void FixClipPlanes(Camera cam, bool dont_change_near_clip_plane) {
