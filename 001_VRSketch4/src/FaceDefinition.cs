@@ -713,7 +713,7 @@ public class FaceDefinition : FaceEdgeDefinition  {
             // lengths non-zero. All tolerances are on squared values.
             if ((v1 - u1).sqrMagnitude < 1E-5 * 1E-5 &&
                 (v2 - u2).sqrMagnitude < 1E-5 * 1E-5 &&
-                Vector3d.Dot(u1, u2) < 1E-5 * 1E-5 && u1.sqrMagnitude > 2 * 1E-5 * 1E-5 &&
+                Math.Abs(Vector3d.Dot(u1, u2)) < 1E-5 * 1E-5 && u1.sqrMagnitude > 2 * 1E-5 * 1E-5 &&
                                                       v1.sqrMagnitude > 2 * 1E-5 * 1E-5)
                 return true;
 
