@@ -399,7 +399,7 @@ namespace VRSketch4
 						}
 						index_buffer.SetData(indexes);
 					}
-					const GraphicsBuffer.Target TARGET = GraphicsBuffer.Target.Structured;
+					const GraphicsBuffer.Target TARGET = GraphicsBuffer.Target.Constant;
 					gb_pos = graphic_buffers[cache_index] = new GraphicsBuffer(
 						TARGET,
 						count: NearbyVertices.RESULT_COUNT_MAX,
