@@ -256,7 +256,7 @@ namespace VRSketch4
             HandleCancel();
             // planar_curve stays null if the last drag was shorter than EPSILON. The length check
             // catches nsides being changed by the wheel or the menu after the last drag.
-            if (planar_curve == null || planar_curve.Length < nsides + 1)
+            if (planar_curve == null || planar_curve.Length != nsides + 1)
                 return;
             ToolBase.OverlayConvexPolygon(planar_curve.Take(nsides).ToArray(), normal, newEdgeMat);
 
