@@ -594,7 +594,7 @@ namespace VRSketch4
                         var w = pts[index_pos + 1];
                         // cur_rot accumulates the turn from incoming to outgoing direction at each
                         // vertex. Copies before the first bend keep the identity rotation.
-                        var delta_q = Quaterniond.FromToRotation(v - prev_pos, w - v);
+                        var delta_q = Quaterniond.FromToRotation(v - pts[index_pos - 1], w - v);
                         cur_rot = delta_q * cur_rot;
                         switch (rotmode)
                         {
