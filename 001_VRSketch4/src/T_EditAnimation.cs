@@ -287,7 +287,7 @@ namespace VRSketch4 {
                     highlighted: fixed_distance != 0,
                     on_set_number: OnNumbersRecognized);
                 // The sign is kept apart and reapplied on accept.
-                neg_distance = translate_partial[d] < 0;
+                neg_distance = (Quaternion.Inverse(animate_rot) * translate_partial)[d] < 0;
                 translate = translate_partial;
 
                 // Pointer is constrained to the plane normal to the movement.
