@@ -184,7 +184,7 @@ namespace VRSketch4
                 else if (closest_coll is SphereCollider) {
                     var sc = (SphereCollider)closest_coll;
                     CustomHint(ctrl, "move text");
-                    OverlayPointer(sc.center, GetRot(ctrl), textToolMovePointer);
+                    OverlayPointer(model.transform.InverseTransformPoint(sc.transform.TransformPoint(sc.center)), GetRot(ctrl), textToolMovePointer);
                     return PressDown(ctrl) && StartMoveText(ctrl, dpy);
                 }
                 else {
