@@ -92,7 +92,7 @@ namespace VRSketch4 {
             //
             // stop doing things at end of frames
             //
-            foreach (var ei in instances) if (ei.go != null) ei.go.DestroyGameObject();
+            foreach (var ei in instances) if (ei != null && ei.go != null) ei.go.DestroyGameObject();
             instances = null;
 
             // Unity's bool check on 'this' is false once the component is destroyed, so the
