@@ -39,6 +39,16 @@ public class CopyAlongTests
         Assert.True(Vector3.Distance(Inches(1.3928, -0.1571, 0), At(moves[3], 12) - At(moves[0], 12)) < 0.01f);
         Assert.Equal(21.0 / 29, (double)moves[2][0], 6);
 
+        // Again, the hand on the path start: the least spacing, a 60th of the path, puts copy 20
+        // on the first bend (a whole segment), and copy 21, past it, is turned by that bend.
+        int seen = Scene.Received().Count;
+        Click("-0.37333 0.40213 1.552", "-0.384 0.56 2.34133", EditAnimationTests.At(-2f, -2f, 0.01f).Replace("right pose ", ""));
+        Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["op_name"] == "Copy Along") == 2) && Scene.FramesUntilAnswered());
+        moves = Scene.Received().Skip(seen).Where(m => (string)m["cmd"] == "edit_move" && (int)m["copy"] == 1).Select(m => m["delta"]).ToList();
+        Assert.Equal(60, moves.Count);
+        Assert.True(Vector3.Distance(Inches(0.5, -0.2, 0), At(moves[20], 12) - At(moves[0], 12)) < 0.01f, "copy 20 is not on the bend");
+        Assert.Equal(21.0 / 29, (double)moves[21][0], 6);
+
         // A tube: the path, a point beside it, then 0.1 m out: 24 quads along each of the three
         // segments; the ring at the path start has a radius of 0.1 m.
         Click("-0.37333 0.40213 1.552", "-0.26667 0.464 1.552", "-0.26667 0.42347 1.552");
