@@ -42,5 +42,17 @@ public class EditAnimationTests
         Assert.Equal(1, (int)set["mask"]);       // the amount
         Assert.Equal(0, (int)set["varindex"]);   // along x
         Assert.Equal(0.4 / 0.0254, (double)set["amount"], 3);
+
+        // The shutter (group 503 at (-1, 1, 0), turned 180 degrees about z: its x axis is the world's -x),
+        // selected and dragged 0.4 m along its own x axis: the amount is positive.
+        Scene.Do(At(-1.45f, 1f, 1f) + "\nframes 5\nright press Main\nframes 3\nright release Main\nframes 30");
+        Scene.Do("right pose 0.2 1.5 0.3\nframes 5\nright press Menu\nframes 3\nright release Menu\nframes 20\nclick Popup Menu/Items/Item 9\nframes 10");
+        Scene.Do(At(-1.45f, 1f, 1f) + "\nframes 5\nright press Main\nframes 3\n" + At(-1.65f, 1f, 1f) + "\nframes 3\n" +
+                 At(-1.85f, 1f, 1f) + "\nframes 5\nright release Main");
+        Assert.True(Scene.FramesUntil(() => Scene.Received().Count(m => (string)m["cmd"] == "edit_set_animation") == 2), "no second Set animation");
+        set = Scene.Received().Last(m => (string)m["cmd"] == "edit_set_animation");
+        Assert.Equal(503, (int)set["group_id"]);
+        Assert.Equal(0, (int)set["varindex"]);   // along its x
+        Assert.Equal(0.4 / 0.0254, (double)set["amount"], 3);
     }
 }
