@@ -25,6 +25,12 @@ public class WarehouseTests
             Scene.Do($"click {Page}Search/SearchField\nframes 5\nclick {Page}Search/SearchField\ntype {search}\nframes 10\nclick {Page}Keyboard/Enter");
             // (the process's first web requests, started together, wait for the runtime's set-up: seconds)
             Assert.True(Scene.FramesUntil(() => GameObject.Find($"{Page}Results/Viewport/Content/{name}") != null, 4000), name + " not listed");
+            // "load more" (or the wait icon while more is loading) lies below the list: its y (the
+            // button's top edge) is at or below every row's y (a row's lower edge).
+            var listed = GameObject.Find(Page + "Results/Viewport/Content").transform.Cast<Transform>().ToList();
+            var more = listed.Single(t => t.name == "LoadMore(Clone)" || t.name == "Wait(Clone)");
+            var rows = listed.Where(t => t != more).Select(t => t.localPosition.y).ToList();
+            Assert.True(rows.All(y => more.localPosition.y <= y), $"{more.name} at y {more.localPosition.y}, not below the rows at {string.Join(", ", rows)}");
             Scene.Do($"click {Page}Results/Viewport/Content/{name}\nframes 10\n" +
                      System.FormattableString.Invariant($"right pose {pose.x} {pose.y} {pose.z} 90 0 0\nframes 10\nright press Main\nframes 3\nright release Main"));
         }
