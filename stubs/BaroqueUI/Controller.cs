@@ -1,4 +1,4 @@
-// Stand-in for the BaroqueUI library (Baroque, Controller): written from its callers, reads 002_ValveVR's SteamVR actions.
+// Stand-in for the BaroqueUI library (Baroque, Controller): written from its callers, reads the SteamVR actions of Valve.VR/src.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -53,7 +53,7 @@ namespace BaroqueUI
     }
 
     /* One per hand, a child of the camera rig. Its state is read once per frame (on the first use in the frame,
-     * and in Update) from the SteamVR actions that 002_ValveVR's SteamVR_Actions declares (Main, GrabGrip,
+     * and in Update) from the SteamVR actions that SteamVR_Actions (Valve.VR/src) declares (Main, GrabGrip,
      * TrackpadTouch...), and its transform follows the hand's pose. */
     public class Controller : MonoBehaviour
     {

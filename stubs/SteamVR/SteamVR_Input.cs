@@ -137,7 +137,7 @@ namespace Valve.VR
     }
 
     /* The plugin's registry of actions. Its static constructor runs the generated SteamVR_Actions.PreInitialize
-     * (002_ValveVR), found by name as the plugin does when it loads: any first use of SteamVR_Input builds every action. */
+     * (Valve.VR/src), found by name as the plugin does when it loads: any first use of SteamVR_Input builds every action. */
     public static class SteamVR_Input
     {
         public static SteamVR_ActionSet[] actionSets;
