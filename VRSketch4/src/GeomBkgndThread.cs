@@ -657,7 +657,7 @@ namespace VRSketch4 {
 				List<Vector3> vertices = new List<Vector3>();
 				List<int> triangles = new List<int>();
 				List<int> stems = new List<int>();
-				huge_sketch.Th_ExtractMeshMinimal(MyCosa(geoms), vertices, triangles, stems);
+				huge_sketch.Th_ExtractMeshMinimal(LargeSketchIndices(geoms), vertices, triangles, stems);
 				SceneLoader.OneShotEvent(() => {
 					if (back_in_main_thread != null)
 						back_in_main_thread();
@@ -672,7 +672,7 @@ namespace VRSketch4 {
 				});
 			});
 		}
-		private static IEnumerable<ValueTuple<int, ushort>> MyCosa(List<AbstractGeometry> geoms) {
+		private static IEnumerable<ValueTuple<int, ushort>> LargeSketchIndices(List<AbstractGeometry> geoms) {
 			foreach (AbstractGeometry geom in geoms) {
 				if (geom != null && geom._ls_index1 != 0)
 					yield return new ValueTuple<int, ushort>(geom._ls_index1, geom._ls_index2);
@@ -1510,15 +1510,15 @@ namespace VRSketch4 {
 					};
 					m1 = Matrix4x4d.Inverse(m1);
 					Vector3d o, ptx, pty, ptz;
-					Matric3(mesh0.texcoords, mesh1.texcoords, mesh2.texcoords, out o, m1, out ptx, out pty, out ptz);
+					UVQFromTexcoords(mesh0.texcoords, mesh1.texcoords, mesh2.texcoords, out o, m1, out ptx, out pty, out ptz);
 					if (material1.has_texture)
-						face.uv1 = new Vector3[4] { MyMat(material1, o), MyMat(material1, ptx), MyMat(material1, pty), MyMat(material1, ptz) };
+						face.uv1 = new Vector3[4] { ScaleByMaterialSize(material1, o), ScaleByMaterialSize(material1, ptx), ScaleByMaterialSize(material1, pty), ScaleByMaterialSize(material1, ptz) };
 					if (material2.has_texture) {//texcoords_back must be provided
 						// Without back texcoords, the back face reuses the front mapping still
 						// held in o, ptx, pty and ptz.
 						if (ofs_texcoords_back >= 0)
-							Matric3(mesh0.texcoords_back, mesh1.texcoords_back, mesh2.texcoords_back, out o, m1, out ptx, out pty, out ptz);
-						face.uv2 = new Vector3[4] { MyMat(material2, o), MyMat(material2, ptx), MyMat(material2, pty), MyMat(material2, ptz) };
+							UVQFromTexcoords(mesh0.texcoords_back, mesh1.texcoords_back, mesh2.texcoords_back, out o, m1, out ptx, out pty, out ptz);
+						face.uv2 = new Vector3[4] { ScaleByMaterialSize(material2, o), ScaleByMaterialSize(material2, ptx), ScaleByMaterialSize(material2, pty), ScaleByMaterialSize(material2, ptz) };
 					}
 				}
 				NativeTransform.Apply(cdef, face);
@@ -1814,7 +1814,7 @@ namespace VRSketch4 {
 		private long stat_gdefbytes;
 
 
-		private static void Matric3(Vector2 uv0, Vector2 uv1, Vector2 uv2, out Vector3d origin, Matrix4x4d im, out Vector3d ptx, out Vector3d pty, out Vector3d ptz) {
+		private static void UVQFromTexcoords(Vector2 uv0, Vector2 uv1, Vector2 uv2, out Vector3d origin, Matrix4x4d im, out Vector3d ptx, out Vector3d pty, out Vector3d ptz) {
 			Vector2 v4 = uv0;
 			origin = new Vector3d(im.m00 * uv0.x + im.m01 * uv1.x + im.m02 * uv2.x + im.m03 * v4.x, im.m00 * uv0.y + im.m01 * uv1.y + im.m02 * uv2.y + im.m03 * v4.y, im.m00 * 1 + im.m01 * 1 + im.m02 * 1 + im.m03 * 1);
 			ptx = new Vector3d(im.m10 * uv0.x + im.m11 * uv1.x + im.m12 * uv2.x + im.m13 * v4.x, im.m10 * uv0.y + im.m11 * uv1.y + im.m12 * uv2.y + im.m13 * v4.y, im.m10 * 1 + im.m11 * 1 + im.m12 * 1 + im.m13 * 1);
@@ -1825,7 +1825,7 @@ namespace VRSketch4 {
 		/// <summary>
 		/// Scales a uv point by the material size in inches; z passes through.
 		/// </summary>
-		internal static Vector3 MyMat(SourceMaterial mat, Vector3d input) {
+		internal static Vector3 ScaleByMaterialSize(SourceMaterial mat, Vector3d input) {
 			input.x *= mat.width_inches;
 			input.y *= mat.height_inches;
 			return (Vector3)input;

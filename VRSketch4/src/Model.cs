@@ -177,11 +177,11 @@ namespace VRSketch4
 
                 // A near-zero column gets factor 1 instead of a division by zero. A column of
                 // length 2 gets factor 0.5.
-                double acq(double x) => Math.Abs(x) < 1e-8 ? 1 : 1 / x;
+                double InverseOrOne(double x) => Math.Abs(x) < 1e-8 ? 1 : 1 / x;
                 Vector3d axes_scale = new Vector3d(
-                    acq((new Vector3d(axes_transform.m00, axes_transform.m10, axes_transform.m20)).magnitude),
-                    acq((new Vector3d(axes_transform.m01, axes_transform.m11, axes_transform.m21)).magnitude),
-                    acq((new Vector3d(axes_transform.m02, axes_transform.m12, axes_transform.m22)).magnitude));
+                    InverseOrOne((new Vector3d(axes_transform.m00, axes_transform.m10, axes_transform.m20)).magnitude),
+                    InverseOrOne((new Vector3d(axes_transform.m01, axes_transform.m11, axes_transform.m21)).magnitude),
+                    InverseOrOne((new Vector3d(axes_transform.m02, axes_transform.m12, axes_transform.m22)).magnitude));
                 axes_transform = axes_transform * Matrix4x4d.GetTranslationScalingMatrix(Vector3d.zero, axes_scale);
             }
             this.axes_transform = axes_transform;

@@ -227,10 +227,10 @@ namespace VRSketch4 {
                     }
                     adjust_ctrl = sel_ctrl;
 
-                    Vector3d xxxx = GetAdjustPoint(adjust_handle);
+                    Vector3d handle_point = GetAdjustPoint(adjust_handle);
                     // Keeps the offset between handle and controller so the handle does not jump
                     // onto the controller.
-                    p_minus_ctrl = xxxx - GetPos(adjust_ctrl);
+                    p_minus_ctrl = handle_point - GetPos(adjust_ctrl);
 
                     // Rotate scales from these values as they were at the click, not from the
                     // values of the previous frame.
@@ -265,8 +265,8 @@ namespace VRSketch4 {
                     return;
                 }
                 else {
-                    Vector3d xxxx = p_minus_ctrl + GetPos(adjust_ctrl);
-                    xxxx = adjust_fdef.plane.ProjectPointInside(xxxx);
+                    Vector3d handle_point = p_minus_ctrl + GetPos(adjust_ctrl);
+                    handle_point = adjust_fdef.plane.ProjectPointInside(handle_point);
                     // try to refine it with AutoAdjust() without imposing a
                     // specific origin: AutoAdjust() will pull us to any nearby
                     // geometry alignment.  This would make it impossible to
@@ -274,27 +274,27 @@ namespace VRSketch4 {
                     // makes it impossible to extend the face by ending a textured
                     // part at the size of an existing rectangle.
                     const int R = 80;
-                    var hit = FindClosest(adjust_ctrl, R, xxxx);
+                    var hit = FindClosest(adjust_ctrl, R, handle_point);
                     var opt = new AdjustOpt {
                         follow_ctrl = adjust_ctrl,
                     };
                     try {
                         ToolBase.AutoAdjust(ref hit, opt, null, adjust_fdef.plane);
                         hit.FlashSnatchIcon(false);
-                        xxxx = hit.GetPoint();
+                        handle_point = hit.GetPoint();
                     }
                     catch (AffineSpace.EmptyIntersection) { }
                     // A snapped point may lie off the face plane.
-                    xxxx = adjust_fdef.plane.ProjectPointInside(xxxx);
+                    handle_point = adjust_fdef.plane.ProjectPointInside(handle_point);
                     switch (adjust_handle) {
                     case Handle.Origin:
-                        adjust_p0 = xxxx;
+                        adjust_p0 = handle_point;
                         break;
                     case Handle.Rotate:
                         // Rotate turns and scales p02 by the same rotation and ratio that p01 got
                         // since the click, so the tile keeps its angle and aspect. If p01 doubles,
                         // p02 doubles too. A near-zero click_p01 leaves p02 unchanged.
-                        adjust_p01 = xxxx - adjust_p0;
+                        adjust_p01 = handle_point - adjust_p0;
                         double old_mag = click_p01.magnitude;
                         if (old_mag > EPSILON) {
                             var new_mag = adjust_p01.magnitude;
@@ -305,7 +305,7 @@ namespace VRSketch4 {
                     case Handle.Shear:
                         // Shear moves only the v axis, so the angle between axes and the length of
                         // v can change.
-                        adjust_p02 = xxxx - adjust_p0;
+                        adjust_p02 = handle_point - adjust_p0;
                         break;
                     case Handle.Distort:
                         break;

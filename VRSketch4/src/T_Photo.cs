@@ -293,7 +293,7 @@ namespace VRSketch4 {
                 int[] nlines = video ? new[] { 2160, 1440, 1080, 720, 480, 360, 240 } :
                                        new[] { 2880, 2160, 1440, 1080,  720, 480, 360 };
                 items.Add(new PopupMenuItem(video ? "video" : "photo", PopupMenuItem.ECheckbox.Centered));
-                items.Add(new PopupMenuItem(nlines.Select(nline => abi(nline == qual.height, string.Format("{0}p", nline))).ToArray(),
+                items.Add(new PopupMenuItem(nlines.Select(nline => WithCheckmark(nline == qual.height, string.Format("{0}p", nline))).ToArray(),
                                             (int idx) => StoreImageResolutionSettings(video, qual.WithHeight(nlines[idx])),
                                             origin + "height (line count)"));
                 if (!video) {
@@ -301,23 +301,23 @@ namespace VRSketch4 {
                 }
                 else {
                     int[] framerates = new[] { 1, 4, 10, 24, 30, 40 };
-                    items.Add(new PopupMenuItem(framerates.Select(nrate => abi(qual.framerate == nrate, nrate + " FPS")).ToArray(),
+                    items.Add(new PopupMenuItem(framerates.Select(nrate => WithCheckmark(qual.framerate == nrate, nrate + " FPS")).ToArray(),
                                                (int idx) => {
                                                    var fps = framerates[idx];
                                                    StoreImageResolutionSettings(video, qual.WithHeight(qual.height, fps));
                                                },
                                                origin + "frames per second"));
-                    items.Add(new PopupMenuItem(new[] { abi(qual.compression_level == 1, "best speed"),
-                                     abi(qual.compression_level == 2, "best compression") }, (int idx) => {
+                    items.Add(new PopupMenuItem(new[] { WithCheckmark(qual.compression_level == 1, "best speed"),
+                                     WithCheckmark(qual.compression_level == 2, "best compression") }, (int idx) => {
                         // Index 0 maps to level 1 (speed) and index 1 to level 2 (compression).
                         int compr = idx + 1;
                         StoreImageResolutionSettings(video, qual.WithHeight(qual.height, compr: compr));
                     },
                               (origin + "size of the created file.\nShould not affect quality; 'best speed' makes\n" +
                                "larger files but is needed if you pick a\nhigh resolution and/or high FPS.")));
-                    items.Add(new PopupMenuItem(new[] { abi(qual.no_audio == 0, "record audio"),
-                                      abi(qual.no_audio == 1, "separate .wav files"),
-                                      abi(qual.no_audio == 2, "no audio") }, (int idx) => {
+                    items.Add(new PopupMenuItem(new[] { WithCheckmark(qual.no_audio == 0, "record audio"),
+                                      WithCheckmark(qual.no_audio == 1, "separate .wav files"),
+                                      WithCheckmark(qual.no_audio == 2, "no audio") }, (int idx) => {
                         // The index matches the meaning of no_audio: 0 records audio, 1 writes
                         // separate files, 2 writes none.
                         StoreImageResolutionSettings(video, qual.WithHeight(qual.height, noaudio: idx));
@@ -329,7 +329,7 @@ namespace VRSketch4 {
             Dialog.PopupMenu.ShowPopup(controller, items);
         }
 
-        internal static string abi(bool sel, string text) {
+        internal static string WithCheckmark(bool sel, string text) {
             if (sel)
                 text = "✓" + text;
             return text;
@@ -340,7 +340,7 @@ namespace VRSketch4 {
         /// replaces only those bits, so with mode Video|WorldSpace, choosing "fixed in model" gives
         /// Video|Fixed. A disabled item has no action.
         /// </summary>
-        internal static PopupMenuItem abj(string description, Mode mask, Mode expected_mode, string hint, bool enabled) {
+        internal static PopupMenuItem ModeMenuItem(string description, Mode mask, Mode expected_mode, string hint, bool enabled) {
             return new PopupMenuItem(
                         description, PopupMenuItem.BulletIf((mode & mask) == expected_mode),
                         !enabled ? null : delegate {
@@ -355,17 +355,17 @@ namespace VRSketch4 {
             // photo/video and quality cannot be changed.
             bool enabled = (PhotoImageFrame.video_recording == null);
             var items = new List<PopupMenuItem>();
-            items.Add(abj("handheld", Mode.Fixed | Mode.WorldSpace, 0,
+            items.Add(ModeMenuItem("handheld", Mode.Fixed | Mode.WorldSpace, 0,
                           "Camera is held in your hand", true));
-            items.Add(abj("on headset", Mode.Fixed | Mode.WorldSpace, Mode.WorldSpace,
+            items.Add(ModeMenuItem("on headset", Mode.Fixed | Mode.WorldSpace, Mode.WorldSpace,
                           "Camera is fixed on your headset", true));
-            items.Add(abj("fixed in model", Mode.Fixed | Mode.WorldSpace, Mode.Fixed,
+            items.Add(ModeMenuItem("fixed in model", Mode.Fixed | Mode.WorldSpace, Mode.Fixed,
                           "Camera is fixed in the model\n(if you teleport away, it will remain behind)", true));
-            items.Add(abj("fixed in player space", Mode.Fixed | Mode.WorldSpace, Mode.Fixed | Mode.WorldSpace,
+            items.Add(ModeMenuItem("fixed in player space", Mode.Fixed | Mode.WorldSpace, Mode.Fixed | Mode.WorldSpace,
                           "Camera is at a fixed real world position", true));
             items.Add(PopupMenuItem.separator);
-            items.Add(abj("photo", Mode.Video, 0, null, enabled));
-            items.Add(abj("video", Mode.Video, Mode.Video, null, enabled));
+            items.Add(ModeMenuItem("photo", Mode.Video, 0, null, enabled));
+            items.Add(ModeMenuItem("video", Mode.Video, Mode.Video, null, enabled));
             items.Add(new PopupMenuItem("quality settings    ▶", !enabled ? null :
                                  () => ConfigureResolutionSettings(ctrl)));
             return items;

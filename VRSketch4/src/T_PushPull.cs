@@ -281,7 +281,7 @@ namespace VRSketch4 {
                                         PopupMenuItem.ECheckbox.Centered));
             // The menu index is cast straight to ERemoveOrgFace, so the order here must stay auto,
             // remove, keep, matching Auto, Yes, No.
-            items.Add(new PopupMenuItem(new[] { abk(0, "auto"), abk(1, "remove"), abk(2, "keep") },
+            items.Add(new PopupMenuItem(new[] { WithCheckmarkIfChosen(0, "auto"), WithCheckmarkIfChosen(1, "remove"), WithCheckmarkIfChosen(2, "keep") },
                                         (int num) => remove_org_face = (ERemoveOrgFace)num,
                                         "Whether the original face should\nbe kept or removed"));
             items.Add(PopupMenuItem.separator);
@@ -291,7 +291,7 @@ namespace VRSketch4 {
             return items;
         }
 
-        string abk(int num, string text) {
+        string WithCheckmarkIfChosen(int num, string text) {
             if (num == (int)remove_org_face)
                 text = "✓" + text;
             return text;

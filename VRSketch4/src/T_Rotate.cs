@@ -618,8 +618,8 @@ namespace VRSketch4
             else
                 newplane = previous_plane;
 
-            hz a;
-            a.p1 = this.source_position;
+            AngleFrame frame;
+            frame.p1 = this.source_position;
 
             /* Make sure to take into account the direction info */
             closest_point = closest.GetPoint();
@@ -627,7 +627,7 @@ namespace VRSketch4
 
             /* Overlay the ruler */
             this.ruler_orientation.SetOrientation(newplane.normal, rotation_initial_vector);
-            var rsize_f = CircularRuler.OverlayRuler(a.p1, this.ruler_orientation, 0.2f);
+            var rsize_f = CircularRuler.OverlayRuler(frame.p1, this.ruler_orientation, 0.2f);
             var v_initial = rotation_initial_vector;
             // Only the drawn line is lengthened to the ruler radius; rotation_initial_vector keeps
             // its length.
@@ -636,12 +636,12 @@ namespace VRSketch4
             ToolBase.OverlayEdgeForAlignment(source_position + v_initial, source_position, THICK_LINE,
                                              false, false);
 
-            double closest_distance = Vector3d.Distance(a.p1, cp);
+            double closest_distance = Vector3d.Distance(frame.p1, cp);
             CheckFinite.Check(closest_distance);
-            // abn measures the signed angle of a point around the axis, from v_x towards v_y, in
-            // the frame set up here.
-            a.v_x = ruler_orientation.start;
-            a.v_y = Vector3d.Cross(ruler_orientation.axis, ruler_orientation.start);
+            // SignedAngleInFrame measures the signed angle of a point around the axis, from v_x towards
+            // v_y, in the frame set up here.
+            frame.v_x = ruler_orientation.start;
+            frame.v_y = Vector3d.Cross(ruler_orientation.axis, ruler_orientation.start);
             double angle;
             Quaterniond rot;
             if (fixed_angle != 0.0)
@@ -654,17 +654,17 @@ namespace VRSketch4
                 // The typed angle carries no sign. It takes the sign of the side of the start
                 // direction the cursor is on, with a small dead zone so that a cursor on the start
                 // line keeps the angle positive.
-                if (abn(cp, ref a) < -1e-5) angle = -angle;
+                if (SignedAngleInFrame(cp, ref frame) < -1e-5) angle = -angle;
                 rot = Quaterniond.AngleAxis(angle, ruler_orientation.axis);
                 CheckFinite.Check(rot);
                 var dest = (rot * ruler_orientation.start).normalized;
-                double p = Vector3d.Dot(dest, cp - a.p1);
+                double p = Vector3d.Dot(dest, cp - frame.p1);
                 // The drawn arm is at least the ruler radius long, so a cursor near or behind the
                 // centre still shows it.
                 p = Math.Max(p, rsize_f);
                 dest *= p;
-                ToolBase.OverlayEdge(a.p1, a.p1 + dest, newEdgeMat, THICK_LINE);
-                ToolBase.OverlayEdge(a.p1 + dest, cp, newEdgeMat, 0.0f);
+                ToolBase.OverlayEdge(frame.p1, frame.p1 + dest, newEdgeMat, THICK_LINE);
+                ToolBase.OverlayEdge(frame.p1 + dest, cp, newEdgeMat, 0.0f);
             }
             else if (closest_distance < EPSILON)
             {
@@ -678,30 +678,30 @@ namespace VRSketch4
                 {
                     /* If we're close enough to the center, then snap to 15° or
                      * 5° angles, depending on the distance to the center. */
-                    var pl = AffineSpace.Plane.FromPointAndNormal(a.p1, ruler_orientation.axis);
+                    var pl = AffineSpace.Plane.FromPointAndNormal(frame.p1, ruler_orientation.axis);
                     AffineSpace.AffineSubspace subspace = pl;
                     // If the hovered object's subspace does not meet the ruler plane, the object
                     // is dropped and only the bare point is kept.
                     if (!AffineSpace.AffineSubspace.TryIntersect(ref subspace, closest.GetSubspace()))
                         closest = closest.GiveUpSelection(closest_point);
 
-                    angle = abn(closest_point, ref a);
+                    angle = SignedAngleInFrame(closest_point, ref frame);
                     // Inside two thirds of the ruler radius the angle snaps to 15°, and out to the
                     // full radius it snaps to 5°. For a raw 37°, 15° snapping gives
                     // Math.Round(2.47) × 15 = 30°, and 5° snapping gives 7 × 5 = 35°. Math.Round
                     // rounds halves to even, so 22.5° snaps to 30° but 7.5° snaps to 0°.
                     double snap = closest_distance < rsize_f * 0.666 ? 15.0 : 5.0;
                     angle = Math.Round(angle / snap) * snap;
-                    Vector3d v = (a.v_x * Math.Cos(angle * Math.PI / 180)
-                                  + a.v_y * Math.Sin(angle * Math.PI / 180));
+                    Vector3d v = (frame.v_x * Math.Cos(angle * Math.PI / 180)
+                                  + frame.v_y * Math.Sin(angle * Math.PI / 180));
                     CheckFinite.Check(v);
-                    var line = new AffineSpace.Line(a.p1, v);
+                    var line = new AffineSpace.Line(frame.p1, v);
                     if (AffineSpace.AffineSubspace.TryIntersect(ref subspace, line))
                     {
                         // The snapped point keeps the cursor's distance from the centre along the
                         // snapped direction. It is then projected into the hovered subspace so
                         // that it stays on the hovered geometry.
-                        Vector3d pbar = a.p1 + v * closest_distance;
+                        Vector3d pbar = frame.p1 + v * closest_distance;
                         pbar = subspace.ProjectPointInside(pbar);
                         closest.Adjust(pbar);
                         // old_angle_for_haptics holds the previous frame's angle, so a pulse fires
@@ -715,15 +715,15 @@ namespace VRSketch4
                     else
                     {
                         /* This presumably shouldn't happen but just in case */
-                        angle = abn(cp, ref a);
+                        angle = SignedAngleInFrame(cp, ref frame);
                     }
                 }
                 else
                 {
-                    angle = abn(cp, ref a);
+                    angle = SignedAngleInFrame(cp, ref frame);
                 }
 
-                if (Vector3d.Distance2(a.p1, cp) < EPSILON2)
+                if (Vector3d.Distance2(frame.p1, cp) < EPSILON2)
                 {
                     /* cp is at the center: the rotation doesn't make sense and
                      * the quaternion would be NaN.  Just set the rotation to identity
@@ -736,7 +736,7 @@ namespace VRSketch4
                     ToolBase.CustomHintSticky(ctrl, closest, hint);
                     // The rotation turns the start direction onto the projected cursor, about the
                     // ruler axis.
-                    rot = Quaterniond.FromToRotationAlongAxis(ruler_orientation.start, cp - a.p1, ruler_orientation.axis);
+                    rot = Quaterniond.FromToRotationAlongAxis(ruler_orientation.start, cp - frame.p1, ruler_orientation.axis);
                     CheckFinite.Check(rot);
                 }
             }
@@ -768,7 +768,7 @@ namespace VRSketch4
                 // Only the drawn line is cut to the ruler radius. cp is not used for the rotation
                 // after this point.
                 if (snapped)
-                    cp = (cp - a.p1).normalized * rsize_f + a.p1;
+                    cp = (cp - frame.p1).normalized * rsize_f + frame.p1;
                 ToolBase.OverlayEdgeForAlignment(cp, source_position, THICK_LINE);
             }
 
@@ -823,7 +823,7 @@ namespace VRSketch4
             CheckFinite.Check(hint_shift);
             // The hint is placed between the start direction and the rotated one, at 2% of the
             // ruler radius from the centre.
-            var hint_obj = ToolBase.OverlayTextHint(a.p1 + hint_shift, a.p1 + rot * hint_shift,
+            var hint_obj = ToolBase.OverlayTextHint(frame.p1 + hint_shift, frame.p1 + rot * hint_shift,
                                                     false, angle_as_text);
             // Clicking the hint with the other controller lets the user type an angle. It starts
             // from current_angle, the whole angle, not from one step.
@@ -831,8 +831,8 @@ namespace VRSketch4
 
 
             /* Compute the final rotation */
-            var rotmat1 = Matrix4x4d.GetTranslationMatrix(-a.p1);
-            var rotmat2 = Matrix4x4d.GetTranslationRotationMatrix(a.p1, rot);
+            var rotmat1 = Matrix4x4d.GetTranslationMatrix(-frame.p1);
+            var rotmat2 = Matrix4x4d.GetTranslationRotationMatrix(frame.p1, rot);
             this.rotation_matrix = rotmat2 * rotmat1;
 
             /* Overlay the final move */
@@ -1244,7 +1244,7 @@ namespace VRSketch4
 
 
         /* since we draw in the plane orthogonal to the rotation axis anyway, we can leave the rotation axis alone */
-        struct hz
+        struct AngleFrame
         {
             public Vector3d v_x, p1, v_y;
         }
@@ -1253,10 +1253,10 @@ namespace VRSketch4
         /// measured from v_x towards v_y. A point along v_y gives 90°, and one along -v_x gives
         /// 180°.
         /// </summary>
-        static double abn(Vector3d closest_point, ref hz a)
+        static double SignedAngleInFrame(Vector3d closest_point, ref AngleFrame frame)
         {
-            double x = Vector3d.Dot(a.v_x, closest_point - a.p1);
-            double y = Vector3d.Dot(a.v_y, closest_point - a.p1);
+            double x = Vector3d.Dot(frame.v_x, closest_point - frame.p1);
+            double y = Vector3d.Dot(frame.v_y, closest_point - frame.p1);
             /* atan2 is okay even if source_position == closest_point */
             double angle = Math.Atan2(y, x);
             angle *= 180.0 / Math.PI;

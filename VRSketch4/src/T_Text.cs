@@ -62,13 +62,13 @@ namespace VRSketch4
         /// <summary>
         /// GetChild(0) requires the object to have at least one child.
         /// </summary>
-        internal static GameObject abt(GameObject go) => go.transform.GetChild(0).gameObject;
+        internal static GameObject FirstChild(GameObject go) => go.transform.GetChild(0).gameObject;
 
         protected override void InitializeTool()
         {
-            apply_add_text = KApplyGeometry.Prebuild("Text", abt(GetToolPrefab()));
-            apply_move_text = KApplyGeometry.Prebuild("Move Text", abt(textToolMovePointer.gameObject));
-            apply_edit_text = KApplyGeometry.Prebuild("Edit Text", abt(textToolEditPointer.gameObject));
+            apply_add_text = KApplyGeometry.Prebuild("Text", FirstChild(GetToolPrefab()));
+            apply_move_text = KApplyGeometry.Prebuild("Move Text", FirstChild(textToolMovePointer.gameObject));
+            apply_edit_text = KApplyGeometry.Prebuild("Edit Text", FirstChild(textToolEditPointer.gameObject));
             apply_erase_text = KApplyGeometry.Prebuild("Erase Text", null);
             apply_arrow_style = KApplyGeometry.Prebuild("Text Arrow style", null);
             apply_record_set = KApplyGeometry.Prebuild("Record Voice", null);

@@ -306,7 +306,7 @@ namespace VRSketch4.Dialog
 
 			// these two follow from the edge style
 
-			void adm(Toggle toggle, EEdgeStyle style, string setting_value)
+			void SetUpEdgeStyleToggle(Toggle toggle, EEdgeStyle style, string setting_value)
 			{
 				toggle.onValueChanged.RemoveAllListeners();
 				toggle.isOn = option_show_edges && GetOptionEdgeStyle() == style;
@@ -324,8 +324,8 @@ namespace VRSketch4.Dialog
 					UpdateOptions();
 				});
 			}
-			adm(edgeStyleStandaloneToggle, EEdgeStyle.Standalone, "standalone");
-			adm(edgeStyleOnFaceToggle, EEdgeStyle.OnFace, "on_face");
+			SetUpEdgeStyleToggle(edgeStyleStandaloneToggle, EEdgeStyle.Standalone, "standalone");
+			SetUpEdgeStyleToggle(edgeStyleOnFaceToggle, EEdgeStyle.OnFace, "on_face");
 
 			float edge_value(float v)
 			{
@@ -682,12 +682,12 @@ namespace VRSketch4.Dialog
 		{
 			string result;
 			float scale = GetOptionTextScale();
-			// The 9.9 offset keeps the rounded mantissa at two digits: scaleblah falls in [9.9,
+			// The 9.9 offset keeps the rounded mantissa at two digits: mantissa falls in [9.9,
 			// 99), which rounds to 10..99. For scale 9.96, exp is 0 and the mantissa 9.96 rounds
 			// to "10"; with an offset of 10 it would give exp -1 and "100".
 			float exp = Mathf.Floor(Mathf.Log10(scale) - Mathf.Log10(9.9f));
-			float scaleblah = scale * Mathf.Pow(10, -exp);
-			string two = Mathf.RoundToInt(scaleblah).ToString();
+			float mantissa = scale * Mathf.Pow(10, -exp);
+			string two = Mathf.RoundToInt(mantissa).ToString();
 			Debug.Assert(two.Length == 2);
 			// Worked cases: 1 gives exp -1 and "10", shown as "1x)"; 2.5 gives "2.5x)"; 0.3 gives
 			// exp -2 and "30", shown as "0.3x)"; 150 gives exp 1 and "15", shown as "150x)".

@@ -137,9 +137,9 @@ namespace VRSketch4.Dialog
 				home_text = PRIVATE_MODELS;
 				width_for_private_models += textgen.GetPreferredWidth(" private models ", gensettings);
 			}
-			var testme = SetButton(splitted.Length, home_text, true);
+			var home_button = SetButton(splitted.Length, home_text, true);
 			// Right-aligned: its left edge is rect.width minus its width.
-			_SetButtonWidth(testme, width_for_private_models, new Vector3(rect.width - width_for_private_models, 0f, 0f));
+			_SetButtonWidth(home_button, width_for_private_models, new Vector3(rect.width - width_for_private_models, 0f, 0f));
 		}
 
 		static void _SetButtonWidth(Button button, float width, Vector3 pos)
