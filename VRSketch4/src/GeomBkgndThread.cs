@@ -1109,7 +1109,7 @@ namespace VRSketch4 {
 		/// </summary>
 		private void Th_BuildNewRawData(ComponentDefinition cdef, byte[] rawdata, QDynComp[] dyncomps, bool incremental) {
 			cdef.ClearThisLevelBounds();
-			object dynmask = cdef.face_edge_definitions_version;
+			object old_version = cdef.face_edge_definitions_version;
 			cdef.face_edge_definitions_version = new object();
 			QEntity qent = new QEntity();
 			source_edges = new Dictionary<int, SourceEdge>();
@@ -1178,8 +1178,8 @@ namespace VRSketch4 {
 				// Keyed by the version the cdef had before this patch; Th_UpdateGroupGeomFromCDef
 				// looks it up from a group's rendered version. A cdef that never had a version
 				// records nothing.
-				if (dynmask != null)
-					record_add_entities.Add(dynmask, new UpdateCDef {
+				if (old_version != null)
+					record_add_entities.Add(old_version, new UpdateCDef {
 						old_size = end_offset, new_version = cdef.face_edge_definitions_version, removes = removes
 					});
 			} else {

@@ -1756,7 +1756,7 @@ public class HugeSketch : MonoBehaviour
     {
         // Animation numbers must fit in 0..127; a larger value would spill into the y field that
         // starts at bit 20.
-        n &= ~((uint)NORMAL_ANIMMASK << NORMAL_ANIMMASK_SHIFT);
+        n &= ~(NORMAL_ANIMMASK << NORMAL_ANIMMASK_SHIFT);
         n |= ((uint)(anim) << NORMAL_ANIMMASK_SHIFT);
         return n;
     }

@@ -1224,8 +1224,7 @@ namespace VRSketch4
             public static Vector3 ComputeCameraPositionDelta(Vector3 destination_position)
             {
                 var head = Baroque.GetHeadTransform();
-                Vector3 cp = destination_position;
-                Vector3 pt = SceneLoader.Get<Model>().transform.TransformPoint(cp);
+                Vector3 pt = SceneLoader.Get<Model>().transform.TransformPoint(destination_position);
                 Vector3 cameraDelta = head.position;
                 cameraDelta.y = 0;
                 return cameraDelta - pt;

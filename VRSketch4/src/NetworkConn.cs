@@ -603,9 +603,7 @@ void ProcessIncomingLocalCommand(LocalThreadConnection local_conn, QCommand comm
                 cloud_base_url = command.names[0];
             }
             else {
-                double[] r = command.v;
-                var a = command.names;
-                model.SetConfig(command.name, r, a, null, cloud_conn != null);
+                model.SetConfig(command.name, command.v, command.names, null, cloud_conn != null);
             }
             break;
          case "start_update":
@@ -748,8 +746,7 @@ void ProcessIncomingLocalCommand(LocalThreadConnection local_conn, QCommand comm
             break;
 
         case "load_remote_model": {
-            string url = command.name;
-            LoadRemoteModel(url);
+            LoadRemoteModel(command.name);
             break; }
         case "model_filename":
             model.filename = command.name;

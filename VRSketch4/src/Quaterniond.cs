@@ -54,18 +54,18 @@ namespace VRSketch4 {
         {
             // From http://stackoverflow.com/questions/5255806/how-to-rotate-a-3d-vector-using-a-quaternion
 
-            double num1 = (double)rotation.x * 2.0;
-            double num2 = (double)rotation.y * 2.0;
-            double num3 = (double)rotation.z * 2.0;
-            double num4 = (double)rotation.x * num1;
-            double num5 = (double)rotation.y * num2;
-            double num6 = (double)rotation.z * num3;
-            double num7 = (double)rotation.x * num2;
-            double num8 = (double)rotation.x * num3;
-            double num9 = (double)rotation.y * num3;
-            double num10 = (double)rotation.w * num1;
-            double num11 = (double)rotation.w * num2;
-            double num12 = (double)rotation.w * num3;
+            double num1 = rotation.x * 2.0;
+            double num2 = rotation.y * 2.0;
+            double num3 = rotation.z * 2.0;
+            double num4 = rotation.x * num1;
+            double num5 = rotation.y * num2;
+            double num6 = rotation.z * num3;
+            double num7 = rotation.x * num2;
+            double num8 = rotation.x * num3;
+            double num9 = rotation.y * num3;
+            double num10 = rotation.w * num1;
+            double num11 = rotation.w * num2;
+            double num12 = rotation.w * num3;
             return new Vector3d(
                 ((1.0 - (num5 + num6)) * point.x + (num7 - num12) * point.y + (num8 + num11) * point.z),
                 ((num7 + num12) * point.x + (1.0 - (num4 + num6)) * point.y + (num9 - num10) * point.z),

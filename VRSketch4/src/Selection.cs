@@ -814,8 +814,7 @@ namespace VRSketch4
                 if (item_select == null)
                     return WholeSpace.singleton;
                 AffineSubspace g = item_select.GetSubspace();
-                var transf = ggeom.matrix;
-                return g.Transform(transf);
+                return g.Transform(ggeom.matrix);
             }
 
             /// <summary>

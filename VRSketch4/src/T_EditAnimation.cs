@@ -92,8 +92,8 @@ namespace VRSketch4 {
                     if (mask_rotations == 0) StartListening(OnNumbersRecognized);
                     // Bounds are read under the read lock before the content is transferred into
                     // the preview copy.
-                    using (var halt = selection.geometry.WaitReadAccess()) { 
-                        shadow_bounds = halt.ComputeBounds(animate_ggeom.gdef.cdef);
+                    using (var read = selection.geometry.WaitReadAccess()) { 
+                        shadow_bounds = read.ComputeBounds(animate_ggeom.gdef.cdef);
                     }
                     shadow_go = TransferTemporarilyAllContent(new GroupGeometry[] { animate_ggeom }, groupsAnimMeshPrefab);
                     return true;
@@ -130,8 +130,8 @@ namespace VRSketch4 {
         void OverlayGroup(GroupGeometry ggeom, Color color) {
             var border = Selection.SelectGroup.GetTightFittingExpand();
             NotAlignedBounds bounds;
-            using (var halt = model.geometry.WaitReadAccess()) {
-                var b = halt.ComputeBounds(ggeom.gdef.cdef);
+            using (var read = model.geometry.WaitReadAccess()) {
+                var b = read.ComputeBounds(ggeom.gdef.cdef);
                 bounds = new NotAlignedBounds(b, ggeom.matrix, border);
             }
             OverlayBox(bounds, Selection.GetMaterial(color));

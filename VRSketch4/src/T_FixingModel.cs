@@ -219,8 +219,7 @@ namespace VRSketch4 {
         
         void DragPlaceAnchor(BaroqueUI.Controller follow_ctrl)
         {
-            int deep_limit = 176;
-            var closest = FindClosest(follow_ctrl, deep_limit);
+            var closest = FindClosest(follow_ctrl, 176);
             CustomHintSticky(follow_ctrl, closest, "place anchor to move");
             anchor_position = closest.GetPoint();
 
@@ -253,8 +252,7 @@ namespace VRSketch4 {
 
         void DragPrepareRotation(BaroqueUI.Controller follow_ctrl, BaroqueUI.Controller other_ctrl)
         {
-            int deep_limit = 176;
-            var closest = FindClosest(follow_ctrl, deep_limit);
+            var closest = FindClosest(follow_ctrl, 176);
             AddOtherInputPoints(other_ctrl);
             var aopt = new AdjustOpt { follow_ctrl = follow_ctrl };
             var iopt = new InputPoint(selection);

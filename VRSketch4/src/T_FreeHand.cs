@@ -127,8 +127,7 @@ namespace VRSketch4 {
         }
 
         Selection.Select ClosestWithFaceLowPriority(Controller ctrl) {
-            int limit = 64;
-            return FindClosest(ctrl, limit);
+            return FindClosest(ctrl, 64);
         }
         
         protected override void HandleDrag(Controller follow_ctrl, Controller other_ctrl = null) {

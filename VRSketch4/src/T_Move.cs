@@ -68,8 +68,7 @@ namespace VRSketch4
 			ProcessDefaultControllerWheelOnHover(ctrl);
 
 			bool selected = selection.HasSelection();
-			int layer_mask = 160;
-			var closest = FindClosest(ctrl, layer_mask);
+			var closest = FindClosest(ctrl, 160);
 
 			// hint text
 			string grab;
@@ -574,10 +573,10 @@ namespace VRSketch4
 			// don't overlay the selected color while dragging
 			overlay_selection_color = Color.clear;
 
-			int layer_mask = 80;
+			int ignore = 80;
 			if (fixed_distance > 0)
-				layer_mask |= 1;
-			var closest = FindClosest(follow_ctrl, layer_mask);
+				ignore |= 1;
+			var closest = FindClosest(follow_ctrl, ignore);
 			AddOtherInputPointsLockable(other_ctrl, ref closest, initial_input_point);
 
 			// subspace_for_planar_faces is null for copies and section planes, and the whole space

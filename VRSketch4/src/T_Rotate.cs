@@ -82,9 +82,9 @@ namespace VRSketch4
 
             bool selected = ToolBase.selection.HasSelection();
 
-            int fac = 160;
-            if (!selected) fac |= 256;   // if no initial selection
-            var closest = ToolBase.FindClosest(ctrl, fac);
+            int ignore = 160;
+            if (!selected) ignore |= 256;   // if no initial selection
+            var closest = ToolBase.FindClosest(ctrl, ignore);
 
             ToolBase.AutoAdjust(ref closest, new ToolBase.AdjustOpt { hovering = true, follow_ctrl = ctrl }, null, null);
 

@@ -312,7 +312,7 @@ namespace VRSketch4 {
             if (usage == Usage.Temporary) {
                 // The end is set at 0.95 of the delay so the Invoke below lands after it. A later
                 // Temporary call pushes the end out, and the earlier Invoke then reschedules.
-                temporary_end = Timed.time + 0.95f * (float)temporary_delay;
+                temporary_end = Timed.time + 0.95f * temporary_delay;
                 Invoke("TemporaryEnd", temporary_delay);
             }
             else {

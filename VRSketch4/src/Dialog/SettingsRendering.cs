@@ -217,7 +217,7 @@ namespace VRSketch4.Dialog
 			if (option_pseudo_opaque_alpha == null) {
 				string v = MessageBox.ReadRegistry("unity_pseudo_opaque_alpha", "");
 				int i;
-				option_pseudo_opaque_alpha = int.TryParse(v, out i) ? i : (int)100;
+				option_pseudo_opaque_alpha = int.TryParse(v, out i) ? i : 100;
 			}
 			return (int)option_pseudo_opaque_alpha;
 		}

@@ -117,10 +117,9 @@ namespace VRSketch4.Dialog
 								// operation by index. Otherwise the viewer teleports locally using
 								// the scene's stored location and hidden layers.
 								if (SceneLoader.Get<NetworkConn>().IsConnectedForEdits()) {
-									List<KBase> kk = new List<KBase>();
-									kk.Add(new KChangeToScene { index = scene_index });
-									List<KBase> args = kk;
-									SceneLoader.Get<NetworkConn>().ExecuteOperations(args, true);
+									List<KBase> ops = new List<KBase>();
+									ops.Add(new KChangeToScene { index = scene_index });
+									SceneLoader.Get<NetworkConn>().ExecuteOperations(ops, true);
 								}
 								else {
 									SceneLoader.Get<Model>().TeleportCommand(scene.v_location, scene.hidden_layers);
@@ -216,13 +215,11 @@ namespace VRSketch4.Dialog
 		{
 			var tr = ExecuteOp.GetNativeGroupTransform();
 
-			List<KBase> kk = new List<KBase>();
-			kk.Add(new KDeleteScene { index = scene_index, old_name = old_name });
+			List<KBase> ops = new List<KBase>();
+			ops.Add(new KDeleteScene { index = scene_index, old_name = old_name });
 			// The delete and the KeepSelected follow-up go out as one batch.
-			kk.Add(ToolBase.FindTool<T_Select>().apply_delete_scene.KeepSelected);
-
-			List<KBase> args = kk;
-			ExecuteOp.ExecuteOperations(tr, args, ExecuteOp.BlinkSelected.Ignore, null);
+			ops.Add(ToolBase.FindTool<T_Select>().apply_delete_scene.KeepSelected);
+			ExecuteOp.ExecuteOperations(tr, ops, ExecuteOp.BlinkSelected.Ignore, null);
 		}
 
 
@@ -239,9 +236,9 @@ namespace VRSketch4.Dialog
 
 			return ShowTextKeypadCoroutine(
 					PopupDialogCanvas.most_recent_ctrl, "Rename Scene", displayed_old_name, (string displayed_new_name) => {
-						List<KBase> kk = new List<KBase>();
-						kk.Add(new KRenameScene { index = scene_index, old_name = old_name, new_name = is_auto ? _AddSuffixAuto(displayed_new_name) : displayed_new_name });
-						RenameSceneNow(kk);
+						List<KBase> ops = new List<KBase>();
+						ops.Add(new KRenameScene { index = scene_index, old_name = old_name, new_name = is_auto ? _AddSuffixAuto(displayed_new_name) : displayed_new_name });
+						RenameSceneNow(ops);
 					});
 		}
 

@@ -215,8 +215,7 @@ namespace VRSketch4.Dialog
 			searchInputField.onClick = ShowKeyboard;
 
 			/* the section "Search in the Warehouse" becomes clickable to edit the last search */
-			var wssr = searchInputField.transform.parent;
-			wssr.GetComponentInChildren<GraphicWithClick>().onPointerDown = ShowKeyboard;
+			searchInputField.transform.parent.GetComponentInChildren<GraphicWithClick>().onPointerDown = ShowKeyboard;
 
 			ShowResultPage();
 		}
