@@ -26,9 +26,9 @@ namespace VRSketch4 {
             float face_extra_distance = (float)(distance_vertex_min - distance_face_min);
             // 0 accepts geometry only from groups active themselves, 32 from groups active
             // recursively, 64 or 96 from any group.
-            int accept_group = ignore & 96;
-            bool ignore_edge = (ignore & 257) != 0 && (ignore & 2) != 0;
-            bool ignore_face = (ignore & 4) != 0;
+            int accept_group = ignore & (Selection.ACCEPT_SUBGROUP | Selection.ACCEPT_ANYGROUP);
+            bool ignore_edge = (ignore & (Selection.IGN_VERTEX | Selection.IGN_VERTEX_ALONE)) != 0 && (ignore & Selection.IGN_EDGE) != 0;
+            bool ignore_face = (ignore & Selection.IGN_FACE) != 0;
 
             return (AbstractGeometry)bvh_access.Locate(max_distance_2,
                 (BVH.BVHNodeBase node_base, float current_distance_max_2) => {

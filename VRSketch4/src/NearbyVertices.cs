@@ -633,9 +633,10 @@ namespace VRSketch4
 
 			Vector3d ctrl_position = ToolBase.GetPos(ctrl);
 
-			// accept_subgroups is 0, 32, 64 or 96. Any bit of 4353 selects edge mode.
-			int accept_subgroups = ignore & 96;
-			EMode mode = (ignore & 4353) != 0 ? EMode.Edge : EMode.Vertex;
+			// accept_subgroups is 0, 32, 64 or 96. Any of IGN_VERTEX, IGN_VERTEX_ALONE and
+			// PREFER_NEARBY_EDGES selects edge mode.
+			int accept_subgroups = ignore & (Selection.ACCEPT_SUBGROUP | Selection.ACCEPT_ANYGROUP);
+			EMode mode = (ignore & (Selection.IGN_VERTEX | Selection.IGN_VERTEX_ALONE | Selection.PREFER_NEARBY_EDGES)) != 0 ? EMode.Edge : EMode.Vertex;
 
 			if (ctrl_nv.state == CtrlNVState.Locked)
 			{
@@ -653,14 +654,14 @@ namespace VRSketch4
 			{
 				// While locked, the search runs from the locked point, with ignore rebuilt from
 				// the filter and the locked mode.
-				ignore = 8 | accept_subgroups;
+				ignore = Selection.IGN_MIDPOINT | accept_subgroups;
 				switch (mode = ctrl_nv.mode)
 				{
 					case EMode.Vertex:
-						ignore |= 6;
+						ignore |= Selection.ONLY_VERTEX;
 						break;
 					case EMode.Edge:
-						ignore |= 5;
+						ignore |= Selection.ONLY_EDGE;
 						break;
 					default:
 						throw new Exception("ctrl_nv.mode must not be Undecided");

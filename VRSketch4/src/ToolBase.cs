@@ -3148,7 +3148,7 @@ namespace VRSketch4
             // The fast path needs at least one of 0x1 and 0x100 together with 0x2; any other
             // combination goes through NearbyVertices, which draws the cross only when it finds
             // nothing. Example: 0x102 takes the fast path, 0x50 the slow one.
-            if ((ignore & 0x101) == 0 || (ignore & 0x2) == 0)
+            if ((ignore & (Selection.IGN_VERTEX | Selection.IGN_VERTEX_ALONE)) == 0 || (ignore & Selection.IGN_EDGE) == 0)
             {
                 /* Slow path */
                 Selection.Select closest;
@@ -3175,9 +3175,9 @@ namespace VRSketch4
         /// </summary>
         public static Selection.Select FindClosest(Controller ctrl, int ignore, Vector3d pos)
         {
-            // Bit 0x80 requests the default section-plane pointer for this frame unless it was
-            // already decided; OverlayStart resets the decision every frame.
-            if ((ignore & 0x80) != 0)
+            // ACCEPT_SECTIONPLANE requests the default section-plane pointer for this frame unless it
+            // was already decided; OverlayStart resets the decision every frame.
+            if ((ignore & Selection.ACCEPT_SECTIONPLANE) != 0)
                 if (!default_section_plane_pointer_should_be_shown.HasValue)
                     default_section_plane_pointer_should_be_shown = true;
             var closest = NewClosestFinder.FindClosest(selection, ctrl, pos, ignore, temp_ignore_vertices);
